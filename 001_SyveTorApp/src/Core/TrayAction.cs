@@ -1,0 +1,14 @@
+namespace SyveTor.App.Core;
+
+/// <summary>
+/// Commands offered by the tray icon menu.
+/// </summary>
+public enum TrayAction
+{
+    PlayPause,
+    StartScreensaver,
+    ToggleHideAll,
+    OpenSettings,
+    ExportDiagnostics,
+    Exit
+}

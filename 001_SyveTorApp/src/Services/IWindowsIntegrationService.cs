@@ -1,0 +1,22 @@
+using System.Security.AccessControl;
+
+namespace SyveTor.App.Services;
+
+public interface IWindowsIntegrationService
+{
+    bool IsLaunchAtStartupEnabled();
+    bool SetLaunchAtStartup(bool enabled);
+
+    bool IsScreensaverRegistered();
+    string GetRegisteredScreensaverPath();
+    /// <summary>
+    /// The timeout is in minutes and defaults to 10.
+    /// </summary>
+    ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = 10, bool lockOnResume = false);
+    ScreensaverRegistrationResult UnregisterScreensaver();
+    void SyncScreensaverTimeoutAndSecurityIfRegistered(int timeoutMinutes, bool lockOnResume);
+
+    bool LockWorkStation();
+    bool IsWorkstationLocked();
+    bool OpenWindowsScreensaverSettings();
+}

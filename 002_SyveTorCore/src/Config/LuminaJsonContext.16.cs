@@ -1,0 +1,40 @@
+using System.Text.Json.Serialization;
+using SyveTor.Core.Config.Models;
+using SyveTor.Core.Licensing;
+using SyveTor.Core.Styles;
+using SyveTor.Core.Updates;
+
+namespace SyveTor.Core.Config;
+
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    PropertyNameCaseInsensitive = true,
+    ReadCommentHandling = JsonCommentHandling.Skip,
+    AllowTrailingCommas = true)]
+[JsonSerializable(typeof(AppConfig))]
+[JsonSerializable(typeof(GlobalConfig))]
+[JsonSerializable(typeof(BackgroundMusicConfig))]
+[JsonSerializable(typeof(OnlineGalleryGlobalConfig))]
+[JsonSerializable(typeof(ScreenConfig))]
+[JsonSerializable(typeof(FolderSource))]
+[JsonSerializable(typeof(OnlineGallerySourceConfig))]
+[JsonSerializable(typeof(TransitionTuningProfile))]
+[JsonSerializable(typeof(OsdConfig))]
+[JsonSerializable(typeof(PostEffectConfig))]
+[JsonSerializable(typeof(ColorStyleRecipe))]
+[JsonSerializable(typeof(ColorStylePack))]
+// License types. The outer Envelope is what license.json contains.
+[JsonSerializable(typeof(LicensePayload))]
+[JsonSerializable(typeof(LicenseEnvelope))]
+// Online activation HTTP wire types.
+[JsonSerializable(typeof(OnlineActivationRequest))]
+[JsonSerializable(typeof(OnlineActivationResponse))]
+[JsonSerializable(typeof(OnlineDeactivationRequest))]
+[JsonSerializable(typeof(OnlineDeactivationResponse))]
+[JsonSerializable(typeof(TrialRecord))]
+// Update manifest.
+[JsonSerializable(typeof(UpdateManifest))]
+public sealed partial class LuminaJsonContext : JsonSerializerContext
+{
+}

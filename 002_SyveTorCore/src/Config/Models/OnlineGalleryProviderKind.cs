@@ -1,0 +1,30 @@
+using System.Text.Json.Serialization;
+
+namespace SyveTor.Core.Config.Models;
+
+/// <summary>
+/// Stored by member name, so renaming a provider makes saved values fail to deserialize. The
+/// numbers stay fixed when entries are added.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<OnlineGalleryProviderKind>))]
+public enum OnlineGalleryProviderKind
+{
+    ArtInstituteChicago = 0,
+    Wallhaven = 1,
+    Civitai = 2,
+
+    /// <summary>Community Safebooru anime booru (WL.1).</summary>
+    Safebooru = 3,
+
+    /// <summary>Global realistic stock photos (WL.2, needs API key).</summary>
+    Unsplash = 4,
+
+    /// <summary>Global realistic + anime stock photos / illustrations (WL.2, needs API key).</summary>
+    Pexels = 5,
+
+    /// <summary>Metropolitan Museum of Art open-access oil paintings (WL.6, no auth).</summary>
+    MetropolitanMuseum = 6,
+
+    /// <summary>Cleveland Museum of Art open-access paintings (WL.6, no auth).</summary>
+    ClevelandMuseumOfArt = 7,
+}

@@ -1,0 +1,45 @@
+namespace SyveTor.Core.Media;
+
+/// <summary>
+/// FilePath holds the file path, or the source name for in-memory input.
+/// </summary>
+public sealed class ImageDecodeException : Exception
+{
+    public ImageDecodeException(string filePath, string message, Exception? innerException = null)
+        : base(message, innerException)
+    {
+        FilePath = filePath;
+    }
+
+    public string FilePath { get; }
+}
+
+public interface IImageLoader : IDisposable
+{
+    PhotoMetadata? TryProbeMetadata(string filePath);
+
+    Task<PhotoMetadata?> TryProbeMetadataAsync(
+        string filePath,
+        CancellationToken cancellationToken = default);
+
+    DecodedImage Decode(string filePath, int maxDimension = 3840);
+
+    /// <summary>
+    /// The Try variants have nullable results, unlike Decode.
+    /// </summary>
+    DecodedImage? TryDecode(string filePath, int maxDimension = 3840);
+
+    Task<DecodedImage?> TryDecodeAsync(
+        string filePath,
+        int maxDimension = 3840,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Unless a loader overrides this, in-memory decoding always throws, with sourceName as the
+    /// FilePath.
+    /// </summary>
+    DecodedImage Decode(ReadOnlyMemory<byte> encodedImage, string sourceName, int maxDimension = 3840)
+    {
+        throw new ImageDecodeException(sourceName, "This image loader does not support in-memory image decoding.");
+    }
+}

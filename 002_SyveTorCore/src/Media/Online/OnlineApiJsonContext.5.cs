@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace SyveTor.Core.Media.Online;
+
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, ReadCommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true, WriteIndented = false)]
+[JsonSerializable(typeof(OnlineCacheIndexDocument))]
+[JsonSerializable(typeof(OnlineCacheEntry))]
+[JsonSerializable(typeof(MetSearchResponse))]
+[JsonSerializable(typeof(MetObjectDto))]
+[JsonSerializable(typeof(ClevelandSearchResponse))]
+[JsonSerializable(typeof(UnsplashSearchResponse))]
+[JsonSerializable(typeof(List<UnsplashPhotoDto>))]
+[JsonSerializable(typeof(PexelsSearchResponse))]
+public sealed partial class OnlineApiJsonContext : JsonSerializerContext
+{
+}
