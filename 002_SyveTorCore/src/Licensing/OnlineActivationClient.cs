@@ -3,13 +3,13 @@ using System.Text.Json;
 namespace SyveTor.Core.Licensing;
 
 /// <summary>
-/// FailureStatus defaults to InvalidSerialFormat when not given.
+/// FailureStatus defaults to SerialInvalidFormat when not given.
 /// </summary>
 public sealed record OnlineActivationResult(
     bool IsConfigured,
     bool Succeeded,
     string? SignedEnvelopeJson = null,
-    LicenseValidationStatus FailureStatus = LicenseValidationStatus.InvalidSerialFormat,
+    LicenseValidationStatus FailureStatus = LicenseValidationStatus.SerialInvalidFormat,
     string? DetailMessage = null,
     int? MaxDevices = null,
     int? DevicesUsed = null);
@@ -25,7 +25,7 @@ public sealed class NullOnlineActivationClient : IOnlineActivationClient
         => Task.FromResult(new OnlineActivationResult(
             IsConfigured: false,
             Succeeded: false,
-            FailureStatus: LicenseValidationStatus.InvalidSerialFormat,
+            FailureStatus: LicenseValidationStatus.SerialInvalidFormat,
             DetailMessage: "Offline activation requires a device-bound LFPRO or LFCOM serial key."));
 
     public Task<bool> DeactivateAsync(

@@ -27,4 +27,9 @@ public enum OnlineGalleryProviderKind
 
     /// <summary>Cleveland Museum of Art open-access paintings (WL.6, no auth).</summary>
     ClevelandMuseumOfArt = 7,
+
+    /// <summary>Retired providers, kept so saved names still load; Sanitize maps them to MetropolitanMuseum.</summary>
+    Legacy = 8,
+    RijksmuseumV2 = 9,
+    Europeana = 10,
 }

@@ -54,7 +54,7 @@ public sealed class OnlineGallerySourceConfig
         if (ProviderKind is OnlineGalleryProviderKind.Legacy
             or OnlineGalleryProviderKind.RijksmuseumV2
             or OnlineGalleryProviderKind.Europeana
-            or OnlineGalleryProviderKind.ArtInstituteOfChicago
+            or OnlineGalleryProviderKind.ArtInstituteChicago
             || !Enum.IsDefined(ProviderKind))
         {
             ProviderKind = OnlineGalleryProviderKind.MetropolitanMuseum;

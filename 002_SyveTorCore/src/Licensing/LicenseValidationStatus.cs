@@ -1,0 +1,20 @@
+namespace SyveTor.Core.Licensing;
+
+public enum LicenseValidationStatus
+{
+    Valid = 0,
+    MissingLicense,
+    InvalidLicenseFile,
+    SignatureInvalid,
+    SerialInvalidFormat,
+    SerialMachineMismatch,
+    SerialDeviceBindingRequired,
+    SerialAlreadyActivated,
+    SerialExpired,
+    Revoked,
+    ActivationLimitReached,
+    ActivationServiceUnavailable,
+    OnlineVerificationRequired,
+    ReplacementConfirmationRequired,
+    ClockTampered,
+}

@@ -1,0 +1,9 @@
+namespace SyveTor.Core.Licensing;
+
+public enum TrialStatus
+{
+    NotStarted = 0,
+    Active,
+    Expired,
+    ClockTampered,
+}

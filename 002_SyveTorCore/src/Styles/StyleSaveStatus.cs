@@ -1,0 +1,9 @@
+namespace SyveTor.Core.Styles;
+
+public enum StyleSaveStatus
+{
+    Succeeded = 0,
+    FreeLimitReached,
+    InvalidRecipe,
+    Failed,
+}
