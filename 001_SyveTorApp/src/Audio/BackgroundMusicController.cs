@@ -539,7 +539,7 @@ public sealed class BackgroundMusicController : IDisposable
 
     private void EnsureScannedLocked(bool forceRescan, MusicPlayOrder effectiveOrder)
     {
-        var isPro = _licenseManager.IsFeatureUnlocked(LicenseFeature.PurchasedCopy);
+        var isPro = _licenseManager.IsFeatureUnlocked(LicenseFeature.ProBackgroundMusic);
         var sig = BuildScanSignature(_config.Folders, isPro);
         // The signature covers the licence flag plus each enabled folder's trimmed, lower-cased
         // path and subfolder flag, in config order. For example,

@@ -564,7 +564,7 @@ public sealed class AppRuntimeHost : IDisposable
         if (IsDisposed)
         {
             return new ProtocolActivationOutcome(
-                new ActivationUriParseResult(ActivationUriParseStatus.NotLuminaUri, null, "Runtime host is disposed."),
+                new ActivationUriParseResult(ActivationUriParseStatus.NotProtocolUri, null, "Runtime host is disposed."),
                 null);
         }
 
@@ -1374,18 +1374,18 @@ public sealed class AppRuntimeHost : IDisposable
         config.TransitionType = _licenseManager.ResolveEffectiveTransition(config.TransitionType);
         // Entitlement downgrade/expiry can take effect while playback is underway;
         // long-running screens reapply the resolved tiered config in real time.
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.SlowMotionEffect))
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.AdvancedMotion))
         {
             config.EnableKenBurnsMotion = false;
         }
 
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.FullAspectFitDisplayMode))
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.SpatialFrame))
         {
             config.DisplayMode = GalleryDisplayMode.SmartFill;
         }
 
         // Only Blurred falls back to Solid. Other background modes are kept.
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.ContainBlurBackground) && config.ContainBackground == ContainBackgroundMode.Blurred)
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.BlurredContainBackground) && config.ContainBackground == ContainBackgroundMode.Blurred)
         {
             config.ContainBackground = ContainBackgroundMode.Solid;
         }
@@ -1395,12 +1395,12 @@ public sealed class AppRuntimeHost : IDisposable
             config.PostEffects.VignetteStrength = 0f;
         }
 
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.FilmGrainEffect))
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.FilmGrain))
         {
             config.PostEffects.FilmGrainStrength = 0f;
         }
 
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.ParticleEffects))
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.AmbientParticles))
         {
             config.PostEffects.ParticleMode = ParticleEffectMode.Off;
         }

@@ -702,7 +702,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     // ── Music / 背景音乐 ──
 
-    public bool IsProMusicUnlocked => _licenseManager.IsFeatureUnlocked(LicenseFeature.BackgroundMusic);
+    public bool IsProMusicUnlocked => _licenseManager.IsFeatureUnlocked(LicenseFeature.ProBackgroundMusic);
 
     /// <summary>Free 层级：显示文件夹锁角标与限制提示（不隐藏文件夹）。</summary>
     public bool IsFreeMusicTier => !IsProMusicUnlocked;
@@ -735,9 +735,9 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         get => _config.Global.Music.PlayOrder;
         set
         {
-            // Shuffle is refused on the free tier. Raising the change without storing anything
+            // RepeatOne is refused on the free tier. Raising the change without storing anything
             // makes the bound selector read back the saved order, so it snaps back.
-            if (value == MusicPlayOrder.Shuffle && !IsProMusicUnlocked)
+            if (value == MusicPlayOrder.RepeatOne && !IsProMusicUnlocked)
             {
                 MusicFeedbackMessage = _localization.GetString("Loc.Config.Music.ProFeatureLocked");
                 OnPropertyChanged();
