@@ -14,22 +14,18 @@ public sealed class ConfigManagerTests : IDisposable
     public void Dispose() => Directory.Delete(_directory, recursive: true);
 
     [Fact]
-    public async Task SaveThenLoad_RoundTripsAndKeepsPreviousFileAsBackup()
+    public async Task SaveThenLoad_RoundTrips()
     {
-        var manager = new ConfigManager(ConfigPath);
         AppConfig config = AppConfig.CreateDefault();
         config.Global.Language = "fr-FR";
-        await manager.SaveAsync(config);
-        config.Global.Language = "zh-CN";
-        await manager.SaveAsync(config);
+        await new ConfigManager(ConfigPath).SaveAsync(config);
 
         var reader = new ConfigManager(ConfigPath);
         ConfigLoadResult result = await reader.LoadAsync();
 
         Assert.Equal(ConfigLoadStatus.Loaded, result.Status);
-        Assert.Equal("zh-CN", result.Config.Global.Language);
+        Assert.Equal("fr-FR", result.Config.Global.Language);
         Assert.Same(result.Config, reader.Current);
-        Assert.Contains("fr-FR", File.ReadAllText(ConfigPath + ".bak"));
     }
 
     [Fact]
@@ -54,12 +50,13 @@ public sealed class ConfigManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task Load_CorruptFileWithGoodBackup_RecoversFromBackup()
+    public async Task Load_CorruptFileWithGoodBackup_RecoversPreviousSave()
     {
         var manager = new ConfigManager(ConfigPath);
         AppConfig config = AppConfig.CreateDefault();
         config.Global.Language = "fr-FR";
         await manager.SaveAsync(config);
+        config.Global.Language = "zh-CN";
         await manager.SaveAsync(config);
         File.WriteAllText(ConfigPath, "{ \"global\": ");
 
