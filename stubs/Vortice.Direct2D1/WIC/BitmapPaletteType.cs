@@ -1,0 +1,12 @@
+// Stand-in for the WIC part of the Vortice.Direct2D1 package (not available from the package feed).
+// The image work is handed to SixLabors.ImageSharp; only the members SyveTor calls exist.
+namespace Vortice.WIC;
+
+/// <summary>
+/// Only <see cref="Custom"/> is used; the replacement converts to 32bpp formats, which have no
+/// palette.
+/// </summary>
+public enum BitmapPaletteType
+{
+    Custom = 0,
+}

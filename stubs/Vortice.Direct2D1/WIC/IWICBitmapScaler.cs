@@ -1,0 +1,55 @@
+// Stand-in for the WIC part of the Vortice.Direct2D1 package (not available from the package feed).
+// The image work is handed to SixLabors.ImageSharp; only the members SyveTor calls exist.
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
+using SixLabors.ImageSharp.Processing.Processors.Transforms;
+
+namespace Vortice.WIC;
+
+public sealed class IWICBitmapScaler : IWICBitmapSource
+{
+    private IWICBitmapSource? _source;
+    private int _width;
+    private int _height;
+    private BitmapInterpolationMode _mode;
+
+    internal IWICBitmapScaler()
+    {
+    }
+
+    public void Initialize(IWICBitmapSource source, int width, int height, BitmapInterpolationMode mode)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
+        _source = source;
+        _width = width;
+        _height = height;
+        _mode = mode;
+    }
+
+    public override void GetSize(out int width, out int height)
+    {
+        _ = SourceOrThrow();
+        width = _width;
+        height = _height;
+    }
+
+    internal override Image<Rgba32> Render()
+    {
+        Image<Rgba32> image = SourceOrThrow().Render();
+        IResampler resampler = _mode switch
+        {
+            BitmapInterpolationMode.NearestNeighbor => KnownResamplers.NearestNeighbor,
+            BitmapInterpolationMode.Linear => KnownResamplers.Triangle,
+            BitmapInterpolationMode.Fant => KnownResamplers.Box,
+            _ => KnownResamplers.Bicubic,
+        };
+        image.Mutate(context => context.Resize(_width, _height, resampler));
+        return image;
+    }
+
+    private IWICBitmapSource SourceOrThrow()
+        => _source ?? throw new InvalidOperationException("The scaler is not initialized.");
+}
