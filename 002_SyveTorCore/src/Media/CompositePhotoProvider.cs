@@ -51,7 +51,7 @@ public sealed class CompositePhotoProvider : IPhotoProvider
         var effectiveMode = ResolveEffectiveMode(options);
 
         // Any mode falls back to local scanning when no online provider was given.
-        if (effectiveMode == ScreenPhotoSourceMode.Local || _onlineProvider is null)
+        if (effectiveMode == ScreenPhotoSourceMode.LocalOnly || _onlineProvider is null)
         {
             await foreach (var batch in _localProvider.ScanBatchesAsync(options, cancellationToken).ConfigureAwait(false))
             {

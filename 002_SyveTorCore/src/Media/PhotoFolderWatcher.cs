@@ -146,6 +146,82 @@ public sealed class PhotoFolderWatcher : IPhotoFolderWatcher
     }
 
     /// <summary>
+    /// Watches every enabled folder of the options. Roots that fail validation or cannot be watched
+    /// are skipped, so a bad root never fails the whole start. Returns at once when already running.
+    /// </summary>
+    /// <exception cref="System.ObjectDisposedException">The watcher was disposed.</exception>
+    public void Start()
+    {
+        lock (_lifecycleLock)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_isRunning)
+            {
+                return;
+            }
+
+            // Stop cancels the token source without renewing it, so a restart needs a fresh one;
+            // otherwise every flush after the restart would see a cancelled token.
+            if (_disposeCts.IsCancellationRequested)
+            {
+                _disposeCts.Dispose();
+                _disposeCts = new CancellationTokenSource();
+            }
+
+            var seenRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var folder in _options.Folders)
+            {
+                if (folder is null || !folder.IsEnabled || string.IsNullOrWhiteSpace(folder.Path))
+                {
+                    continue;
+                }
+
+                PathValidationResult validation = PathSecurityValidator.ValidatePhotoFolderPath(folder.Path);
+                if (!validation.IsValid
+                    || !TryResolveWatchableDirectory(validation.NormalizedPath, out string root)
+                    || !seenRoots.Add(root))
+                {
+                    continue;
+                }
+
+                FileSystemWatcher? watcher = null;
+                try
+                {
+                    watcher = new FileSystemWatcher(root)
+                    {
+                        IncludeSubdirectories = folder.IncludeSubdirectories,
+                        InternalBufferSize = WatcherBufferSizeBytes,
+                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size
+                    };
+                    watcher.Created += OnWatcherCreatedOrChanged;
+                    watcher.Changed += OnWatcherCreatedOrChanged;
+                    watcher.Deleted += OnWatcherDeleted;
+                    watcher.Renamed += OnWatcherRenamed;
+                    watcher.Error += OnWatcherError;
+                    watcher.EnableRaisingEvents = true;
+                    _watchedEntries.Add(new WatchedRootEntry(root, folder.IncludeSubdirectories, watcher));
+                }
+                catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException or PlatformNotSupportedException)
+                {
+                    if (watcher is not null)
+                    {
+                        DisposeWatcherEntry(new WatchedRootEntry(root, folder.IncludeSubdirectories, watcher));
+                    }
+                }
+            }
+
+            // Running means at least one watcher; with none, a later Start tries the roots again.
+            if (_watchedEntries.Count == 0)
+            {
+                return;
+            }
+
+            _debounceTimer = new Timer(OnDebounceTimerElapsed, null, Timeout.Infinite, Timeout.Infinite);
+            _isRunning = true;
+        }
+    }
+
+    /// <summary>
     /// 停止所有 <see cref="FileSystemWatcher" /> 与防抖计时器，并清空尚未推送的变更。
     /// 未处于运行状态时直接返回。
     /// </summary>

@@ -361,7 +361,7 @@ public sealed class PhotoQueue : IDisposable
                 AddedCount: addedCount,
                 UpdatedCount: updatedCount,
                 RemovedCount: removedCount,
-                CurrentItemRemoved: currentRemoved);
+                CurrentPhotoRemoved: currentRemoved);
         }
     }
 
@@ -888,7 +888,7 @@ public sealed class PhotoQueue : IDisposable
 
     private void SortOrderedItemsLocked()
     {
-        if (_playOrder == PlayOrder.Alphabetical)
+        if (_playOrder == PlayOrder.Sequential)
         {
             _orderedItems.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.FilePath, b.FilePath));
         }

@@ -34,7 +34,7 @@ public sealed class NullPhotoFolderWatcher : IPhotoFolderWatcher, IDisposable
         remove { }
     }
 
-    public event EventHandler<Exception>? RescanRequested
+    public event EventHandler<Exception?>? RescanRequested
     {
         add { }
         remove { }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.Core.Media.Online {
     // ==========================================
@@ -40,23 +41,27 @@ namespace SyveTor.Core.Media.Online {
     /// there.
     /// </summary>
     public class OnlineCacheIndexDocument {
-        public System.DateTime LastRefreshed { get; set; }
-        /// <summary>
-        /// Case-insensitive reading covers property names only, so catalog keys still match
-        /// case-sensitively.
-        /// </summary>
-        public Dictionary<string, List<OnlineCacheEntry>> Catalogs { get; set; }
+        public int Version { get; set; }
+        public List<OnlineCacheEntry>? Entries { get; set; }
     }
 
+    /// <summary>
+    /// One downloaded image. RelativeFileName is a bare file name inside the cache directory.
+    /// </summary>
     public class OnlineCacheEntry {
-        public string OriginProvider { get; set; }
-        public string ExternalId { get; set; }
-        public string ImageUrl { get; set; }
-        public string PreviewUrl { get; set; }
-        public string PhotographerName { get; set; }
-        public string SourceLink { get; set; }
-        public string DecoratedImagePath { get; set; }
-        public bool IsPublicDomain { get; set; }
+        public string CacheKey { get; set; } = string.Empty;
+        public OnlineGalleryProviderKind Provider { get; set; }
+        public string RemoteId { get; set; } = string.Empty;
+        public string RelativeFileName { get; set; } = string.Empty;
+        public long FileSizeBytes { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public string? AttributionText { get; set; }
+        public string? AuthorName { get; set; }
+        public string? SourceProviderName { get; set; }
+        public string? SourcePageUrl { get; set; }
+        public System.DateTimeOffset DownloadedUtc { get; set; }
+        public System.DateTimeOffset LastAccessedUtc { get; set; }
     }
 
     [JsonSourceGenerationOptions(

@@ -465,7 +465,7 @@ public sealed class OnlineGalleryProvider : IPhotoProvider
 
     private static bool MatchesCandidateOrientation(OnlinePhotoCandidate candidate, PhotoScanOptions options)
     {
-        if (options.OrientationMatch != PhotoOrientationMatch.StrictMonitorOrientation ||
+        if (options.OrientationMatch != OrientationMatchMode.AutoMatch ||
             candidate.Width <= 0 || candidate.Height <= 0)
         {
             return true;
@@ -486,7 +486,7 @@ public sealed class OnlineGalleryProvider : IPhotoProvider
     {
         // Width or height of 1 means unknown, because BuildPhotoItem clamps missing sizes of 0 up
         // to 1. Such items pass rather than being rejected.
-        if (options.OrientationMatch != PhotoOrientationMatch.StrictMonitorOrientation ||
+        if (options.OrientationMatch != OrientationMatchMode.AutoMatch ||
             metadata is null || metadata.Width <= 1 || metadata.Height <= 1)
         {
             return true;

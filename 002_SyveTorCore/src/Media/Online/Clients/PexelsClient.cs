@@ -43,7 +43,7 @@ public sealed class PexelsClient(HttpClient httpClient) : IOnlinePhotoSourceClie
 
         // Orientation is only added to keyword searches; curated picks are never filtered, and any
         // orientation other than Portrait asks for landscape.
-        if (!string.IsNullOrWhiteSpace(query.Query) && query.OrientationMatch == OnlinePhotoQueryMatchModel.Pin)
+        if (!string.IsNullOrWhiteSpace(query.Query) && query.OrientationMatch == OrientationMatchMode.AutoMatch)
         {
             var o = query.MonitorOrientation == Display.DisplayOrientation.Portrait ? "portrait" : "landscape";
             url += "&orientation=" + o;
@@ -103,7 +103,7 @@ public sealed class PexelsClient(HttpClient httpClient) : IOnlinePhotoSourceClie
         return list;
     }
 
-    public async Task<(bool Ok, string Message)> TestConnectionAsync(string apiKey, CancellationToken cancellationToken = default)
+    public async Task<(bool Success, string Message)> TestConnectionAsync(string apiKey, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {

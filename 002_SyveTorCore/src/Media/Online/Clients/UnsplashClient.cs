@@ -55,7 +55,7 @@ public sealed class UnsplashClient : IOnlinePhotoSourceClientWithHttpResponseObs
         var count = Math.Clamp(query.MaxItems, 1, 30);
 
         // Map monitor orientation to Unsplash landscape/portrait search filters.
-        var orientationParam = query.OrientationMatch == OnlineOrientationMatch.StrictMatchMonitor
+        var orientationParam = query.OrientationMatch == OrientationMatchMode.AutoMatch
             ? (query.MonitorOrientation == Display.DisplayOrientation.Portrait ? "portrait" : "landscape")
             : null;
 
@@ -163,7 +163,7 @@ public sealed class UnsplashClient : IOnlinePhotoSourceClientWithHttpResponseObs
         return candidates;
     }
 
-    public async Task<(bool CanConnect, string Detail)> TestConnectionAsync(string? apiKey, CancellationToken cancellationToken = default)
+    public async Task<(bool Success, string Message)> TestConnectionAsync(string? apiKey, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {
