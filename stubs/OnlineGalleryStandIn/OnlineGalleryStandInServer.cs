@@ -156,7 +156,7 @@ public sealed class OnlineGalleryStandInServer : IDisposable
         try
         {
             string rawPath = context.Request.Url?.AbsolutePath ?? "/";
-            string[] segments = rawPath.Trim('/').Split('/', 2);
+            string[] segments = rawPath.TrimStart('/').Split('/', 2);
             string host = segments[0];
             string path = "/" + (segments.Length > 1 ? segments[1] : string.Empty);
             _requests.Enqueue(host + path);
