@@ -54,7 +54,7 @@ public sealed class AudioTests : IDisposable
         Assert.Equal("b.mp3", queue.MovePrevious());
 
         queue.SetPlayOrder(MusicPlayOrder.RepeatOne);
-        Assert.Equal(["b.mp3", "b.mp3", "c.mp3"], new[] { queue.MoveNext(), queue.MoveNext(), queue.MoveNext(userInitiated: true) });
+        Assert.Equal(["b.mp3", "b.mp3", "c.mp3"], new List<string?> { queue.MoveNext(), queue.MoveNext(), queue.MoveNext(userInitiated: true) });
 
         var shuffled = new MusicPlaylistQueue(randomSeed: 7);
         shuffled.SetTracks(tracks, MusicPlayOrder.Shuffle);
