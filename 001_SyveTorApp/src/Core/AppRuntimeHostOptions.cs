@@ -27,7 +27,7 @@ public sealed record AppRuntimeHostOptions
     /// <summary>
     /// Launch mode, typically parsed from command-line args.
     /// </summary>
-    public AppLaunchMode LaunchMode { get; init; } = AppLaunchMode.Desktop;
+    public AppLaunchMode LaunchMode { get; init; } = AppLaunchMode.Normal;
 
     /// <summary>
     /// Raw <c>syvetor://</c> URI passed via command line (if any).
@@ -120,7 +120,7 @@ public sealed record AppRuntimeHostOptions
 
     /// <summary>
     /// Optional path provider for the "Export Diagnostics ZIP" command.
-    /// When null, a default <see cref="DiagnosticExporter"/> is constructed.
+    /// When null, a default <see cref="DiagnosticCollector"/> is constructed.
     /// </summary>
     public Func<string>? ExportDiagnosticsPathResolver { get; init; }
 

@@ -1,5 +1,3 @@
-using SyveTor.App.ViewModels;
-using SyveTor.Core.Windows;
 using System.Threading;
 using System.Threading.Tasks;
 
