@@ -8,7 +8,7 @@ public interface IWindowsIntegrationService
     bool SetLaunchAtStartup(bool enabled);
 
     bool IsScreensaverRegistered();
-    string GetRegisteredScreensaverPath();
+    string? GetRegisteredScreensaverPath();
     /// <summary>
     /// The timeout is in minutes and defaults to 10.
     /// </summary>

@@ -150,7 +150,7 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
                 return new ScreensaverRegistrationResult(
                     false,
                     IsScreensaverRegistered(),
-                    Message: error ?? "Unable to locate or create SyveTor.scr.");
+                    ErrorMessage: error ?? "Unable to locate or create SyveTor.scr.");
             }
 
             // The timeout is kept to 1–240 minutes and then stored in seconds. Example: 0 gives
@@ -170,12 +170,12 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
 
             // The system is notified only after all four values are written, so it picks up the
             // complete set.
-            _native.NotifyScreensaverSettingsChanged(enabled: true, timeoutSeconds: timeoutSeconds);
+            _native.NotifyScreensaverSettingsChanged(active: true, timeoutSeconds: timeoutSeconds);
             return new ScreensaverRegistrationResult(true, true, ScreensaverPath: screensaverPath);
         }
         catch (Exception ex)
         {
-            return new ScreensaverRegistrationResult(false, IsScreensaverRegistered(), Message: ex.Message);
+            return new ScreensaverRegistrationResult(false, IsScreensaverRegistered(), ErrorMessage: ex.Message);
         }
     }
 
@@ -191,14 +191,14 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
             {
                 _registry.DeleteCurrentUserValue(DesktopRegistrySubKey, ScrnsaveExeValueName);
                 _registry.SetCurrentUserString(DesktopRegistrySubKey, ScreenSaveActiveValueName, "0");
-                _native.NotifyScreensaverSettingsChanged(enabled: false, timeoutSeconds: 0);
+                _native.NotifyScreensaverSettingsChanged(active: false, timeoutSeconds: 0);
             }
 
             return new ScreensaverRegistrationResult(true, false);
         }
         catch (Exception ex)
         {
-            return new ScreensaverRegistrationResult(false, IsScreensaverRegistered(), Message: ex.Message);
+            return new ScreensaverRegistrationResult(false, IsScreensaverRegistered(), ErrorMessage: ex.Message);
         }
     }
 
@@ -223,7 +223,7 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
                 DesktopRegistrySubKey,
                 ScreenSaverIsSecureValueName,
                 lockOnResume ? "1" : "0");
-            _native.NotifyScreensaverSettingsChanged(enabled: true, timeoutSeconds: timeoutSeconds);
+            _native.NotifyScreensaverSettingsChanged(active: true, timeoutSeconds: timeoutSeconds);
         }
         catch
         {
