@@ -36,14 +36,14 @@ public sealed class ThemeService
 
     /// <summary>
     /// Applies a theme with WPF-UI and publishes the result. Invalid enum values fall back to
-    /// <see cref="AppTheme.FollowSystem"/>. Explicitly reapplying the active theme still performs UI
+    /// <see cref="AppTheme.System"/>. Explicitly reapplying the active theme still performs UI
     /// synchronization but raises <see cref="ThemeChanged"/> only when the theme actually changed.
     /// </summary>
     public void ApplyTheme(AppTheme theme, WindowBackdropType backdrop = WindowBackdropType.Mica)
     {
         if (!Enum.IsDefined(theme))
         {
-            theme = AppTheme.FollowSystem;
+            theme = AppTheme.System;
         }
 
         AppTheme previousTheme;
@@ -169,7 +169,7 @@ public sealed class ThemeService
 
         try
         {
-            if (theme == AppTheme.FollowSystem)
+            if (theme == AppTheme.System)
             {
                 ApplicationThemeManager.ApplySystemTheme(updateAccent: true);
             }
@@ -200,7 +200,7 @@ public sealed class ThemeService
 
         try
         {
-            if (theme == AppTheme.FollowSystem)
+            if (theme == AppTheme.System)
             {
                 // FollowSystem hands the window to WPF-UI's watcher so it tracks OS theme changes.
                 SystemThemeWatcher.Watch(window, backdrop, true);
