@@ -95,17 +95,17 @@ public static class PreviewPhotoSequence
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        // Undefined enum values are treated as Random.
+        // Undefined enum values are treated as Shuffle.
         if (!Enum.IsDefined(playOrder))
         {
-            playOrder = PlayOrder.Random;
+            playOrder = PlayOrder.Shuffle;
         }
 
-        if (playOrder == PlayOrder.Alphabetical)
+        if (playOrder == PlayOrder.Sequential)
         {
             ordered.Sort(StringComparer.OrdinalIgnoreCase);
         }
-        else if (playOrder == PlayOrder.ReverseAlphabetical)
+        else if (playOrder == PlayOrder.Reverse)
         {
             ordered.Sort(static (left, right) => StringComparer.OrdinalIgnoreCase.Compare(right, left));
         }
