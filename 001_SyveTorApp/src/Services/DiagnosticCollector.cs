@@ -84,11 +84,11 @@ public sealed class DiagnosticCollector
                 Music = new BackgroundMusicConfig
                 {
                     Enabled = source.Global.Music?.Enabled ?? false,
-                    PlayOrder = source.Global.Music?.PlayOrder ?? MusicPlayOrder.Random,
+                    PlayOrder = source.Global.Music?.PlayOrder ?? MusicPlayOrder.Shuffle,
                     Volume = source.Global.Music?.Volume ?? 0.5f,
                     Muted = source.Global.Music?.Muted ?? false,
                     CrossfadeSeconds = source.Global.Music?.CrossfadeSeconds ?? 1.5,
-                    ScreensaverBehavior = source.Global.Music?.ScreensaverBehavior ?? MusicScreensaverBehavior.FollowGlobalState,
+                    ScreensaverBehavior = source.Global.Music?.ScreensaverBehavior ?? MusicScreensaverBehavior.Mute,
                     ShowTrackOverlay = source.Global.Music?.ShowTrackOverlay ?? true,
                     Folders = (source.Global.Music?.Folders ?? new List<FolderSource>())
                         .Where(f => f is not null)
