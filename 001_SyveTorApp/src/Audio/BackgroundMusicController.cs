@@ -420,12 +420,12 @@ public sealed class BackgroundMusicController : IDisposable
             return;
         }
 
-        // StopMusic is handled as a pause, so the same track resumes when screensaver mode ends.
+        // Pause keeps the track, so the same track resumes when screensaver mode ends.
         // The Mute behaviour is applied through gain instead, in
         // ShouldForceMuteForScreensaverLocked.
         var stopMusic = _isScreensaverMode &&
                         _licenseManager.ResolveEffectiveMusicScreensaverBehavior(_config.ScreensaverBehavior) ==
-                        MusicScreensaverBehavior.StopMusic;
+                        MusicScreensaverBehavior.Pause;
         if (_allScreensPaused || stopMusic || _manualPauseOverride)
         {
             if (_playbackState == MusicPlaybackState.Playing)
@@ -539,7 +539,7 @@ public sealed class BackgroundMusicController : IDisposable
 
     private void EnsureScannedLocked(bool forceRescan, MusicPlayOrder effectiveOrder)
     {
-        var isPro = _licenseManager.IsFeatureUnlocked(LicenseFeature.PurchasedCopy);
+        var isPro = _licenseManager.IsFeatureUnlocked(LicenseFeature.ProBackgroundMusic);
         var sig = BuildScanSignature(_config.Folders, isPro);
         // The signature covers the licence flag plus each enabled folder's trimmed, lower-cased
         // path and subfolder flag, in config order. For example,
