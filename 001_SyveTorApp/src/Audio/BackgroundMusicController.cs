@@ -420,7 +420,7 @@ public sealed class BackgroundMusicController : IDisposable
             return;
         }
 
-        // Pause keeps the track, so the same track resumes when screensaver mode ends.
+        // The Pause behaviour pauses, so the same track resumes when screensaver mode ends.
         // The Mute behaviour is applied through gain instead, in
         // ShouldForceMuteForScreensaverLocked.
         var stopMusic = _isScreensaverMode &&
