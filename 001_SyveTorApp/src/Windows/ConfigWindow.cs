@@ -644,7 +644,7 @@ public sealed partial class ConfigWindow : FluentWindow
 
         try
         {
-            await _viewModel.ResetAllSettingsAsync();
+            await _viewModel.ResetSettingsAsync();
         }
         catch (Exception ex)
         {
@@ -784,7 +784,7 @@ public sealed partial class ConfigWindow : FluentWindow
     {
         // The Pro check comes before the file dialog, so unlicensed users get a notice instead of
         // a picker.
-        if (!_viewModel.IsProLicensed)
+        if (!_viewModel.LicenseManager.CanImportExportStyles)
         {
             _viewModel.NotifyStyleImportExportRequiresPro();
             return;
@@ -806,7 +806,7 @@ public sealed partial class ConfigWindow : FluentWindow
 
     private void OnExportStyleJsonClick(object sender, RoutedEventArgs e)
     {
-        if (!_viewModel.IsProLicensed)
+        if (!_viewModel.LicenseManager.CanImportExportStyles)
         {
             _viewModel.NotifyStyleImportExportRequiresPro();
             return;
@@ -838,7 +838,7 @@ public sealed partial class ConfigWindow : FluentWindow
 
     private void OnExportStyleCubeClick(object sender, RoutedEventArgs e)
     {
-        if (!_viewModel.IsProLicensed)
+        if (!_viewModel.LicenseManager.CanImportExportStyles)
         {
             _viewModel.NotifyStyleImportExportRequiresPro();
             return;
@@ -872,7 +872,7 @@ public sealed partial class ConfigWindow : FluentWindow
 
     private void OnBrowseCustomLutClick(object sender, RoutedEventArgs e)
     {
-        if (!_viewModel.IsProLicensed)
+        if (!_viewModel.LicenseManager.CanImportExportStyles)
         {
             _viewModel.NotifyCustomCubeRequiresPro();
             return;
@@ -935,7 +935,7 @@ public sealed partial class ConfigWindow : FluentWindow
             // the result asks for confirmation, the user is prompted and a second attempt passes
             // true. Answering No leaves the current license in place.
             var firstAttempt = await _viewModel.ActivateSerialKeyAsync();
-            if (firstAttempt.Status == Core.Licensing.LicenseValidationStatus.ReplacementConfirmationRequired)
+            if (firstAttempt.Status == SyveTor.Core.Licensing.LicenseValidationStatus.ReplacementConfirmationRequired)
             {
                 var answer = System.Windows.MessageBox.Show(
                     this,
@@ -979,15 +979,15 @@ public sealed partial class ConfigWindow : FluentWindow
         }
     }
 
-    private async void OnRemoveLicenseClick(object sender, RoutedEventArgs e)
+    private void OnRemoveLicenseClick(object sender, RoutedEventArgs e)
     {
         try
         {
-            await _viewModel.DeactivateLicenseAsync();
+            _viewModel.RemoveLicense();
         }
         catch (Exception ex)
         {
-            Services.RuntimeLog.Error("ConfigWindow", "License deactivation failed unexpectedly.", ex);
+            Services.RuntimeLog.Error("ConfigWindow", "License removal failed unexpectedly.", ex);
         }
     }
 
