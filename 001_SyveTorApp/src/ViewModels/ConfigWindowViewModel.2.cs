@@ -326,7 +326,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     public OrientationMatchMode SelectedOrientationMatch
     {
-        get => _selectedScreenConfig?.OrientationMatch ?? OrientationMatchMode.Auto;
+        get => _selectedScreenConfig?.OrientationMatch ?? OrientationMatchMode.AutoMatch;
         set
         {
             if (_selectedScreenConfig is null || _selectedScreenConfig.OrientationMatch == value || !Enum.IsDefined(value))
@@ -341,7 +341,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         }
     }
 
-    public bool IsAutoMatchOrientation => SelectedOrientationMatch == OrientationMatchMode.Auto;
+    public bool IsAutoMatchOrientation => SelectedOrientationMatch == OrientationMatchMode.AutoMatch;
 
     public double SquareAspectTolerancePercent
     {
@@ -412,7 +412,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     {
         // The setter is gated by the Pro Ken Burns check. The getter reports the stored mode
         // regardless.
-        get => _selectedScreenConfig?.KenBurnsMode ?? KenBurnsMotionMode.Auto;
+        get => _selectedScreenConfig?.KenBurnsMode ?? KenBurnsMotionMode.ZoomIn;
         set
         {
             if (_selectedScreenConfig is null
@@ -543,7 +543,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     public TransitionType SelectedTransitionType
     {
-        get => _selectedScreenConfig?.TransitionType ?? TransitionType.Dissolve;
+        get => _selectedScreenConfig?.TransitionType ?? TransitionType.CrossFade;
         set
         {
             if (_selectedScreenConfig is null || _selectedScreenConfig.TransitionType == value || !Enum.IsDefined(value))
@@ -736,7 +736,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// <summary>
     /// Each read builds a new dictionary. Without stored profiles, defaults come from the legacy
     /// scalars. The legacy duration counts only when HasLegacyTransitionDurationOverride accepts
-    /// it, and EaseInOut passes no easing override.
+    /// it, and OutCubic passes no easing override.
     /// </summary>
     public IReadOnlyDictionary<TransitionType, TransitionTuningProfile> TransitionProfiles
     {
@@ -754,7 +754,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                     ScreenConfig.HasLegacyTransitionDurationOverride(_selectedScreenConfig.TransitionDurationSeconds)
                         ? _selectedScreenConfig.TransitionDurationSeconds
                         : (double?)null,
-                    _selectedScreenConfig.EasingType == EasingType.EaseInOut
+                    _selectedScreenConfig.EasingType == EasingType.OutCubic
                         ? (EasingType?)null
                         : _selectedScreenConfig.EasingType);
             // Null stored entries become a new default profile, so consumers never see a null
@@ -787,7 +787,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         get
         {
             var v = SelectedTransitionType;
-            return v is TransitionType.WipeLeft or TransitionType.WipeRight or TransitionType.WipeTop or TransitionType.WipeBottom;
+            return v is TransitionType.WipeLeft or TransitionType.WipeRight or TransitionType.WipeUp or TransitionType.WipeDown;
         }
     }
 
@@ -907,6 +907,6 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             (profile, amount) => profile.GlassRefractionIntensity = amount,
             value / 100,
             0,
-            200);
+            2);
     }
 }

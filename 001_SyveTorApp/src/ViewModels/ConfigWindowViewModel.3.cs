@@ -8,7 +8,6 @@ using SyveTor.App.Services;
 using SyveTor.Core.Config;
 using SyveTor.Core.Config.Models;
 using SyveTor.Core.Licensing;
-using SyveTor.Core.Rendering.Effects;
 using System.Threading;
 using System.Threading.Tasks;
 using Wpf.Ui.Controls;
@@ -36,7 +35,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         get => (GetSelectedTransitionProfile()?.WhipPanBlurStrength ?? 0.12) * 100.0;
         // The slider works in percent, and the profile stores a fraction. For example, 12 is
         // stored as 0.12.
-        set => SetSelectedTransitionProfileValue(nameof(WhipPanBlurStrengthPercent), p => p.WhipPanBlurStrength, (p, v) => p.WhipPanBlurStrength = v, value / 100.0, 0, 30);
+        set => SetSelectedTransitionProfileValue(nameof(WhipPanBlurStrengthPercent), p => p.WhipPanBlurStrength, (p, v) => p.WhipPanBlurStrength = v, value / 100.0, 0, 0.30);
     }
 
     public double WhipPanAngleDegrees
@@ -48,7 +47,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double OpticalZoomAmountPercent
     {
         get => (GetSelectedTransitionProfile()?.OpticalZoomAmount ?? 0.9) * 100.0;
-        set => SetSelectedTransitionProfileValue(nameof(OpticalZoomAmountPercent), p => p.OpticalZoomAmount, (p, v) => p.OpticalZoomAmount = v, value / 100.0, 20, 150);
+        set => SetSelectedTransitionProfileValue(nameof(OpticalZoomAmountPercent), p => p.OpticalZoomAmount, (p, v) => p.OpticalZoomAmount = v, value / 100.0, 0.20, 1.50);
     }
 
     public double PixelDissolveBlockCount
@@ -60,13 +59,13 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double GlitchIntensityPercent
     {
         get => (GetSelectedTransitionProfile()?.GlitchIntensity ?? 1.0) * 100.0;
-        set => SetSelectedTransitionProfileValue(nameof(GlitchIntensityPercent), p => p.GlitchIntensity, (p, v) => p.GlitchIntensity = v, value / 100.0, 0, 200);
+        set => SetSelectedTransitionProfileValue(nameof(GlitchIntensityPercent), p => p.GlitchIntensity, (p, v) => p.GlitchIntensity = v, value / 100.0, 0, 2);
     }
 
     public double WipeFeatherPercent
     {
         get => (GetSelectedTransitionProfile()?.WipeFeather ?? 0.08) * 100.0;
-        set => SetSelectedTransitionProfileValue(nameof(WipeFeatherPercent), p => p.WipeFeather, (p, v) => p.WipeFeather = v, value / 100.0, 0.5, 20);
+        set => SetSelectedTransitionProfileValue(nameof(WipeFeatherPercent), p => p.WipeFeather, (p, v) => p.WipeFeather = v, value / 100.0, 0.005, 0.20);
     }
 
     public void ResetSelectedTransitionProfile()
@@ -83,25 +82,6 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         _selectedScreenConfig.TransitionProfiles[SelectedTransitionType] = TransitionTuningProfile.CreateRecommended(SelectedTransitionType);
         RaiseTransitionProfilePropertiesChanged();
         NotifyScreenConfigModified(ScreenConfigChangeKind.Playback);
-    }
-
-    public async Task ResetAllSettingsAsync(CancellationToken cancellationToken = default)
-    {
-        // The store is reset first. If it throws or is cancelled, the view-model state below stays
-        // as it was.
-        await _configStore.ResetAsync(cancellationToken);
-
-        // The old screen reference is dropped, so getters return their defaults instead of reading
-        // an object that was replaced.
-        _selectedScreenConfig = null;
-        SelectedTransitionType = default;
-
-        // Each name is raised explicitly so bindings re-read after the reset.
-        OnPropertyChanged(nameof(TransitionProfiles));
-        OnPropertyChanged(nameof(SelectedTransitionType));
-        OnPropertyChanged(nameof(IsRandomTransitionSelected));
-
-        RaiseTransitionProfilePropertiesChanged();
     }
 
     public bool OsdShowDate
@@ -192,7 +172,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     public ExifEntranceEffect SelectedExifEntranceEffect
     {
-        get => _selectedScreenConfig?.Osd.ExifEntranceEffect ?? ExifEntranceEffect.Slide;
+        get => _selectedScreenConfig?.Osd.ExifEntranceEffect ?? ExifEntranceEffect.None;
         set
         {
             // Out-of-range casts from bindings, such as (ExifEntranceEffect)99, are rejected.

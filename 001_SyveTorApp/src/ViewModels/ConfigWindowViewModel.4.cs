@@ -305,7 +305,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// <summary>
     /// 获取在线图源的收藏夹视图模型集合，供配置窗口可视化展示。
     /// </summary>
-    public ObservableCollection<OnlineGalleryProviderItemViewModel> OnlineGalleryProviders { get; }
+    public ObservableCollection<OnlineGalleryProviderItemViewModel> OnlineGalleryProviders { get; } = new();
 
     /// <summary>
     /// 获取是否已解锁在线图源 Pro 功能。
@@ -338,7 +338,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // A mixed-mode request without the licence is refused. The three radio properties are
             // raised so the checked button snaps back to the stored mode.
-            if (value == ScreenPhotoSourceMode.MixedLocalAndOnline && !CanSelectMixedSourceMode)
+            if (value == ScreenPhotoSourceMode.Mixed && !CanSelectMixedSourceMode)
             {
                 OnlineGalleryFeedbackMessage = _localization.GetString("Loc.Config.Online.MixedRequiresPro");
                 OnPropertyChanged(nameof(IsSourceModeLocalOnly));
@@ -357,7 +357,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             _selectedScreenConfig.SourceMode = value;
             // Enforce one enabled source before rebuilding the rows, so the rows show the
             // corrected state.
-            if (value == ScreenPhotoSourceMode.OnlineGallerySingle)
+            if (value == ScreenPhotoSourceMode.OnlineSingle)
             {
                 EnsureSingleEnabledOnlineSource(_selectedScreenConfig);
             }
@@ -391,12 +391,12 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// </summary>
     public bool IsSourceModeOnlineSingle
     {
-        get => SelectedScreenSourceMode == ScreenPhotoSourceMode.OnlineGallerySingle;
+        get => SelectedScreenSourceMode == ScreenPhotoSourceMode.OnlineSingle;
         set
         {
             if (value)
             {
-                SelectedScreenSourceMode = ScreenPhotoSourceMode.OnlineGallerySingle;
+                SelectedScreenSourceMode = ScreenPhotoSourceMode.OnlineSingle;
             }
         }
     }
@@ -406,12 +406,12 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// </summary>
     public bool IsSourceModeMixed
     {
-        get => SelectedScreenSourceMode == ScreenPhotoSourceMode.MixedLocalAndOnline;
+        get => SelectedScreenSourceMode == ScreenPhotoSourceMode.Mixed;
         set
         {
             if (value)
             {
-                SelectedScreenSourceMode = ScreenPhotoSourceMode.MixedLocalAndOnline;
+                SelectedScreenSourceMode = ScreenPhotoSourceMode.Mixed;
             }
         }
     }
@@ -706,8 +706,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         // not listed here never gets a row.
         var providerOrder = new[]
         {
-            OnlineGalleryProviderKind.MetMuseum,
-            OnlineGalleryProviderKind.ClevelandMuseum,
+            OnlineGalleryProviderKind.MetropolitanMuseum,
+            OnlineGalleryProviderKind.ClevelandMuseumOfArt,
             OnlineGalleryProviderKind.Unsplash,
             OnlineGalleryProviderKind.Pexels
         };
@@ -722,7 +722,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                 kind,
                 GetOnlineProviderDisplayName(kind),
                 GetOnlineProviderDescription(kind),
-                kind is not (OnlineGalleryProviderKind.MetMuseum or OnlineGalleryProviderKind.ClevelandMuseum),
+                kind is not (OnlineGalleryProviderKind.MetropolitanMuseum or OnlineGalleryProviderKind.ClevelandMuseumOfArt),
                 kind is OnlineGalleryProviderKind.Unsplash or OnlineGalleryProviderKind.Pexels,
                 isUnlocked,
                 _licenseManager.CanUseOnlineCustomQuery && isUnlocked,
@@ -755,7 +755,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         // Single-source mode, or a licence without mixing, makes providers mutually exclusive.
         // Only turning a row on triggers this, so editing a query never switches other rows off.
         // The other rows are changed silently, so this handler does not run again for them.
-        var enforceMutex = _selectedScreenConfig.SourceMode == ScreenPhotoSourceMode.OnlineGallerySingle
+        var enforceMutex = _selectedScreenConfig.SourceMode == ScreenPhotoSourceMode.OnlineSingle
             || !CanSelectMixedSourceMode;
 
         if (enabledChanged && changedItem.IsEnabled && enforceMutex)
@@ -794,15 +794,15 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     private void EnsureSingleEnabledOnlineSource(ScreenConfig screenConfig)
     {
-        // Keeps the first enabled source whose provider is unlocked. If there is none, MetMuseum
+        // Keeps the first enabled source whose provider is unlocked. If there is none, MetropolitanMuseum
         // is enabled, and added if it is missing. Null entries are skipped throughout.
         var enabled = screenConfig.OnlineSources.FirstOrDefault(s => s is not null && s.IsEnabled && _licenseManager.IsOnlineProviderUnlocked(s.ProviderKind));
         if (enabled is null)
         {
-            var fallback = screenConfig.OnlineSources.FirstOrDefault(s => s is not null && s.ProviderKind == OnlineGalleryProviderKind.MetMuseum);
+            var fallback = screenConfig.OnlineSources.FirstOrDefault(s => s is not null && s.ProviderKind == OnlineGalleryProviderKind.MetropolitanMuseum);
             if (fallback is null)
             {
-                fallback = new OnlineGallerySourceConfig { ProviderKind = OnlineGalleryProviderKind.MetMuseum, IsEnabled = true };
+                fallback = new OnlineGallerySourceConfig { ProviderKind = OnlineGalleryProviderKind.MetropolitanMuseum, IsEnabled = true };
                 screenConfig.OnlineSources.Add(fallback);
             }
             else
@@ -828,8 +828,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     {
         return kind switch
         {
-            OnlineGalleryProviderKind.MetMuseum => _localization.GetString("Loc.Config.Online.Provider.MetName"),
-            OnlineGalleryProviderKind.ClevelandMuseum => _localization.GetString("Loc.Config.Online.Provider.ClevelandName"),
+            OnlineGalleryProviderKind.MetropolitanMuseum => _localization.GetString("Loc.Config.Online.Provider.MetName"),
+            OnlineGalleryProviderKind.ClevelandMuseumOfArt => _localization.GetString("Loc.Config.Online.Provider.ClevelandName"),
             OnlineGalleryProviderKind.Unsplash => _localization.GetString("Loc.Config.Online.Provider.UnsplashName"),
             OnlineGalleryProviderKind.Pexels => _localization.GetString("Loc.Config.Online.Provider.PexelsName"),
             _ => kind.ToString()
@@ -840,8 +840,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     {
         return kind switch
         {
-            OnlineGalleryProviderKind.MetMuseum => _localization.GetString("Loc.Config.Online.Provider.MetDesc"),
-            OnlineGalleryProviderKind.ClevelandMuseum => _localization.GetString("Loc.Config.Online.Provider.ClevelandDesc"),
+            OnlineGalleryProviderKind.MetropolitanMuseum => _localization.GetString("Loc.Config.Online.Provider.MetDesc"),
+            OnlineGalleryProviderKind.ClevelandMuseumOfArt => _localization.GetString("Loc.Config.Online.Provider.ClevelandDesc"),
             OnlineGalleryProviderKind.Unsplash => _localization.GetString("Loc.Config.Online.Provider.UnsplashDesc"),
             OnlineGalleryProviderKind.Pexels => _localization.GetString("Loc.Config.Online.Provider.PexelsDesc"),
             _ => string.Empty

@@ -8,7 +8,6 @@ using SyveTor.Core.Config;
 using SyveTor.Core.Config.Models;
 using SyveTor.Core.Display;
 using SyveTor.Core.Media;
-using SyveTor.Core.Playback;
 using SyveTor.Core.Styles;
 using Wpf.Ui.Appearance;
 

@@ -7,7 +7,6 @@ using SyveTor.App.Services;
 using SyveTor.Core.Config;
 using SyveTor.Core.Config.Models;
 using SyveTor.Core.Display;
-using SyveTor.Core.IO;
 using SyveTor.Core.Licensing;
 
 namespace SyveTor.App.ViewModels;
@@ -479,7 +478,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         }
 
         // A stored profile wins. Otherwise a recommended one is built for display only and never
-        // written back. EasingType.None counts as no easing override.
+        // written back. EasingType.OutCubic counts as no easing override.
         if (_selectedScreenConfig.TransitionProfiles?.TryGetValue(SelectedTransitionType, out var stored) == true
             && stored is not null)
         {
@@ -491,7 +490,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             ScreenConfig.HasLegacyTransitionDurationOverride(_selectedScreenConfig.TransitionDurationSeconds)
                 ? _selectedScreenConfig.TransitionDurationSeconds
                 : null,
-            _selectedScreenConfig.EasingType == EasingType.None
+            _selectedScreenConfig.EasingType == EasingType.OutCubic
                 ? null
                 : _selectedScreenConfig.EasingType);
     }
@@ -513,7 +512,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                 ScreenConfig.HasLegacyTransitionDurationOverride(_selectedScreenConfig.TransitionDurationSeconds)
                     ? _selectedScreenConfig.TransitionDurationSeconds
                     : null,
-                _selectedScreenConfig.EasingType == EasingType.None
+                _selectedScreenConfig.EasingType == EasingType.OutCubic
                     ? null
                     : _selectedScreenConfig.EasingType);
         }
@@ -617,7 +616,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         {
             if (changeKind.HasFlag(ScreenConfigChangeKind.Playback))
             {
-                session.UpdateOptions(TransitionOptions.FromScreenConfig(screenConfig));
+                session.UpdateOptions(SyveTor.App.Rendering.TransitionOptions.FromScreenConfig(screenConfig));
             }
 
             if (changeKind.HasFlag(ScreenConfigChangeKind.Osd))
@@ -717,6 +716,53 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         catch (Exception exception)
         {
             SaveCompleted?.Invoke(this, exception);
+        }
+    }
+
+    /// <summary>
+    /// Samples two preview photos from the selected screen's folders off the UI thread. A newer
+    /// request cancels this one, and a result is applied only while its version is still the
+    /// latest. Errors leave the previous photos in place.
+    /// </summary>
+    private async Task RefreshPreviewPhotosAsync()
+    {
+        var scanCts = new CancellationTokenSource();
+        var previousCts = Interlocked.Exchange(ref _previewPhotoScanCts, scanCts);
+        if (previousCts is not null)
+        {
+            previousCts.Cancel();
+            previousCts.Dispose();
+        }
+
+        var version = Interlocked.Increment(ref _previewPhotoScanVersion);
+        var screenConfig = _selectedScreenConfig;
+        IsPreviewPhotoLoading = true;
+        try
+        {
+            var token = scanCts.Token;
+            var sampled = screenConfig is null
+                ? Array.Empty<string>()
+                : await Task.Run(() => PreviewPhotoSampler.SampleRandomPhotos(screenConfig, cancellationToken: token), token);
+            if (version != Volatile.Read(ref _previewPhotoScanVersion))
+            {
+                return;
+            }
+
+            var ordered = PreviewPhotoSequence.OrderPaths(sampled, screenConfig?.PlayOrder ?? PlayOrder.Shuffle);
+            PreviewPhotoPaths = ordered;
+            PreviewPhotoAPath = ordered.Count > 0 ? ordered[0] : null;
+            PreviewPhotoBPath = ordered.Count > 1 ? ordered[1] : PreviewPhotoAPath;
+        }
+        catch
+        {
+            // Cancelled or failed scans keep the current preview photos.
+        }
+        finally
+        {
+            if (version == Volatile.Read(ref _previewPhotoScanVersion))
+            {
+                IsPreviewPhotoLoading = false;
+            }
         }
     }
 }

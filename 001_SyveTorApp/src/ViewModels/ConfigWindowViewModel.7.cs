@@ -172,14 +172,14 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     }
 
     /// <summary>
-    /// Counts usable sources for the card. OnlineOnly skips local folders, LocalOnly skips online
+    /// Counts usable sources for the card. OnlineSingle skips local folders, LocalOnly skips online
     /// sources, and any other mode counts both. For example, two enabled valid folders plus one
     /// enabled online source in a mixed mode gives 3.
     /// </summary>
     private static int CountValidFolders(ScreenConfig screenConfig)
     {
         var count = 0;
-        if (screenConfig.SourceMode != ScreenPhotoSourceMode.OnlineOnly)
+        if (screenConfig.SourceMode != ScreenPhotoSourceMode.OnlineSingle)
         {
             // A folder counts only if it is non-null, enabled, has a non-blank path, and that path
             // passes PathSecurityValidator. Disabled or rejected folders do not make the screen

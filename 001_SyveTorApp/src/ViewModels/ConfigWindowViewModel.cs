@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
@@ -14,14 +15,12 @@ using SyveTor.App.Core;
 using SyveTor.App.Audio;
 using SyveTor.App.Rendering;
 using SyveTor.App.Services;
-using SyveTor.App.Visual;
 using SyveTor.Core.Audio;
-using SyveTor.Core.Diagnostics;
 using SyveTor.Core.Licensing;
 using SyveTor.Core.Media.Online;
-using SyveTor.Core.Media.Style;
 using SyveTor.Core.Styles;
 using Microsoft.Win32;
+using LicenseManager = SyveTor.Core.Licensing.LicenseManager;
 
 #nullable enable
 
@@ -97,6 +96,10 @@ namespace SyveTor.App.ViewModels
             _configManager = configManager;
             _localization = localization ?? LocalizationService.Shared;
             Update = updateViewModel ?? new UpdateViewModel(null, _localization);
+            AppProductName = AppAssembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? AppAssembly.GetName().Name ?? string.Empty;
+            AppVersionNumber = ResolveAssemblyVersion(AppAssembly);
+            AppDeveloperName = AppAssembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? string.Empty;
+            AppCopyrightText = AppAssembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright ?? string.Empty;
             _themeService = themeService ?? ThemeService.Shared;
             _windowsIntegration = windowsIntegration ?? NullWindowsIntegrationService.Instance;
             // True only when no license manager was passed in and this instance creates its own.
@@ -442,7 +445,7 @@ namespace SyveTor.App.ViewModels
 
         /// <summary>Non-empty when the selected display uses an online gallery source.</summary>
         public string PreviewOnlineSourceNotice =>
-            SelectedScreenSourceMode != ScreenPhotoSourceMode.LocalFolders
+            SelectedScreenSourceMode != ScreenPhotoSourceMode.LocalOnly
                 ? _localization.GetString("Loc.Config.Preview.OnlineNetworkNotice")
                 : string.Empty;
 
@@ -555,12 +558,12 @@ namespace SyveTor.App.ViewModels
 
         public GalleryDisplayMode SelectedDisplayMode
         {
-            // Without the spatial-gallery capability this always reports Single, whatever is
+            // Without the spatial-gallery capability this always reports Standard2D, whatever is
             // stored. The stored mode is left untouched and shows again once the capability is
             // present.
             get => _selectedScreenConfig is not null && CanUseProSpatialGallery
                 ? _selectedScreenConfig.DisplayMode
-                : GalleryDisplayMode.Single;
+                : GalleryDisplayMode.Standard2D;
             set
             {
                 if (_selectedScreenConfig is null || !CanUseProSpatialGallery || _selectedScreenConfig.DisplayMode == value || !Enum.IsDefined(value))
@@ -580,7 +583,7 @@ namespace SyveTor.App.ViewModels
 
         public ScaleMode SelectedScaleMode
         {
-            get => _selectedScreenConfig?.ScaleMode ?? ScaleMode.Fill;
+            get => _selectedScreenConfig?.ScaleMode ?? ScaleMode.Cover;
             set
             {
                 if (_selectedScreenConfig is null || _selectedScreenConfig.ScaleMode == value || !Enum.IsDefined(value))
@@ -600,10 +603,10 @@ namespace SyveTor.App.ViewModels
 
         public bool IsContainScaleMode => SelectedScaleMode == ScaleMode.Contain;
         /// <summary>
-        /// SelectedDisplayMode already reads Single without the capability, so in that case only
+        /// SelectedDisplayMode already reads Standard2D without the capability, so in that case only
         /// Contain scaling shows the backdrop selector.
         /// </summary>
-        public bool IsBackdropSelectorVisible => IsContainScaleMode || SelectedDisplayMode != GalleryDisplayMode.Single;
+        public bool IsBackdropSelectorVisible => IsContainScaleMode || SelectedDisplayMode != GalleryDisplayMode.Standard2D;
 
         public bool IsBlurredGlassTuningVisible =>
             IsBackdropSelectorVisible
@@ -611,11 +614,11 @@ namespace SyveTor.App.ViewModels
 
         public ContainBackgroundMode SelectedContainBackground
         {
-            // Without the blurred-background capability this reports Wallpaper. The stored choice
+            // Without the blurred-background capability this reports Black. The stored choice
             // is kept as it is.
             get => _selectedScreenConfig is not null && CanUseProBlurredContainBackground
                 ? _selectedScreenConfig.ContainBackground
-                : ContainBackgroundMode.Wallpaper;
+                : ContainBackgroundMode.Black;
             set
             {
                 if (_selectedScreenConfig is null || !CanUseProBlurredContainBackground || _selectedScreenConfig.ContainBackground == value || !Enum.IsDefined(value))

@@ -694,24 +694,23 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
     private static void ApplyPrivateMuseumToScreen(ScreenConfig screenConfig)
     {
         screenConfig.Enabled = true;
-        screenConfig.SourceMode = ScreenPhotoSourceMode.OnlineOnly;
+        screenConfig.SourceMode = ScreenPhotoSourceMode.OnlineSingle;
         screenConfig.OrientationMatch = OrientationMatchMode.AutoMatch;
         screenConfig.ScaleMode = ScaleMode.Cover;
         screenConfig.ContainBackground = ContainBackgroundMode.BlurredGlass;
-        screenConfig.TransitionType = TransitionType.None;
+        screenConfig.TransitionType = TransitionType.CrossFade;
         screenConfig.EasingType = EasingType.Linear;
 
-        // The first Wikimedia or WikimediaArt source is reused and switched to WikimediaArt with
-        // its query cleared. Every other source is disabled but kept. If no such source exists, a
-        // new WikimediaArt source with 30 items per refresh is added.
+        // The first Metropolitan Museum source is reused with its query cleared. Every other
+        // source is disabled but kept. If no such source exists, a new Metropolitan Museum source
+        // with 30 items per refresh is added.
         OnlineGallerySourceConfig? primarySource = null;
         foreach (var source in screenConfig.OnlineSources)
         {
-            var isWikimedia = source.ProviderKind is OnlineGalleryProviderKind.Wikimedia or OnlineGalleryProviderKind.WikimediaArt;
-            if (isWikimedia && primarySource is null)
+            var isMetMuseum = source.ProviderKind is OnlineGalleryProviderKind.MetropolitanMuseum;
+            if (isMetMuseum && primarySource is null)
             {
                 primarySource = source;
-                source.ProviderKind = OnlineGalleryProviderKind.WikimediaArt;
                 source.IsEnabled = true;
                 source.Query = null;
             }
@@ -725,7 +724,7 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
         {
             screenConfig.OnlineSources.Add(new OnlineGallerySourceConfig
             {
-                ProviderKind = OnlineGalleryProviderKind.WikimediaArt,
+                ProviderKind = OnlineGalleryProviderKind.MetropolitanMuseum,
                 IsEnabled = true,
                 Query = null,
                 Category = null,
@@ -733,11 +732,11 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
             });
         }
 
-        screenConfig.PostEffects.LutPreset = ColorLutPreset.Retro;
+        screenConfig.PostEffects.LutPreset = ColorLutPreset.WarmVintage;
         screenConfig.PostEffects.StylePresetId = "warm-vintage";
         // If "warm-vintage" is not in the catalog, the LUT preset and style id are still set, but
         // intensity, vignette and grain keep their previous values.
-        if (Core.Styles.BuiltInStyleCatalog.TryGetById("warm-vintage", out var style))
+        if (SyveTor.Core.Styles.BuiltInStyleCatalog.TryGetById("warm-vintage", out var style))
         {
             screenConfig.PostEffects.LutIntensity = style.Effects.DefaultIntensity;
             screenConfig.PostEffects.VignetteStrength = style.Effects.RecommendedVignette;

@@ -212,7 +212,7 @@ public sealed class StylePresetCardItem : INotifyPropertyChanged
         return new StylePresetCardItem(
             recipe.Id,
             ColorLutPreset.CustomCube,
-            ColorStyleCategory.CustomCube,
+            ColorStyleCategory.Custom,
             !isWithinFreeQuota,
             false,
             string.Empty,
@@ -244,7 +244,7 @@ public sealed class StylePresetCardItem : INotifyPropertyChanged
 /// <summary>Flat entry for studio Base dropdown: built-in presets + saved user styles.</summary>
 public sealed class StyleStudioStarterItem
 {
-    public StyleStudioStarterItem(string id, string displayName, ColorStyleRecipe recipe, bool isProBuiltIn, bool isUserStyle)
+    public StyleStudioStarterItem(string id, string displayName, ColorStyleRecipe? recipe, bool isProBuiltIn, bool isUserStyle)
     {
         Id = id;
         DisplayName = displayName;
@@ -257,7 +257,7 @@ public sealed class StyleStudioStarterItem
 
     public string DisplayName { get; }
 
-    public ColorStyleRecipe Recipe { get; }
+    public ColorStyleRecipe? Recipe { get; }
 
     public bool IsProBuiltIn { get; }
 

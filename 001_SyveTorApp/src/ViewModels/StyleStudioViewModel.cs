@@ -11,6 +11,7 @@ using SyveTor.App.Rendering.PostEffects;
 using SyveTor.App.Services;
 using SyveTor.Core.Licensing;
 using SyveTor.Core.Styles;
+using LicenseManager = SyveTor.Core.Licensing.LicenseManager;
 
 namespace SyveTor.App.ViewModels;
 
@@ -867,7 +868,7 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
         // Starter 0: neutral baseline
         StarterPresets.Add(new StyleStudioStarterItem(
             id: "none",
-            name: GetLoc("Loc.Style.Original.Name", "Original (Neutral)"),
+            displayName: GetLoc("Loc.Style.Original.Name", "Original (Neutral)"),
             recipe: null,
             isProBuiltIn: false,
             isUserStyle: false));
@@ -877,7 +878,7 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
         {
             StarterPresets.Add(new StyleStudioStarterItem(
                 id: userStyle.Id,
-                name: "★ " + userStyle.Name,
+                displayName: "★ " + userStyle.Name,
                 recipe: userStyle,
                 isProBuiltIn: false,
                 isUserStyle: true));
@@ -888,7 +889,7 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
         {
             StarterPresets.Add(new StyleStudioStarterItem(
                 id: builtIn.Id,
-                name: ResolveRecipeDisplayName(builtIn),
+                displayName: ResolveRecipeDisplayName(builtIn),
                 recipe: builtIn,
                 isProBuiltIn: builtIn.RequiredTier == LicenseTier.Pro,
                 isUserStyle: false));
@@ -990,8 +991,8 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
         }
         else
         {
-            // A fixed seed makes every render of the same draft identical, so grain does not shift
-            // between slider moves.
+            // The grain is a stateless hash, so every render of the same draft is identical and
+            // grain does not shift between slider moves.
             StylePreviewRenderer.RenderPreviewBgra32(
                 _sourcePhoto.Pixels,
                 _renderedBgra,
@@ -999,9 +1000,8 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
                 _sourcePhoto.Height,
                 _draft,
                 intensity: _draft.Effects.DefaultIntensity,
-                vignette: _draft.Effects.RecommendedVignette,
-                filmGrain: _draft.Effects.RecommendedFilmGrain,
-                seed: 17);
+                vignetteStrength: _draft.Effects.RecommendedVignette,
+                filmGrainStrength: _draft.Effects.RecommendedFilmGrain);
         }
 
         // Without a WPF bitmap the BGRA buffer is still rendered, so CurrentRenderedBgra stays
