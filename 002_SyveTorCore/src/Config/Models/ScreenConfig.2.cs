@@ -23,6 +23,7 @@ public sealed class ScreenConfig
     public const double MinTransitionDurationSeconds = 0.30;
     public const double MaxTransitionDurationSeconds = 10.0;
     public const double DefaultTransitionDurationSeconds = 2.0;
+    public const EasingType DefaultEasingType = EasingType.OutCubic;
 
     public const double MinSquareAspectTolerance = 0.0;
     public const double MaxSquareAspectTolerance = 0.25;
