@@ -172,7 +172,7 @@ public sealed class D2DOverlay : IDisposable
         // disposed, and the exception is rethrown.
         try
         {
-            _dwriteFactory = DWrite.DWriteCreateFactory<IDWriteFactory>(FactoryType.Shared);
+            _dwriteFactory = DWrite.DWriteCreateFactory<IDWriteFactory>(Vortice.DirectWrite.FactoryType.Shared);
             CreateDeviceResources();
         }
         catch
@@ -708,7 +708,7 @@ public sealed class D2DOverlay : IDisposable
         // FadeDecode widens a clip from left to right with the eased progress. For text 300 px
         // wide at fade 0.5, the clip is 150 px. The extra 2 px of clip height keeps the 1 px text
         // shadow from being cut off.
-        if (animateEntrance && entranceEffect == ExifEntranceEffect.FadeDecode)
+        if (animateEntrance && entranceEffect == ExifEntranceEffect.DecodeReveal)
         {
             Rect decodeClip = ComputeDecodeRevealClipRect(
                 badgeLeft + paddingX,
@@ -956,7 +956,7 @@ public sealed class D2DOverlay : IDisposable
         // Positions not listed fall through to the right column and the bottom row.
         float left = position switch
         {
-            WatermarkPosition.TopLeft or WatermarkPosition.BottomLeft or WatermarkPosition.CenterLeft =>
+            WatermarkPosition.TopLeft or WatermarkPosition.BottomLeft or WatermarkPosition.MiddleLeft =>
                 margin,
             WatermarkPosition.TopCenter or WatermarkPosition.Center or WatermarkPosition.BottomCenter =>
                 margin + (availableWidth - width) * 0.5f,
@@ -966,7 +966,7 @@ public sealed class D2DOverlay : IDisposable
         {
             WatermarkPosition.TopLeft or WatermarkPosition.TopCenter or WatermarkPosition.TopRight =>
                 margin,
-            WatermarkPosition.CenterLeft or WatermarkPosition.Center or WatermarkPosition.CenterRight =>
+            WatermarkPosition.MiddleLeft or WatermarkPosition.Center or WatermarkPosition.MiddleRight =>
                 margin + (horizontalSpace - height) * 0.5f,
             _ => margin + horizontalSpace - height
         };

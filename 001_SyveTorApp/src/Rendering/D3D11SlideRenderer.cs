@@ -1,14 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Vortice.Direct2D1;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using SyveTor.Core.Diagnostics;
 using SyveTor.Core.Config.Models;
-using SyveTor.Core.Models;
 using SyveTor.Core.Styles;
 using SyveTor.App.Rendering.Particles;
 using SyveTor.App.Rendering.Scene3D;
@@ -224,7 +221,7 @@ public sealed class D3D11SlideRenderer : ISlideRenderer, IDisposable
         var scaleX = 1.0f;
         var scaleY = 1.0f;
 
-        if (scaleMode == ScaleMode.Crop)
+        if (scaleMode == ScaleMode.Cover)
         {
             if (textureAspect > targetAspect)
             {

@@ -187,13 +187,13 @@ public sealed class GpuDeviceHost : IDisposable
             {
                 replacement?.Dispose();
                 var failed = new GpuDeviceRecoveryEventArgs(
-                    Succeeded: false,
-                    RecoveryCount: RecoveryCount,
-                    DeviceGeneration: _textureCache.DeviceGeneration,
-                    RecoveredTargetCount: 0,
-                    AttemptsUsed: attemptsUsed,
-                    Adapter: null,
-                    Error: deviceCreateError);
+                    succeeded: false,
+                    recoveryCount: RecoveryCount,
+                    deviceGeneration: _textureCache.DeviceGeneration,
+                    recoveredTargetCount: 0,
+                    attemptsUsed: attemptsUsed,
+                    adapterInfo: null,
+                    error: deviceCreateError);
                 DeviceRecovered?.Invoke(this, failed);
                 return false;
             }
@@ -269,13 +269,13 @@ public sealed class GpuDeviceHost : IDisposable
 
             int recoveryCount = Interlocked.Increment(ref _recoveryCount);
             var recovered = new GpuDeviceRecoveryEventArgs(
-                Succeeded: true,
+                succeeded: true,
                 recoveryCount,
                 _textureCache.DeviceGeneration,
                 recoveredCount,
                 attemptsUsed,
                 replacement.AdapterInfo,
-                Error: null);
+                error: null);
             DeviceRecovered?.Invoke(this, recovered);
             return true;
         }

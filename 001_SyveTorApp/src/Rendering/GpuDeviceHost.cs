@@ -1,5 +1,4 @@
 using System;
-using SyveTor.Core.Diagnostics;
 
 namespace SyveTor.App.Rendering;
 

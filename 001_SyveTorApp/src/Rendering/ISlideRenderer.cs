@@ -1,5 +1,4 @@
 using SyveTor.Core;
-using SyveTor.Core.Drawing;
 using System.Numerics;
 using Vortice.Direct2D1;
 using Vortice.Direct3D;

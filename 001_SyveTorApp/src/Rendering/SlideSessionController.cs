@@ -151,8 +151,8 @@ public sealed class SlideSessionController : IDisposable
                 hwnd,
                 Math.Max(1, pixelWidth),
                 Math.Max(1, pixelHeight),
-                enableVSync: true,
-                allowTearing: true,
+                includeDepthStencil: false,
+                enableD2DTarget: true,
                 dpiX,
                 dpiY);
             _renderer.Resize(_swapChain.Width, _swapChain.Height, dpiX, dpiY);
@@ -238,7 +238,7 @@ public sealed class SlideSessionController : IDisposable
         _renderLoop.RequestFrame();
     }
 
-    public void UpdateOsdConfig(Core.Config.Models.OsdConfig config)
+    public void UpdateOsdConfig(SyveTor.Core.Config.Models.OsdConfig config)
     {
         ThrowIfDisposed();
 
@@ -446,16 +446,16 @@ public sealed class SlideSessionController : IDisposable
             && tick.NextWakeDelay != Timeout.InfiniteTimeSpan;
 
         // 粒子叠加：仅在 Staying 且非暂停时刷新动画。
-        var particlesEnabled = _transitionEngine.Options.PostEffects.ParticleMode != Core.Config.Models.ParticleEffectMode.None;
+        var particlesEnabled = _transitionEngine.Options.PostEffects.ParticleMode != SyveTor.Core.Config.Models.ParticleEffectMode.None;
         var renderParticles = particlesEnabled
             && tick.Phase == SlidePlaybackPhase.Staying
             && !_transitionEngine.IsPaused
             && !tick.StayExpired
             && tick.NextWakeDelay != Timeout.InfiniteTimeSpan;
 
-        // 图片本体：Ken Burns 镜头运动仅用于 Blur 模式。
+        // 图片本体：Ken Burns 镜头运动仅用于 Standard2D 模式。
         var renderKenBurns = _transitionEngine.Options.EnableKenBurnsMotion
-            && _transitionEngine.Options.DisplayMode == Core.Config.Models.GalleryDisplayMode.Blur
+            && _transitionEngine.Options.DisplayMode == SyveTor.Core.Config.Models.GalleryDisplayMode.Standard2D
             && tick.Phase == SlidePlaybackPhase.Staying
             && !_transitionEngine.IsPaused
             && !tick.StayExpired
@@ -602,11 +602,11 @@ public sealed class SlideSessionController : IDisposable
         PhotoChanged?.Invoke(this, pending.Lease.Metadata);
     }
 
-    private void RefreshSpatialAdjacentLeases(Core.Config.Models.GalleryDisplayMode displayMode, string? previousKey)
+    private void RefreshSpatialAdjacentLeases(SyveTor.Core.Config.Models.GalleryDisplayMode displayMode, string? previousKey)
     {
-        // Blur mode shows no neighbours, and a disposed cache can supply none, so both sides are
+        // Standard2D mode shows no neighbours, and a disposed cache can supply none, so both sides are
         // cleared.
-        if (displayMode == Core.Config.Models.GalleryDisplayMode.Blur || _textureCache.IsDisposed)
+        if (displayMode == SyveTor.Core.Config.Models.GalleryDisplayMode.Standard2D || _textureCache.IsDisposed)
         {
             _transitionEngine.SetAdjacentLeases(null, null);
             return;
@@ -742,7 +742,7 @@ public sealed class SlideSessionController : IDisposable
             TextureLease uploaded;
             try
             {
-                uploaded = _textureCache.GetOrUpload(item.FilePath, decoded, allowDetachedFallback: true);
+                uploaded = _textureCache.GetOrUpload(item.FilePath, decoded);
             }
             catch (Exception ex) when (D3D11Device.IsDeviceLostException(ex) || _textureCache.IsDeviceLost)
             {

@@ -301,7 +301,7 @@ public sealed class SwapChainTarget : IDisposable
                     d2dBackBuffer = _device.CreateD2DBitmapForTexture(
                         backBufferTexture,
                         Format.B8G8R8A8_UNorm,
-                        isBitmapTarget: false,
+                        isTarget: false,
                         dpiX,
                         dpiY);
                 }

@@ -518,7 +518,7 @@ public sealed class TransitionEngine : IDisposable
                 }
 
                 PostEffectFrameSettings effects = _options.PostEffects;
-                if (effects.ParticleMode != ParticleEffectMode.Off && deltaSeconds > 0d)
+                if (effects.ParticleMode != ParticleEffectMode.None && deltaSeconds > 0d)
                 {
                     // Wraps every 36,000 s, which keeps the value small enough that the float cast
                     // below keeps fine time steps.
@@ -610,16 +610,16 @@ public sealed class TransitionEngine : IDisposable
                 ? EvaluateEasing(_activeTransitionEasingType, rawProgress)
                 : 1f;
             // During a transition the seed changes 12 times per second, so 0.25 s gives 3. During
-            // a stay it is fixed per image and comes from the texture key's hash modulo 1024.
+            // a stay it is fixed per image and comes from a stable hash of the texture key modulo 1024.
             float grainSeed = isTransitioning
                 ? (float)Math.Floor(_elapsedSeconds * 12.0)
-                : (_currentLease is null ? 0f : Math.Abs(_currentLease.Key.GetHashCode()) % 1024);
+                : (_currentLease is null ? 0f : _currentLease.Key.Aggregate(0u, (hash, c) => hash * 31 + c) % 1024);
 
             KenBurnsState currentKenBurns = KenBurnsState.Identity;
             KenBurnsState previousKenBurns = KenBurnsState.Identity;
             // Zoom motion applies only in single-image mode. Every other mode renders both images
             // with the identity state.
-            if (_options.EnableKenBurnsMotion && _options.DisplayMode == GalleryDisplayMode.SingleImage)
+            if (_options.EnableKenBurnsMotion && _options.DisplayMode == GalleryDisplayMode.Standard2D)
             {
                 float intensity = (float)_options.KenBurnsIntensity;
                 if (_currentLease is not null)
@@ -692,11 +692,11 @@ public sealed class TransitionEngine : IDisposable
         return easing switch
         {
             EasingType.Linear => x,
-            EasingType.EaseOutQuad => 1f - (1f - x) * (1f - x),
-            EasingType.Default => 1f - MathF.Pow(1f - x, 3f),
-            EasingType.EaseOutExpo => 1f - MathF.Pow(2f, -10f * x),
-            EasingType.EaseOutBack => EvaluateOutBack(x),
-            EasingType.EaseOutElastic => EvaluateOutElastic(x),
+            EasingType.OutQuad => 1f - (1f - x) * (1f - x),
+            EasingType.OutCubic => 1f - MathF.Pow(1f - x, 3f),
+            EasingType.OutExpo => 1f - MathF.Pow(2f, -10f * x),
+            EasingType.OutBack => EvaluateOutBack(x),
+            EasingType.OutElastic => EvaluateOutElastic(x),
             _ => x
         };
     }
@@ -846,7 +846,7 @@ public sealed class TransitionEngine : IDisposable
             ? _options.TransitionDurationSeconds
             : null;
         // Default easing counts as no preference, so the recommended profile keeps its own easing.
-        EasingType? easing = _options.EasingType == EasingType.Default
+        EasingType? easing = _options.EasingType == EasingType.OutCubic
             ? null
             : _options.EasingType;
         return TransitionTuningProfile.CreateRecommended(normalized, duration, easing);

@@ -58,7 +58,7 @@ public sealed record TransitionOptions
     /// <summary>
     /// 缓动类型
     /// </summary>
-    public EasingType EasingType { get; init; } = EasingType.CreepIn;
+    public EasingType EasingType { get; init; } = EasingType.OutCubic;
 
     /// <summary>
     /// 按过渡方式独立保存的高级参数配置。
@@ -97,14 +97,14 @@ public sealed record TransitionOptions
         // never left empty. A non-empty map is rebuilt entry by entry through Clone, and a null
         // entry becomes a new default TransitionTuningProfile. The top-level duration is handed to
         // the defaults only when HasLegacyTransitionDurationOverride accepts it. Easing is handed
-        // over only when it is not CreepIn.
+        // over only when it is not OutCubic.
         var transitionProfiles = config.TransitionProfiles is { Count: > 0 }
             ? config.TransitionProfiles.ToDictionary(pair => pair.Key, pair => pair.Value?.Clone() ?? new TransitionTuningProfile())
             : ScreenConfig.CreateDefaultTransitionProfiles(
                 ScreenConfig.HasLegacyTransitionDurationOverride(config.TransitionDurationSeconds)
                     ? config.TransitionDurationSeconds
                     : null,
-                config.EasingType == EasingType.CreepIn
+                config.EasingType == EasingType.OutCubic
                     ? null
                     : config.EasingType);
 

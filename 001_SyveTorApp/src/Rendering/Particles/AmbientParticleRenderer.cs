@@ -119,7 +119,7 @@ public sealed class AmbientParticleRenderer : IDisposable
         // Only the first count instances are copied. WriteDiscard leaves the rest of the buffer
         // undefined, and the draw reads only count instances.
         var instanceBytes = count * Marshal.SizeOf<ParticleInstance>();
-        var mapped = context.Map(_instanceBuffer!, 0, MapMode.WriteDiscard, MapFlags.None);
+        var mapped = context.Map(_instanceBuffer!, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         try
         {
             Marshal.Copy(_instanceByteScratch, 0, mapped.DataPointer, instanceBytes);
@@ -174,7 +174,7 @@ public sealed class AmbientParticleRenderer : IDisposable
     {
         return mode switch
         {
-            ParticleEffectMode.Fireflies => 1100,
+            ParticleEffectMode.BokehOrbs => 1100,
             ParticleEffectMode.DustMotes => 420,
             ParticleEffectMode.Snowfall => 1500,
             _ => 0
@@ -188,7 +188,7 @@ public sealed class AmbientParticleRenderer : IDisposable
     {
         return mode switch
         {
-            ParticleEffectMode.Fireflies => 110,
+            ParticleEffectMode.BokehOrbs => 110,
             ParticleEffectMode.DustMotes => 42,
             ParticleEffectMode.Snowfall => 150,
             _ => 0
@@ -215,7 +215,7 @@ public sealed class AmbientParticleRenderer : IDisposable
 
         var clampedDensity = Math.Clamp(density, 0.1f, 1f);
         var baseline = GetLegacyMaxParticleCountForMode(mode);
-        // Example: Fireflies at density 0.5 gives round(110 × 0.5) = 55. DustMotes at density 0.1
+        // Example: BokehOrbs at density 0.5 gives round(110 × 0.5) = 55. DustMotes at density 0.1
         // gives 4, which is raised to 6.
         var scaled = (int)MathF.Round(baseline * clampedDensity);
         return Math.Clamp(scaled, 6, baseline);
@@ -244,7 +244,7 @@ public sealed class AmbientParticleRenderer : IDisposable
 
         switch (mode)
         {
-            case ParticleEffectMode.Fireflies:
+            case ParticleEffectMode.BokehOrbs:
             {
                 // DriftSign is ±1 and Speed is in [0, 1), so the horizontal drift rate is between
                 // -0.018 and 0.030 per second.

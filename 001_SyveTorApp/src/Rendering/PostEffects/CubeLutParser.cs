@@ -291,8 +291,8 @@ public static class CubeLutParser
         {
             ColorLutPreset.CinematicTealOrange => EvaluateCinematicTealOrange(r, g, b),
             ColorLutPreset.WarmVintage => EvaluateWarmVintage(r, g, b),
-            ColorLutPreset.SoftCinematicMatte => EvaluateSoftMatte(r, g, b),
-            ColorLutPreset.Noir => EvaluateNoirMono(r, g, b),
+            ColorLutPreset.SoftMatte => EvaluateSoftMatte(r, g, b),
+            ColorLutPreset.NoirMono => EvaluateNoirMono(r, g, b),
 
             _ => (r, g, b)
         };

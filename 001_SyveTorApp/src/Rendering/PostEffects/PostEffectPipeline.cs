@@ -183,10 +183,10 @@ public sealed class PostEffectPipeline : IDisposable
     {
         ThrowIfDisposed();
 
-        // A blurred backdrop is drawn only when the background mode is Blurred and either the
-        // scale mode is Fit or the display mode is CanvasOverlay.
-        if (frame.ContainBackground != ContainBackgroundMode.Blurred
-            || (frame.ScaleMode != ScaleMode.Fit && frame.DisplayMode != WallpaperDisplayMode.CanvasOverlay))
+        // A blurred backdrop is drawn only when the background mode is BlurredGlass and either the
+        // scale mode is Contain or the display mode is a 3D one.
+        if (frame.ContainBackground != ContainBackgroundMode.BlurredGlass
+            || (frame.ScaleMode != ScaleMode.Contain && frame.DisplayMode == GalleryDisplayMode.Standard2D))
         {
             return null;
         }
@@ -256,10 +256,10 @@ public sealed class PostEffectPipeline : IDisposable
 
         BlurBackdropPrepConstants prepConstants = default;
         prepConstants.PrevCoverUvTransform = hasPrev
-            ? D3D11SlideRenderer.ComputeUvTransform(prev!.Width, prev.Height, targetWidth, targetHeight, ScaleMode.Fill)
+            ? D3D11SlideRenderer.ComputeUvTransform(prev!.Width, prev.Height, targetWidth, targetHeight, ScaleMode.Cover)
             : new Vector4(1, 1, 0.5f, 0.5f);
         prepConstants.CurrCoverUvTransform = hasCurr
-            ? D3D11SlideRenderer.ComputeUvTransform(curr!.Width, curr.Height, targetWidth, targetHeight, ScaleMode.Fill)
+            ? D3D11SlideRenderer.ComputeUvTransform(curr!.Width, curr.Height, targetWidth, targetHeight, ScaleMode.Cover)
             : new Vector4(1, 1, 0.5f, 0.5f);
         prepConstants.BackdropClearColor = new Vector4(
             frame.ClearColor.R,
@@ -510,7 +510,7 @@ public sealed class PostEffectPipeline : IDisposable
         long currentStyleRevision = _userStyleStore.Revision;
 
         long customWriteTicks = 0;
-        if (preset == ColorLutPreset.CustomFile)
+        if (preset == ColorLutPreset.CustomCube)
         {
             // A missing file leaves no LUT bound and records the selection, so Pass 2 then draws
             // without grading.
@@ -532,7 +532,7 @@ public sealed class PostEffectPipeline : IDisposable
         if (_lutSrv is not null
             && _loadedLutPreset == preset
             && string.Equals(_loadedStylePresetId, normalizedStyleId, StringComparison.OrdinalIgnoreCase)
-            && (preset == ColorLutPreset.CustomFile || _loadedStyleRevision == currentStyleRevision)
+            && (preset == ColorLutPreset.CustomCube || _loadedStyleRevision == currentStyleRevision)
             && string.Equals(_loadedCustomLutPath, customPath, StringComparison.OrdinalIgnoreCase)
             && _loadedCustomLutWriteTicks == customWriteTicks)
         {
@@ -546,7 +546,7 @@ public sealed class PostEffectPipeline : IDisposable
         CubeLutData? lutData = null;
         try
         {
-            if (preset == ColorLutPreset.CustomFile)
+            if (preset == ColorLutPreset.CustomCube)
             {
                 lutData = CubeLutParser.LoadFromFile(customPath!);
             }
@@ -558,7 +558,7 @@ public sealed class PostEffectPipeline : IDisposable
             }
             else
             {
-                if (preset == ColorLutPreset.CustomTheme)
+                if (preset == ColorLutPreset.StyleRecipe)
                 {
                     // CustomTheme but no resolvable recipe id → never fall back to an unrelated
                     // neutral LUT silently; just record the "handled, still none" state below.
@@ -725,12 +725,12 @@ public sealed class PostEffectPipeline : IDisposable
 
     private static ReadOnlyMemory<byte> CompilePixelShader(string source, string entryPoint, string sourceName)
     {
-        var flags = Vortice.D3DCompiler.ShaderFlags.Optimization3
+        var flags = Vortice.D3DCompiler.ShaderFlags.OptimizationLevel3
             | Vortice.D3DCompiler.ShaderFlags.EnableStrictness;
 
         var result = Vortice.D3DCompiler.Compiler.Compile(
             source,
-            shaderMacros: null,
+            defines: null,
             include: null,
             entryPoint,
             sourceName,

@@ -100,12 +100,12 @@ public sealed class Scene3DRenderer : IDisposable
     public int LastDrawCallCount { get; private set; }
 
     /// <summary>
-    /// Every non-Stage mode is drawn here. Stage mode comes here only during a 3D transition that
-    /// has a previous frame.
+    /// Every 3D mode is drawn here. Standard2D comes here only during a 3D transition that has a
+    /// previous frame.
     /// </summary>
     public static bool ShouldHandleFrame(in SlideRenderFrame frame, bool hasPrev, in TransitionDescriptor descriptor)
     {
-        if (frame.DisplayMode != GalleryDisplayMode.Stage)
+        if (frame.DisplayMode != GalleryDisplayMode.Standard2D)
         {
             return true;
         }
@@ -134,13 +134,13 @@ public sealed class Scene3DRenderer : IDisposable
 
         // Drawn before the card pipeline is bound, because it changes the input layout and
         // shaders; the lines below rebind them. stageLift is 1 for cover flow and photo wall, and
-        // 0 for Stage transitions.
+        // 0 for Standard2D transitions.
         DrawStageBackdropLocked(
             context,
             blurredBgSrv,
             linearClampSampler,
             frame.ClearColor,
-            frame.DisplayMode != GalleryDisplayMode.Stage ? 1f : 0f);
+            frame.DisplayMode != GalleryDisplayMode.Standard2D ? 1f : 0f);
 
         context.IASetInputLayout(_cardInputLayout);
         context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
@@ -155,10 +155,10 @@ public sealed class Scene3DRenderer : IDisposable
 
         switch (frame.DisplayMode)
         {
-            case GalleryDisplayMode.CoverFlow:
+            case GalleryDisplayMode.CoverFlow3D:
                 RenderCoverFlow3DLocked(context, pass1Target.Width, pass1Target.Height, aspect, camDist, frame);
                 break;
-            case GalleryDisplayMode.PhotoWall:
+            case GalleryDisplayMode.PhotoWall3D:
                 RenderPhotoWall3DLocked(context, pass1Target.Width, pass1Target.Height, aspect, camDist, frame);
                 break;
             default:
@@ -203,7 +203,7 @@ public sealed class Scene3DRenderer : IDisposable
         Color4 clearColor,
         float stageLift)
     {
-        // With no blurred backdrop and no lift, as in Stage transitions, nothing is drawn and the
+        // With no blurred backdrop and no lift, as in Standard2D transitions, nothing is drawn and the
         // clear colour stays.
         if (blurredBgSrv == null && stageLift <= 0.0001f)
         {
@@ -849,7 +849,7 @@ public sealed class Scene3DRenderer : IDisposable
             // Card3DConstants is 64 + 4·16 = 128 bytes, a multiple of 16 as constant buffers
             // require. Its field order must match the shader's cbuffer.
             BufferDescription constantBufferDescription = new((uint)Marshal.SizeOf<Card3DConstants>(), BindFlags.ConstantBuffer, ResourceUsage.Default);
-            _constantBuffer = device.CreateBuffer(in constantBufferDescription, null);
+            _constantBuffer = device.CreateBuffer(in constantBufferDescription, (SubresourceData?)null);
 
             _depthWriteState = device.CreateDepthStencilState(new DepthStencilDescription(
                 depthEnable: true,

@@ -61,7 +61,7 @@ public static class TransitionRegistry
     /// 26 entries: Fade at index 0, then the 25 pro entries in the same order, as
     /// ConcreteTransitions promises.
     /// </summary>
-    private static readonly TransitionType[] AllConcretePool = [TransitionType.Fade, .. ProConcretePool];
+    private static readonly TransitionType[] AllConcretePool = [TransitionType.CrossFade, .. ProConcretePool];
 
     /// <summary>
     /// Each key must equal the type stored in its own descriptor. Only concrete types are keys,
@@ -72,8 +72,8 @@ public static class TransitionRegistry
     private static readonly FrozenDictionary<TransitionType, TransitionDescriptor> Descriptors =
         new Dictionary<TransitionType, TransitionDescriptor>
         {
-            [TransitionType.Fade] =
-                new(TransitionType.Fade, TransitionShaderKind.CrossFade, default, 0f, 0f, false, false),
+            [TransitionType.CrossFade] =
+                new(TransitionType.CrossFade, TransitionShaderKind.CrossFade, default, 0f, 0f, false, false),
 
             [TransitionType.PushUp] = new(TransitionType.PushUp, TransitionShaderKind.Push, new(0f, -1f), 0f, 0f, true, true),
             [TransitionType.PushDown] = new(TransitionType.PushDown, TransitionShaderKind.Push, new(0f, 1f), 0f, 0f, true, true),
@@ -125,7 +125,7 @@ public static class TransitionRegistry
 
     /// <summary>True for the "Random..." meta entries, which name a family rather than one transition.</summary>
     public static bool IsRandomMetaType(TransitionType type) => type is
-        TransitionType.RandomPush or TransitionType.RandomOver or TransitionType.RandomWipe or TransitionType.RandomPro;
+        TransitionType.PushRandom or TransitionType.OverRandom or TransitionType.WipeRandom or TransitionType.Random;
 
     /// <summary>
     /// Resolves a requested <see cref="TransitionType"/> (possibly "Random...") to a concrete transition.
@@ -142,11 +142,11 @@ public static class TransitionRegistry
         // instead of throwing.
         return requested switch
         {
-            TransitionType.RandomPush => PushDirections[rng.Next(PushDirections.Length)],
-            TransitionType.RandomOver => OverDirections[rng.Next(OverDirections.Length)],
-            TransitionType.RandomWipe => WipeDirections[rng.Next(WipeDirections.Length)],
-            TransitionType.RandomPro => ProConcretePool[rng.Next(ProConcretePool.Length)],
-            _ => Descriptors.ContainsKey(requested) ? requested : TransitionType.Fade,
+            TransitionType.PushRandom => PushDirections[rng.Next(PushDirections.Length)],
+            TransitionType.OverRandom => OverDirections[rng.Next(OverDirections.Length)],
+            TransitionType.WipeRandom => WipeDirections[rng.Next(WipeDirections.Length)],
+            TransitionType.Random => ProConcretePool[rng.Next(ProConcretePool.Length)],
+            _ => Descriptors.ContainsKey(requested) ? requested : TransitionType.CrossFade,
         };
     }
 
@@ -164,10 +164,10 @@ public static class TransitionRegistry
             ? found
             : Descriptors[type switch
             {
-                TransitionType.RandomPush => TransitionType.PushUp,
-                TransitionType.RandomOver => TransitionType.OverUp,
-                TransitionType.RandomWipe => TransitionType.WipeUp,
-                _ => TransitionType.Fade,
+                TransitionType.PushRandom => TransitionType.PushUp,
+                TransitionType.OverRandom => TransitionType.OverUp,
+                TransitionType.WipeRandom => TransitionType.WipeUp,
+                _ => TransitionType.CrossFade,
             }];
         // Without a profile, the built-in constants above are returned unchanged.
         if (profile is null)
