@@ -102,7 +102,7 @@ internal sealed class WpfD3D11ScreenPipeline : IScreenPipeline, IGpuRecoverableT
         _screen = updatedScreen;
         _window.ApplyPhysicalBounds(updatedScreen);
         if (orientationChanged
-            && _screenConfig.OrientationMatch == OrientationMatchMode.ScreenOrientation)
+            && _screenConfig.OrientationMatch == OrientationMatchMode.AutoMatch)
         {
             StartFolderScanAndWatch(clearExistingQueue: true);
         }
