@@ -28,7 +28,7 @@ namespace SyveTor.App.Core;
 /// <see cref="AppStateManager.RegisterScreen"/> / <see cref="AppStateManager.UnregisterScreen"/>.
 ///
 /// Hosts <see cref="IdleScreensaverService"/> when running in
-/// <see cref="AppLaunchMode.Standard"/>: the host enters the fullscreen screensaver
+/// <see cref="AppLaunchMode.Normal"/>: the host enters the fullscreen screensaver
 /// when the configured idle timeout elapses.
 ///
 /// Device loss recovery is delegated to the shared <see cref="IScreenPipelineFactory"/>;
@@ -141,19 +141,14 @@ public sealed class AppRuntimeHost : IDisposable
         // (EnableLiveUi=false) it is not constructed. A test may pre-build one and
         // inject it via UpdateChecker without touching .NET Application.
         _updateChecker = _options.UpdateChecker
-            ?? (_options.EnableLiveUi && _options.LaunchMode == AppLaunchMode.Standard
+            ?? (_options.EnableLiveUi && _options.LaunchMode == AppLaunchMode.Normal
                 ? CreateProductionUpdateChecker()
                 : null);
         if (_updateChecker is not null)
         {
             _updateChecker.AvailabilityChanged += OnUpdateAvailabilityChanged;
         }
-        _musicController = new BackgroundMusicController(
-            _licenseManager,
-            _options.AudioEngine,
-            decoders: null,
-            musicSource: null,
-            slideshowEvents: null);
+        _musicController = new BackgroundMusicController(_licenseManager, _options.AudioEngine);
         _musicController.TrackChanged += OnMusicTrackChanged;
 
         // Online gallery: one shared cache + provider client across all per-screen
@@ -213,7 +208,7 @@ public sealed class AppRuntimeHost : IDisposable
             _pipelineFactory = new WpfD3D11ScreenPipelineFactory(
                 InvokeOnUiThread,
                 _onlineGalleryService,
-                onlineGalleryResolver: () => _config.Global.OnlineGallery ?? new OnlineGalleryGlobalConfig(),
+                onlineGlobalConfigAccessor: () => _config.Global.OnlineGallery ?? new OnlineGalleryGlobalConfig(),
                 licenseManager: _licenseManager);
             _ownsPipelineFactory = true;
         }
@@ -272,7 +267,7 @@ public sealed class AppRuntimeHost : IDisposable
     public HotKeyManager HotKeyManager => _hotKeyManager;
 
     /// <summary>Tray icon service; <see cref="TrayService.InitializeIcon"/> is only called
-    /// in <see cref="AppLaunchMode.Standard"/> when live UI is enabled.</summary>
+    /// in <see cref="AppLaunchMode.Normal"/> when live UI is enabled.</summary>
     public TrayService TrayService => _trayService;
 
     /// <summary>System integration seam — Windows startup registration, screensaver
@@ -512,7 +507,7 @@ public sealed class AppRuntimeHost : IDisposable
     private void ScheduleStartupUpdateCheck()
     {
         // LaunchMode is checked again because an injected checker can exist in any mode.
-        if (_updateChecker is null || _options.LaunchMode != AppLaunchMode.Standard)
+        if (_updateChecker is null || _options.LaunchMode != AppLaunchMode.Normal)
         {
             return;
         }
@@ -1079,7 +1074,7 @@ public sealed class AppRuntimeHost : IDisposable
 
             if (!isInitialStartup && _configViewModel is not null)
             {
-                _configViewModel.UpdateScreens(_screenManager.Screens, configBackdropWidth: 0, configBackdropHeight: 0);
+                _configViewModel.UpdateScreens(_screenManager.Screens, canvasWidth: 0, canvasHeight: 0);
             }
 
             diffResult = diff;
@@ -1196,12 +1191,13 @@ public sealed class AppRuntimeHost : IDisposable
                 DiagnosticCollector.BuildDefaultFileName())
             : destinationZipPath;
 
-        // Extra logs are read from a "logs" folder beside the config file. There are none when the
-        // config path has no directory.
-        string? configDirectory = Path.GetDirectoryName(_configManager.ConfigFilePath);
-        string? runtimeLogsDirectory = string.IsNullOrWhiteSpace(configDirectory)
-            ? null
-            : Path.Combine(configDirectory, "logs");
+        // Extra logs are read from the folder a host-owned log buffer writes to (as resolved in the
+        // constructor).
+        string? runtimeLogsDirectory = !string.IsNullOrWhiteSpace(_options.PersistentLogDirectory)
+            ? _options.PersistentLogDirectory
+            : _options.EnableLiveUi
+                ? RuntimeFileLogger.GetDefaultLogsDirectory()
+                : null;
 
         // The input is a snapshot taken at call time, and ActiveScreenKeys is already a copied
         // array.
@@ -1282,10 +1278,10 @@ public sealed class AppRuntimeHost : IDisposable
             return false;
         }
 
-        // Any mode other than Online or Mixed, including the local mode, needs valid folders.
+        // Any mode other than OnlineSingle or Mixed, including the local mode, needs valid folders.
         return screenConfig.SourceMode switch
         {
-            ScreenPhotoSourceMode.Online => HasValidOnlineSources(screenConfig),
+            ScreenPhotoSourceMode.OnlineSingle => HasValidOnlineSources(screenConfig),
             // Mixed: valid folder(s) OR at least one enabled online source.
             ScreenPhotoSourceMode.Mixed => HasValidPhotoFolders(screenConfig) || HasValidOnlineSources(screenConfig),
             _ => HasValidPhotoFolders(screenConfig)
@@ -1326,12 +1322,12 @@ public sealed class AppRuntimeHost : IDisposable
         SyveTor.Core.Config.Models.ScreenConfig screenConfig)
     {
         var callbacks = new ScreenPipelineCallbacks(
-            OnPipelineRequestedDisplayChange: ScheduleDisplayReconcile,
-            OnPipelineClosed: HandleSingleScreenClosed,
-            OnHotKeyRequested: () => _stateManager.TogglePause(),
-            OnDismissFullscreenScreensaverRequested: () => _stateManager.ExitScreensaver(),
-            OnPipelineDeviceLost: ScheduleDeviceRecovery,
-            OnLocalKeyRequested: action => _stateManager.HandleHotKeyAsync(action));
+            OnDisplaySettingsChanged: ScheduleDisplayReconcile,
+            OnCloseScreenRequested: HandleSingleScreenClosed,
+            OnPlayPauseRequested: () => _stateManager.TogglePause(),
+            OnScreensaverInputDetected: () => _stateManager.ExitScreensaver(),
+            OnDeviceLost: ScheduleDeviceRecovery,
+            OnLocalShortcutTriggered: action => _stateManager.HandleHotKeyAsync(action));
 
         var playbackConfig = BuildEffectivePlaybackConfig(screenConfig);
         // The pipeline is created outside the lock.
@@ -1381,13 +1377,13 @@ public sealed class AppRuntimeHost : IDisposable
 
         if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.SpatialFrame))
         {
-            config.DisplayMode = GalleryDisplayMode.SmartFill;
+            config.DisplayMode = GalleryDisplayMode.Standard2D;
         }
 
-        // Only Blurred falls back to Solid. Other background modes are kept.
-        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.BlurredContainBackground) && config.ContainBackground == ContainBackgroundMode.Blurred)
+        // Only BlurredGlass falls back to Black. Other background modes are kept.
+        if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.BlurredContainBackground) && config.ContainBackground == ContainBackgroundMode.BlurredGlass)
         {
-            config.ContainBackground = ContainBackgroundMode.Solid;
+            config.ContainBackground = ContainBackgroundMode.Black;
         }
 
         if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.VignetteEffect))
@@ -1402,7 +1398,7 @@ public sealed class AppRuntimeHost : IDisposable
 
         if (!_licenseManager.IsFeatureUnlocked(LicenseFeature.AmbientParticles))
         {
-            config.PostEffects.ParticleMode = ParticleEffectMode.Off;
+            config.PostEffects.ParticleMode = ParticleEffectMode.None;
         }
 
         // The allowed style is resolved only in this effective config copy — never the
@@ -1413,9 +1409,9 @@ public sealed class AppRuntimeHost : IDisposable
             _userStyleStore);
         config.PostEffects.LutPreset = resolvedLut;
         config.PostEffects.StylePresetId = resolvedStylePresetId;
-        // The custom LUT path is cleared unless the resolved preset is still Custom, so a
+        // The custom LUT path is cleared unless the resolved preset is still CustomCube, so a
         // downgraded style carries no leftover path.
-        if (resolvedLut != ColorLutPreset.Custom)
+        if (resolvedLut != ColorLutPreset.CustomCube)
         {
             config.PostEffects.CustomLutPath = null;
         }
@@ -1824,7 +1820,7 @@ public sealed class AppRuntimeHost : IDisposable
                 globalConfig.LockWorkstationOnScreensaverExit);
             // The idle service is configured only in Standard mode, the one mode where StartAsync
             // starts it.
-            if (_options.LaunchMode == AppLaunchMode.Standard && !_idleScreensaverService.IsDisposed)
+            if (_options.LaunchMode == AppLaunchMode.Normal && !_idleScreensaverService.IsDisposed)
             {
                 _idleScreensaverService.Configure(
                     globalConfig.EnableIdleScreensaver,
