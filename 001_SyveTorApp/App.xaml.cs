@@ -51,6 +51,9 @@ public partial class App : Application
             var config = (await configManager.LoadAsync()).Config;
             if (!config.Global.OnboardingCompleted)
             {
+                // The host does this in StartAsync; onboarding comes before it.
+                LocalizationService.Shared.SetLanguage(config.Global.Language);
+                ThemeService.Shared.ApplyTheme(config.Global.Theme);
                 screenManager.Refresh();
                 new OnboardingWindow(new OnboardingViewModel(
                     configManager,
