@@ -17,6 +17,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
     private readonly Action? _requestExit;
     private readonly SynchronizationContext? _synchronizationContext;
     private bool _isBusy;
+    private string? _resultKey;
     private int _disposed;
 
     /// <param name="checker">The update service, or null when updates are off.</param>
@@ -49,10 +50,15 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>True while a newer version is offered; install and skip act on it.</summary>
     public bool IsUpdateAvailable => _checker?.Available is not null;
 
-    /// <summary>"Update available: 1.2.0" while an update is offered, otherwise empty.</summary>
-    public string StatusText => _checker?.Available is { } manifest
-        ? _localization.Format("Loc.Update.TrayHint", UpdateManifestValidator.FormatVersion(manifest.Version) ?? manifest.Version)
-        : string.Empty;
+    /// <summary>
+    /// The outcome of the last check or install that needs telling, else "Update available: 1.2.0"
+    /// while an update is offered, otherwise empty.
+    /// </summary>
+    public string StatusText => _resultKey is not null
+        ? _localization.GetString(_resultKey)
+        : _checker?.Available is { } manifest
+            ? _localization.Format("Loc.Update.TrayHint", UpdateManifestValidator.FormatVersion(manifest.Version) ?? manifest.Version)
+            : string.Empty;
 
     /// <summary>True while a check or an install runs; a second request meanwhile is ignored.</summary>
     public bool IsBusy
@@ -81,7 +87,14 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         IsBusy = true;
         try
         {
-            await _checker.CheckAsync(manual: true);
+            var status = await _checker.CheckAsync(manual: true);
+            SetResult(status switch
+            {
+                UpdateCheckStatus.UpToDate => "Loc.Update.Status.UpToDate",
+                UpdateCheckStatus.Skipped => "Loc.Update.Status.NoFeed",
+                UpdateCheckStatus.Failed => "Loc.Update.Status.CheckFailed",
+                _ => null,
+            });
         }
         finally
         {
@@ -102,7 +115,15 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         IsBusy = true;
         try
         {
-            if (await _checker.InstallAsync() == UpdateInstallStatus.Launched)
+            var status = await _checker.InstallAsync();
+            SetResult(status switch
+            {
+                UpdateInstallStatus.DownloadFailed => "Loc.Update.Status.DownloadFailed",
+                UpdateInstallStatus.HashMismatch => "Loc.Update.Status.HashMismatch",
+                UpdateInstallStatus.LaunchFailed => "Loc.Update.Status.LaunchFailed",
+                _ => null,
+            });
+            if (status == UpdateInstallStatus.Launched)
             {
                 _requestExit?.Invoke();
             }
@@ -117,6 +138,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
     public void SkipThisVersion()
     {
         _checker?.SkipAvailableVersion();
+        SetResult(null);
     }
 
     /// <summary>
@@ -154,6 +176,12 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
     private void RaiseAvailabilityChanged()
     {
         OnPropertyChanged(nameof(IsUpdateAvailable));
+        OnPropertyChanged(nameof(StatusText));
+    }
+
+    private void SetResult(string? resultKey)
+    {
+        _resultKey = resultKey;
         OnPropertyChanged(nameof(StatusText));
     }
 
