@@ -29,7 +29,11 @@ public sealed class AudioTests : IDisposable
         Touch("first", "d.ogg");
         Touch("first", "cover.jpg");
         Touch("second", "x.mp3");
-        using var license = new LicenseManager();
+        using var license = new LicenseManager(
+            new StaticMachineFingerprintProvider("test-device"),
+            NullStoreLicenseProvider.Instance,
+            NullOnlineActivationClient.Instance,
+            Path.Combine(_dir, "licence"));
 
         var result = new AudioFolderScanner().ScanFolders(
             [

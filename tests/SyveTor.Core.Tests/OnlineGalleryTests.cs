@@ -69,7 +69,11 @@ public sealed class OnlineGalleryTests : IDisposable
     {
         using var service = new OnlineGalleryService(_http, new OnlinePhotoDiskCache(_cacheDir));
         var global = new OnlineGalleryGlobalConfig { ProtectedApiKeys = { ["Unsplash"] = ApiKey } };
-        using var license = new LicenseManager();
+        using var license = new LicenseManager(
+            new StaticMachineFingerprintProvider("test-device"),
+            NullStoreLicenseProvider.Instance,
+            NullOnlineActivationClient.Instance,
+            Path.Combine(_dir, "licence"));
         var provider = new OnlineGalleryProvider(service, () => global, license);
         var options = new PhotoScanOptions
         {
