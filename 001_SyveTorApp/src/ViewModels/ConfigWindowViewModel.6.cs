@@ -735,7 +735,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         }
 
         var version = Interlocked.Increment(ref _previewPhotoScanVersion);
-        var screenConfig = _selectedScreenConfig;
+        // A copy taken here: the UI thread may edit the live folder lists while the scan runs.
+        var screenConfig = _selectedScreenConfig?.Clone();
         IsPreviewPhotoLoading = true;
         try
         {

@@ -175,6 +175,11 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 
     private void RaiseAvailabilityChanged()
     {
+        if (_checker?.Available is not null)
+        {
+            _resultKey = null;
+        }
+
         OnPropertyChanged(nameof(IsUpdateAvailable));
         OnPropertyChanged(nameof(StatusText));
     }

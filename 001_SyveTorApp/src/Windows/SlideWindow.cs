@@ -115,6 +115,7 @@ public sealed partial class SlideWindow : Window, IScreenPlaybackTarget
     {
         _isScreensaverMode = active;
         _screensaverMouseOrigin = null;
+        Topmost = active;
     }
 
     /// <summary>
