@@ -181,8 +181,9 @@ public sealed class ConfigManager
             AppConfig? config = root.Deserialize(LuminaJsonContext.Default.AppConfig);
             return config is null ? null : (config, migrated);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or ArgumentException)
         {
+            // ArgumentException: a property name repeated (ignoring case) in one object.
             return null;
         }
     }

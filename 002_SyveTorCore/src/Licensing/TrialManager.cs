@@ -100,7 +100,14 @@ public sealed class TrialManager
         if (now > record.LastObservedUtc)
         {
             record.LastObservedUtc = now;
-            WriteRecord(record);
+            try
+            {
+                WriteRecord(record);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Best effort: another process may hold the file; the next evaluation writes it.
+            }
         }
 
         if (now >= record.ExpiresAtUtc)

@@ -4,9 +4,5 @@ namespace Vortice.WIC;
 
 public enum BitmapInterpolationMode
 {
-    NearestNeighbor = 0,
-    Linear = 1,
-    Cubic = 2,
     Fant = 3,
-    HighQualityCubic = 4,
 }

@@ -3,8 +3,8 @@
 namespace Vortice.WIC;
 
 /// <summary>
-/// Flip and rotation applied by <see cref="IWICBitmapFlipRotator"/> (WIC values). The rotation is
-/// done before the flip.
+/// Flip and rotation applied by <see cref="IWICBitmapFlipRotator"/> (WIC values). The flip is
+/// done before the rotation.
 /// </summary>
 [Flags]
 public enum BitmapTransformOptions

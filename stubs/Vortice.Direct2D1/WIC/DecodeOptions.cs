@@ -5,5 +5,4 @@ namespace Vortice.WIC;
 public enum DecodeOptions
 {
     CacheOnDemand = 0,
-    CacheOnLoad = 1,
 }

@@ -22,8 +22,6 @@ public sealed class IWICBitmapDecoder : IDisposable
             ?? throw new NotSupportedException("No decoder was found for this image format.");
     }
 
-    public int FrameCount => 1;
-
     public IWICBitmapFrameDecode GetFrame(int index)
     {
         ArgumentOutOfRangeException.ThrowIfNotEqual(index, 0);

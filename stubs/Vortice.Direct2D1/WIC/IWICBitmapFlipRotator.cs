@@ -38,8 +38,7 @@ public sealed class IWICBitmapFlipRotator : IWICBitmapSource
         FlipMode flip = (_options & BitmapTransformOptions.FlipHorizontal) != 0 ? FlipMode.Horizontal : FlipMode.None;
         image.Mutate(context =>
         {
-            // Rotation first, then the flips.
-            context.Rotate(rotate);
+            // The flips first, then the rotation.
             if (flip != FlipMode.None)
             {
                 context.Flip(flip);
@@ -49,6 +48,8 @@ public sealed class IWICBitmapFlipRotator : IWICBitmapSource
             {
                 context.Flip(FlipMode.Vertical);
             }
+
+            context.Rotate(rotate);
         });
         return image;
     }

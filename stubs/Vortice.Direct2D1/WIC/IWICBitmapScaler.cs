@@ -41,8 +41,6 @@ public sealed class IWICBitmapScaler : IWICBitmapSource
         Image<Rgba32> image = SourceOrThrow().Render();
         IResampler resampler = _mode switch
         {
-            BitmapInterpolationMode.NearestNeighbor => KnownResamplers.NearestNeighbor,
-            BitmapInterpolationMode.Linear => KnownResamplers.Triangle,
             BitmapInterpolationMode.Fant => KnownResamplers.Box,
             _ => KnownResamplers.Bicubic,
         };
