@@ -75,7 +75,7 @@ public class AppStateManagerTests
         Assert.False(_state.AreWindowsHidden);
         Assert.Equal(["visible True", "resume", "screensaver True", "screensaver False"], a.Calls);
         Assert.Equal(["screensaver True", "screensaver False"], late.Calls);
-        Assert.Equal(["hidden False", "mode Paused->Screensaver", "mode Screensaver->Normal", "exited"], _events);
+        Assert.Equal(["hidden False", "mode Paused->Screensaver", "mode Screensaver->Normal", "exited", "close"], _events);
     }
 
     [Fact]

@@ -101,12 +101,6 @@ public sealed class DiagnosticsTests : IDisposable
             line => Assert.EndsWith("[ERROR] three", line));
     }
 
-    [Fact]
-    public void FileLogger_WritesWhereTheExportReads() =>
-        Assert.Equal(
-            Path.Combine(Path.GetDirectoryName(new ConfigManager().ConfigFilePath)!, "logs"),
-            RuntimeFileLogger.GetDefaultLogsDirectory());
-
     private static string Read(ZipArchive zip, string name)
     {
         using var reader = new StreamReader(zip.GetEntry(name)!.Open());

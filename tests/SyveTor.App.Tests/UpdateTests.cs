@@ -92,6 +92,12 @@ public sealed class UpdateTests : IDisposable
             return;
         }
 
+        if (!launchSucceeds)
+        {
+            Assert.False(File.Exists(_launcher.LaunchedPath));
+            return;
+        }
+
         Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(_launcher.LaunchedPath!));
         Assert.Equal("/quiet", _launcher.LaunchedArguments);
     }

@@ -150,7 +150,8 @@ public sealed class AppStateManager : IDisposable
     }
 
     /// <summary>
-    /// Leaves screensaver mode for Normal; the screens keep playing. Does nothing in other modes.
+    /// Leaves screensaver mode for Normal and asks for the fullscreen windows to close. Does
+    /// nothing in other modes.
     /// </summary>
     public void ExitScreensaver()
     {
@@ -173,6 +174,7 @@ public sealed class AppStateManager : IDisposable
 
         ModeChanged?.Invoke(this, new AppModeChangedEventArgs(AppPlaybackMode.Screensaver, AppPlaybackMode.Normal));
         ScreensaverExited?.Invoke(this, EventArgs.Empty);
+        CloseFullscreenRequested?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

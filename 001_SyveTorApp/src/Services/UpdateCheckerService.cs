@@ -113,12 +113,20 @@ public sealed class UpdateCheckerService
             Path.GetTempPath(),
             $"SyveTor-Setup-{UpdateManifestValidator.FormatVersion(manifest.Version)}-{Guid.NewGuid():N}{(string.IsNullOrEmpty(extension) ? ".exe" : extension)}");
 
+        string actualHash;
         try
         {
             using var response = await _http.GetAsync(manifest.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            await using var file = new FileStream(installerPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            await response.Content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+            await using (var file = new FileStream(installerPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                await response.Content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+            }
+
+            await using (var file = File.OpenRead(installerPath))
+            {
+                actualHash = Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken).ConfigureAwait(false));
+            }
         }
         catch (Exception ex)
         {
@@ -128,12 +136,6 @@ public sealed class UpdateCheckerService
             return UpdateInstallStatus.DownloadFailed;
         }
 
-        string actualHash;
-        await using (var file = File.OpenRead(installerPath))
-        {
-            actualHash = Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken).ConfigureAwait(false));
-        }
-
         if (!string.Equals(actualHash, manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             TryDelete(installerPath);
@@ -141,9 +143,13 @@ public sealed class UpdateCheckerService
             return UpdateInstallStatus.HashMismatch;
         }
 
-        return _launcher.Launch(installerPath, manifest.InstallerArguments ?? string.Empty)
-            ? UpdateInstallStatus.Launched
-            : UpdateInstallStatus.LaunchFailed;
+        if (_launcher.Launch(installerPath, manifest.InstallerArguments ?? string.Empty))
+        {
+            return UpdateInstallStatus.Launched;
+        }
+
+        TryDelete(installerPath);
+        return UpdateInstallStatus.LaunchFailed;
     }
 
     /// <summary>

@@ -38,6 +38,7 @@ public sealed partial class SlideWindow : Window, IScreenPlaybackTarget
     private HwndSource? _hwndSource;
     private volatile bool _isScreensaverMode;
     private (int X, int Y)? _screensaverMouseOrigin;
+    private bool _isClickPressed;
 
     public SlideWindow(ScreenInfo screen, SlideSessionController session)
     {
@@ -258,13 +259,22 @@ public sealed partial class SlideWindow : Window, IScreenPlaybackTarget
     {
         if (!_isScreensaverMode)
         {
-            if (msg == WmLButtonUp)
+            // A click counts only when its press also came outside screensaver mode, so the
+            // release of the press that ended the screensaver does not pause the slideshow.
+            if (msg == WmLButtonDown)
             {
+                _isClickPressed = true;
+            }
+            else if (msg == WmLButtonUp && _isClickPressed)
+            {
+                _isClickPressed = false;
                 PlayPauseButtonClicked?.Invoke(this, EventArgs.Empty);
             }
 
             return;
         }
+
+        _isClickPressed = false;
 
         if (msg != WmMouseMove)
         {

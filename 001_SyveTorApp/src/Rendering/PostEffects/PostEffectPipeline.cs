@@ -167,7 +167,7 @@ public sealed class PostEffectPipeline : IDisposable
     /// Executes the "Geometry" path of Pass 1: prepares a downsampled, cover-fit, blended backdrop and
     /// runs the two separable Gaussian blur sub-passes (A→B, B→A ping-pong), returning the blurred
     /// result's shader-resource view. Returns <c>null</c> whenever the current frame state does not
-    /// call for a visible blurred backdrop (not in the CanvasOverlay path, or neither slot is
+    /// call for a visible blurred backdrop (not BlurredGlass with Contain or a 3D mode, or neither slot is
     /// visible) — the caller falls back to its direct, unblurred draw path.
     /// </summary>
     public ID3D11ShaderResourceView? PrepareBlurredBackdropLocked(
