@@ -70,7 +70,7 @@ public sealed class ConfigManagerTests : IDisposable
     public async Task Load_CorruptFileAndBackup_ResetsAndKeepsBadCopy()
     {
         File.WriteAllText(ConfigPath, "not json");
-        File.WriteAllText(ConfigPath + ".bak", "[1, 2]");
+        File.WriteAllText(ConfigPath + ".bak", "{ \"global\": {}, \"Global\": {} }");
 
         ConfigLoadResult result = await new ConfigManager(ConfigPath).LoadAsync();
 
