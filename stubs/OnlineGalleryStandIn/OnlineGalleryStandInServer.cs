@@ -229,7 +229,7 @@ public sealed class OnlineGalleryStandInServer : IDisposable
     {
         if (path == "/search/photos")
         {
-            return new JsonObject { ["total"] = _photos.Count, ["results"] = UnsplashPhotos(Count(request, "per_page")) };
+            return new JsonObject { ["results"] = UnsplashPhotos(Count(request, "per_page")) };
         }
 
         if (path == "/photos/random")
@@ -254,7 +254,6 @@ public sealed class OnlineGalleryStandInServer : IDisposable
                 ["id"] = id,
                 ["width"] = photo.Width,
                 ["height"] = photo.Height,
-                ["description"] = null,
                 ["alt_description"] = Path.GetFileNameWithoutExtension(photo.FileName),
                 ["urls"] = new JsonObject
                 {
@@ -300,7 +299,7 @@ public sealed class OnlineGalleryStandInServer : IDisposable
             });
         }
 
-        return new JsonObject { ["page"] = 1, ["per_page"] = photos.Count, ["photos"] = photos };
+        return new JsonObject { ["photos"] = photos };
     }
 
     private JsonNode Cleveland(HttpListenerRequest request)
@@ -328,16 +327,15 @@ public sealed class OnlineGalleryStandInServer : IDisposable
             });
         }
 
-        return new JsonObject { ["info"] = new JsonObject { ["total"] = _photos.Count }, ["data"] = data };
+        return new JsonObject { ["data"] = data };
     }
 
     private JsonNode? Met(string path)
     {
-        if (path == "/public/collection/v1.1/search" || path == "/public/collection/v1/search")
+        if (path == "/public/collection/v1.1/search")
         {
             return new JsonObject
             {
-                ["total"] = _photos.Count,
                 ["objectIDs"] = new JsonArray(_photos.Select(p => (JsonNode)p.Id).ToArray()),
             };
         }

@@ -16,21 +16,22 @@ public sealed class UpdateFeed : IDisposable
     private readonly string _installerPath;
     private readonly byte[] _manifestJson;
     private readonly Task _serveLoop;
+    private readonly string _installerUrlPath;
 
     public UpdateFeed(string installerPath, string version, string? installerArguments = null)
     {
         _installerPath = Path.GetFullPath(installerPath);
-        Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(_installerPath)));
+        var sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(_installerPath)));
 
         var port = FindFreePort();
         BaseUrl = $"http://127.0.0.1:{port}/";
         ManifestUrl = BaseUrl + "manifest.json";
-        InstallerUrl = BaseUrl + "installer/" + Uri.EscapeDataString(Path.GetFileName(_installerPath));
+        _installerUrlPath = "/installer/" + Uri.EscapeDataString(Path.GetFileName(_installerPath));
         _manifestJson = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string?>
         {
             ["version"] = version,
-            ["installerUrl"] = InstallerUrl,
-            ["sha256"] = Sha256,
+            ["installerUrl"] = BaseUrl.TrimEnd('/') + _installerUrlPath,
+            ["sha256"] = sha256,
             ["installerArguments"] = installerArguments,
         });
 
@@ -43,10 +44,6 @@ public sealed class UpdateFeed : IDisposable
 
     public string ManifestUrl { get; }
 
-    public string InstallerUrl { get; }
-
-    /// <summary>SHA-256 of the installer file when the feed started, as upper-case hex.</summary>
-    public string Sha256 { get; }
 
     public void Dispose()
     {
@@ -78,10 +75,9 @@ public sealed class UpdateFeed : IDisposable
             {
                 var path = context.Request.Url?.AbsolutePath ?? "/";
                 byte[]? body = path == "/manifest.json" ? _manifestJson
-                    : path == new Uri(InstallerUrl).AbsolutePath ? await File.ReadAllBytesAsync(_installerPath).ConfigureAwait(false)
+                    : path == _installerUrlPath ? await File.ReadAllBytesAsync(_installerPath).ConfigureAwait(false)
                     : null;
                 context.Response.StatusCode = body is null ? 404 : 200;
-                context.Response.ContentType = path.EndsWith(".json", StringComparison.Ordinal) ? "application/json" : "application/octet-stream";
                 if (body is not null)
                 {
                     context.Response.ContentLength64 = body.Length;

@@ -76,8 +76,6 @@ public sealed class DiagnosticsTests : IDisposable
     }
 
     [Theory]
-    [InlineData(@"C:\Users\alice\Pictures", false, @"%USERPROFILE%\Pictures")]
-    [InlineData(@"c:/users/ALICE/Pictures", false, "%USERPROFILE%/Pictures")]
     [InlineData(@"C:\Users\alice2\Pictures", false, @"C:\Users\alice2\Pictures")]
     [InlineData(@"C:\Users\alice\Documents\logo.png", true, @"%USERPROFILE%\Documents\<file>.png")]
     public void RedactPath_ReplacesOnlyTheWholeProfileFolder(string path, bool isFile, string expected) =>

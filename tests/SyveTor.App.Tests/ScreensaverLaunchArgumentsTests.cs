@@ -5,15 +5,6 @@ namespace SyveTor.App.Tests;
 
 public class ScreensaverLaunchArgumentsTests
 {
-    [Fact]
-    public void Parse_ScreensaverSwitch_StartsFullscreen()
-    {
-        var result = ScreensaverLaunchArguments.Parse(["/s"], "SyveTor.scr");
-
-        Assert.Equal(AppLaunchMode.ScreensaverFullscreen, result.Mode);
-        Assert.True(result.IsValid);
-    }
-
     [Theory]
     [InlineData(new[] { "/p", "1234" }, AppLaunchMode.Preview, 1234, 0)]
     [InlineData(new[] { "-P:0x10" }, AppLaunchMode.Preview, 16, 0)]

@@ -11,7 +11,7 @@ public sealed class LicensingTests : IDisposable
 {
     private const string ShortSerial = "LFPRO-ABCD-EFGH-1234";
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "syvetor-licensing-" + Guid.NewGuid().ToString("N"));
+    private readonly string _folder = Directory.CreateTempSubdirectory("syvetor-licensing-").FullName;
     private readonly StaticMachineFingerprintProvider _device = new("test-device");
     private readonly List<LicenseManager> _managers = [];
     private DateTimeOffset _now = new(2025, 3, 1, 12, 0, 0, TimeSpan.Zero);
@@ -46,7 +46,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void Free_by_default_then_a_trial_opens_the_gates()
+    public void FreeByDefault_ThenATrialOpensTheGates()
     {
         var manager = NewManager();
         var state = manager.CurrentState;
@@ -78,7 +78,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Trial_runs_once_per_device_warns_before_it_ends_and_ends_after_seven_days()
+    public async Task Trial_RunsOncePerDevice_WarnsBeforeItEnds_AndEndsAfterSevenDays()
     {
         NewManager().StartProTrial();
 
@@ -100,7 +100,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Clock_set_back_ends_the_trial_for_good()
+    public async Task ClockSetBack_EndsTheTrialForGood()
     {
         var manager = NewManager();
         manager.StartProTrial();
@@ -121,7 +121,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Signed_serial_and_licence_file_fail_closed_and_keep_the_running_trial()
+    public async Task SignedSerialAndLicenceFile_FailClosed_AndKeepTheRunningTrial()
     {
         var manager = NewManager();
         var trial = manager.StartProTrial();
@@ -146,7 +146,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData(ShortSerial, LicenseValidationStatus.OnlineVerificationRequired)]
     [InlineData(" \n ", LicenseValidationStatus.SerialInvalidFormat)]
     [InlineData("LFPRO-not*base64.sig", LicenseValidationStatus.SerialInvalidFormat)]
-    public async Task Serial_input_without_a_verified_licence_stays_free(string serial, LicenseValidationStatus expected)
+    public async Task SerialInput_WithoutAVerifiedLicence_StaysFree(string serial, LicenseValidationStatus expected)
     {
         var manager = NewManager();
         Assert.Equal(expected, (await manager.ActivateSerialKeyAsync(serial)).Status);
@@ -154,7 +154,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Online_activation_passes_server_refusals_through_and_still_checks_the_signature()
+    public async Task OnlineActivation_PassesServerRefusalsThrough_AndStillChecksTheSignature()
     {
         var refused = NewManager(new FixedActivationClient(new OnlineActivationResult(true, false, FailureStatus: LicenseValidationStatus.ActivationLimitReached)));
         Assert.Equal(LicenseValidationStatus.ActivationLimitReached, (await refused.ActivateSerialKeyAsync(ShortSerial)).Status);
@@ -172,7 +172,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData("syvetor://buy?key=LFPRO-ABCD-EFGH-1234", ActivationUriParseStatus.UnsupportedAction)]
     [InlineData("syvetor://activate?other=1", ActivationUriParseStatus.MissingKey)]
     [InlineData("syvetor://activate?key=%zz", ActivationUriParseStatus.InvalidFormat)]
-    public void Activation_uri_parse_statuses(string uri, ActivationUriParseStatus expected)
+    public void ActivationUri_ParseStatuses(string uri, ActivationUriParseStatus expected)
     {
         var result = ActivationUriProtocol.Parse(uri);
         Assert.Equal(expected, result.Status);
@@ -182,7 +182,7 @@ public sealed class LicensingTests : IDisposable
     [Theory]
     [InlineData(ActivationUriProtocol.MaxSerialKeyLength + 1)]
     [InlineData(ActivationUriProtocol.MaxUriLength)]
-    public void Activation_uri_too_long(int keyLength)
+    public void ActivationUri_TooLong(int keyLength)
     {
         var result = ActivationUriProtocol.Parse("syvetor://activate?key=" + new string('A', keyLength));
         Assert.Equal(ActivationUriParseStatus.TooLong, result.Status);
@@ -195,7 +195,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData("LFPRO-ABC-EFGH-1234", false)]
     [InlineData("LFPRO-ABCD-EFGH-12.4", false)]
     [InlineData("XXPRO-ABCD-EFGH-1234", false)]
-    public void Short_online_serial_shapes(string serial, bool expected)
+    public void ShortOnlineSerial_Shapes(string serial, bool expected)
         => Assert.Equal(expected, SerialKeyCodec.LooksLikeShortOnlineSerial(serial));
 
     [Theory]
@@ -205,7 +205,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData("LFPRO-AB.CD.EF")]
     [InlineData("LFPRO-A.BCDE")]
     [InlineData("LFPRO-AB$D.EFGH")]
-    public void Malformed_signed_serials_are_refused(string serial)
+    public void MalformedSignedSerials_AreRefused(string serial)
     {
         Assert.False(SerialKeyCodec.TryDecodeSignedSerialKey(serial, out var envelope, out var error));
         Assert.Null(envelope);
@@ -213,7 +213,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void Signed_serial_normalizes_whitespace_and_keeps_the_payload()
+    public void SignedSerial_NormalizesWhitespace_AndKeepsThePayload()
     {
         Assert.Equal("LFPRO-ABCD-EF", SerialKeyCodec.NormalizeSerialInput(" LFPRO-AB CD\r\n-EF\t"));
 
@@ -226,7 +226,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void Device_id_display_form_and_matching()
+    public void DeviceId_DisplayFormAndMatching()
     {
         var hash = _device.GetDeviceFingerprintHash();
         Assert.Equal("LFID-0123-4567-89AB-CDEF", DeviceFingerprintFormatter.FormatDisplayDeviceId("0123456789abcdef" + new string('0', 48)));

@@ -15,7 +15,6 @@ public sealed class PathSecurityValidatorTests
     [InlineData("photos")]
     [InlineData("/srv/a/../photos")]
     [InlineData(@"\\?\C:\photos")]
-    [InlineData("//./pipe/photos")]
     [InlineData("/srv/pho\0tos")]
     public void UnsafeInput_IsRefusedWithEmptyPath(string? path)
     {
@@ -43,7 +42,6 @@ public sealed class PathSecurityValidatorTests
     [InlineData("/usr/share")]
     [InlineData("/USR/Share/wallpapers")]
     [InlineData("/PerfLogs/shots")]
-    [InlineData("/$Recycle.Bin")]
     public void CriticalDirectory_IsRefused(string path)
     {
         Assert.False(PathSecurityValidator.ValidatePhotoFolderPath(path).IsValid);

@@ -427,7 +427,7 @@ public sealed class AppRuntimeHost : IDisposable
             return;
         }
 
-        // Standard launch mode: start the on-demand playback runtime with the settings/home
+        // Normal launch mode: start the on-demand playback runtime with the settings/home
         // window and tray controls in the system notification area.
         //
         // One idle-timeout value drives BOTH the in-app idle screensaver service and the
@@ -443,7 +443,7 @@ public sealed class AppRuntimeHost : IDisposable
         }
 
         _stateManager.AttachHotKeyManager(_hotKeyManager);
-        // In Standard mode no pipeline exists yet, so this leaves hotkeys detached. They are
+        // In Normal mode no pipeline exists yet, so this leaves hotkeys detached. They are
         // enabled later through NotifyPlaybackStateChanged.
         SyncGlobalHotKeyState();
         _stateManager.CloseFullscreenRequested += OnCloseFullscreenRequested;
@@ -979,7 +979,7 @@ public sealed class AppRuntimeHost : IDisposable
     /// <summary>
     /// Reconciles the host's per-monitor pipeline set against the current physical topology.
     ///
-    /// In Standard launch mode pipelines only stay running for monitors whose config is
+    /// In Normal launch mode pipelines only stay running for monitors whose config is
     /// eligible, and new ones are only launched when <paramref name="includeAllMonitorsForScreensaver"/> /
     /// <paramref name="launchEligibleScreens"/> requests it. Monitors that no
     /// longer exist have their pipeline torn down. The optional
@@ -999,7 +999,7 @@ public sealed class AppRuntimeHost : IDisposable
         ThrowIfDisposed();
 
         // The fullscreen launch mode always covers every monitor, including reconciles from the
-        // debounce timer, which pass no flags. In Standard mode a timer-driven reconcile prunes by
+        // debounce timer, which pass no flags. In Normal mode a timer-driven reconcile prunes by
         // config and launches nothing new.
         var coverAllMonitors = includeAllMonitorsForScreensaver || _options.LaunchMode == AppLaunchMode.ScreensaverFullscreen;
         var shouldLaunchNew = coverAllMonitors || launchEligibleScreens;
@@ -1191,13 +1191,12 @@ public sealed class AppRuntimeHost : IDisposable
                 DiagnosticCollector.BuildDefaultFileName())
             : destinationZipPath;
 
-        // Extra logs are read from the folder a host-owned log buffer writes to (as resolved in the
-        // constructor).
-        string? runtimeLogsDirectory = !string.IsNullOrWhiteSpace(_options.PersistentLogDirectory)
-            ? _options.PersistentLogDirectory
-            : _options.EnableLiveUi
-                ? RuntimeFileLogger.GetDefaultLogsDirectory()
-                : null;
+        // Extra logs are read from a "logs" folder beside the config file. There are none when the
+        // config path has no directory.
+        string? configDirectory = Path.GetDirectoryName(_configManager.ConfigFilePath);
+        string? runtimeLogsDirectory = string.IsNullOrWhiteSpace(configDirectory)
+            ? null
+            : Path.Combine(configDirectory, "logs");
 
         // The input is a snapshot taken at call time, and ActiveScreenKeys is already a copied
         // array.
@@ -1818,7 +1817,7 @@ public sealed class AppRuntimeHost : IDisposable
             _windowsIntegration.SyncScreensaverTimeoutAndSecurityIfRegistered(
                 globalConfig.IdleScreensaverMinutes,
                 globalConfig.LockWorkstationOnScreensaverExit);
-            // The idle service is configured only in Standard mode, the one mode where StartAsync
+            // The idle service is configured only in Normal mode, the one mode where StartAsync
             // starts it.
             if (_options.LaunchMode == AppLaunchMode.Normal && !_idleScreensaverService.IsDisposed)
             {

@@ -41,7 +41,10 @@ public sealed class DiagnosticLogBuffer : IDisposable
     /// </summary>
     public IReadOnlyList<string> GetSnapshot()
     {
-        lock (_sync) return _lines.ToArray();
+        lock (_sync)
+        {
+            return _lines.ToArray();
+        }
     }
 
     public void Dispose()
@@ -58,7 +61,11 @@ public sealed class DiagnosticLogBuffer : IDisposable
         var line = $"{DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)} [{level}] {message}";
         lock (_sync)
         {
-            if (_lines.Count >= _capacity) _lines.Dequeue();
+            if (_lines.Count >= _capacity)
+            {
+                _lines.Dequeue();
+            }
+
             _lines.Enqueue(line);
             try
             {

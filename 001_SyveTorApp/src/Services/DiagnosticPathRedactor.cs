@@ -11,8 +11,8 @@ namespace SyveTor.App.Services;
 /// </summary>
 public static class DiagnosticPathRedactor
 {
-    public const string UserProfileToken = "%USERPROFILE%";
-    public const string UserNameToken = "<USER>";
+    private const string UserProfileToken = "%USERPROFILE%";
+    private const string UserNameToken = "<USER>";
 
     /// <summary>
     /// Replaces a leading profile folder. For a file path the file name is masked as well and

@@ -18,25 +18,27 @@ public sealed class RuntimeFileLogger : IDisposable
     {
         Directory.CreateDirectory(directory);
         var day = DateTimeOffset.UtcNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-        FilePath = Path.Combine(directory, $"syvetor-{day}.log");
-        var stream = new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+        var filePath = Path.Combine(directory, $"syvetor-{day}.log");
+        var stream = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
         _writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)) { AutoFlush = true };
     }
-
-    public string FilePath { get; }
 
     /// <summary>
     /// The "logs" folder beside config.json (ApplicationData\SyveTor\logs), the folder a
     /// diagnostic export reads.
     /// </summary>
     public static string GetDefaultLogsDirectory() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyveTor", "logs");
+        Path.Combine(SyveTor.Core.Config.ConfigManager.DefaultDirectory, "logs");
 
     public void WriteLine(string line)
     {
         lock (_sync)
         {
-            if (_disposed) return;
+            if (_disposed)
+            {
+                return;
+            }
+
             _writer.WriteLine(line);
         }
     }
@@ -45,7 +47,11 @@ public sealed class RuntimeFileLogger : IDisposable
     {
         lock (_sync)
         {
-            if (_disposed) return;
+            if (_disposed)
+            {
+                return;
+            }
+
             _disposed = true;
             _writer.Dispose();
         }

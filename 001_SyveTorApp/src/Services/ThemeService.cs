@@ -10,7 +10,7 @@ using Wpf.Ui.Controls;
 namespace SyveTor.App.Services;
 
 /// <summary>
-/// Owns the process-wide Light/Dark/FollowSystem policy and bridges it to WPF-UI.
+/// Owns the process-wide Light/Dark/System policy and bridges it to WPF-UI.
 /// </summary>
 public sealed class ThemeService
 {
@@ -71,7 +71,7 @@ public sealed class ThemeService
     }
 
     /// <summary>
-    /// Watches a WPF-UI FluentWindow. FollowSystem also starts WPF-UI's system theme watcher.
+    /// Watches a WPF-UI FluentWindow. System also starts WPF-UI's system theme watcher.
     /// </summary>
     public void AttachWindow(Window window, WindowBackdropType backdrop = WindowBackdropType.Mica)
     {
@@ -202,7 +202,7 @@ public sealed class ThemeService
         {
             if (theme == AppTheme.System)
             {
-                // FollowSystem hands the window to WPF-UI's watcher so it tracks OS theme changes.
+                // System hands the window to WPF-UI's watcher so it tracks OS theme changes.
                 SystemThemeWatcher.Watch(window, backdrop, true);
             }
             else

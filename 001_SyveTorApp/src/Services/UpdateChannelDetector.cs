@@ -7,7 +7,7 @@ namespace SyveTor.App.Services;
 /// Msix when the process has a Windows package identity or runs from a WindowsApps folder, Steam
 /// when the Steam API library or steam_appid.txt sits beside the program, otherwise Direct.
 /// </summary>
-public sealed class UpdateChannelDetector : IUpdateChannelDetector
+public sealed partial class UpdateChannelDetector : IUpdateChannelDetector
 {
     private const int ErrorInsufficientBuffer = 122;
 
@@ -46,6 +46,6 @@ public sealed class UpdateChannelDetector : IUpdateChannelDetector
         }
     }
 
-    [DllImport("kernel32.dll")]
-    private static extern int GetCurrentPackageFullName(ref uint packageFullNameLength, IntPtr packageFullName);
+    [LibraryImport("kernel32.dll")]
+    private static partial int GetCurrentPackageFullName(ref uint packageFullNameLength, IntPtr packageFullName);
 }

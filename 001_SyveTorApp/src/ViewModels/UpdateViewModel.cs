@@ -47,9 +47,6 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    /// <summary>True while a newer version is offered; install and skip act on it.</summary>
-    public bool IsUpdateAvailable => _checker?.Available is not null;
-
     /// <summary>
     /// The outcome of the last check or install that needs telling, else "Update available: 1.2.0"
     /// while an update is offered, otherwise empty.
@@ -180,7 +177,6 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             _resultKey = null;
         }
 
-        OnPropertyChanged(nameof(IsUpdateAvailable));
         OnPropertyChanged(nameof(StatusText));
     }
 

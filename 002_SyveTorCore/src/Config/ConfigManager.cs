@@ -11,7 +11,7 @@ namespace SyveTor.Core.Config;
 /// </summary>
 public sealed class ConfigManager
 {
-    private static readonly JsonDocumentOptions DocumentOptions = new()
+    internal static readonly JsonDocumentOptions DocumentOptions = new()
     {
         CommentHandling = JsonCommentHandling.Skip,
         AllowTrailingCommas = true,
@@ -21,6 +21,12 @@ public sealed class ConfigManager
     private static readonly JsonNodeOptions NodeOptions = new() { PropertyNameCaseInsensitive = true };
 
     private readonly IReadOnlyList<IConfigMigration> _migrations;
+
+    /// <summary>
+    /// %APPDATA%\SyveTor: the folder of the default config.json, and of the files kept beside it.
+    /// </summary>
+    public static string DefaultDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyveTor");
 
     /// <summary>
     /// Saves come from a debounce timer and a final save at the same time, so they run one by one.
@@ -43,10 +49,7 @@ public sealed class ConfigManager
     {
         if (configFilePath is null)
         {
-            ConfigFilePath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "SyveTor",
-                "config.json");
+            ConfigFilePath = Path.Combine(DefaultDirectory, "config.json");
         }
         else
         {

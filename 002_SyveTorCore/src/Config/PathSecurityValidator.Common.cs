@@ -16,7 +16,7 @@ public static partial class PathSecurityValidator
 
         string path = rawPath.Trim();
 
-        if (path.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || path.Contains('\0'))
+        if (path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             return PathValidationResult.Invalid("Path contains invalid characters.");
         }

@@ -49,7 +49,7 @@ public sealed partial class LicenseManager : IDisposable
             WindowsMachineFingerprintProvider.Shared,
             NullStoreLicenseProvider.Instance,
             NullOnlineActivationClient.Instance,
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyveTor"))
+            ConfigManager.DefaultDirectory)
     {
     }
 

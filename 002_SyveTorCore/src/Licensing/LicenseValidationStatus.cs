@@ -11,7 +11,6 @@ public enum LicenseValidationStatus
     SerialDeviceBindingRequired,
     SerialAlreadyActivated,
     SerialExpired,
-    Revoked,
     ActivationLimitReached,
     ActivationServiceUnavailable,
     OnlineVerificationRequired,

@@ -13,6 +13,4 @@ public sealed class UpdateManifest
     public string Sha256 { get; set; } = string.Empty;
 
     public string? InstallerArguments { get; set; }
-
-    public string? ReleaseNotes { get; set; }
 }

@@ -1,7 +1,5 @@
 // Stand-in for the Vortice.Direct2D1 package's Direct2D part: a renderer that draws nothing.
 
-using System;
-
 namespace Vortice.Direct2D1;
 
 /// <summary>Text drawing options.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the Vortice.Direct2D1 package's Direct2D part: a renderer that draws nothing.
 
-using System;
 using System.Numerics;
 using Vortice.DXGI;
 using Vortice.Mathematics;

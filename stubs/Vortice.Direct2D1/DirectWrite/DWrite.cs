@@ -1,7 +1,5 @@
 // Stand-in for the Vortice.Direct2D1 package's DirectWrite part: text layout with estimated metrics, no glyphs.
 
-using System;
-
 namespace Vortice.DirectWrite;
 
 /// <summary>DirectWrite entry points.</summary>

@@ -12,7 +12,6 @@ public sealed class IWICBitmapScaler : IWICBitmapSource
     private IWICBitmapSource? _source;
     private int _width;
     private int _height;
-    private BitmapInterpolationMode _mode;
 
     internal IWICBitmapScaler()
     {
@@ -26,7 +25,6 @@ public sealed class IWICBitmapScaler : IWICBitmapSource
         _source = source;
         _width = width;
         _height = height;
-        _mode = mode;
     }
 
     public override void GetSize(out int width, out int height)
@@ -39,12 +37,8 @@ public sealed class IWICBitmapScaler : IWICBitmapSource
     internal override Image<Rgba32> Render()
     {
         Image<Rgba32> image = SourceOrThrow().Render();
-        IResampler resampler = _mode switch
-        {
-            BitmapInterpolationMode.Fant => KnownResamplers.Box,
-            _ => KnownResamplers.Bicubic,
-        };
-        image.Mutate(context => context.Resize(_width, _height, resampler));
+        // Fant, the only mode SyveTor asks for, averages the covered pixels like a box filter.
+        image.Mutate(context => context.Resize(_width, _height, KnownResamplers.Box));
         return image;
     }
 

@@ -6,12 +6,11 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace Vortice.WIC;
 
 /// <summary>
-/// Converts to <see cref="PixelFormat.Format32bppBGRA"/> or <see cref="PixelFormat.Format32bppPBGRA"/>.
+/// Converts to <see cref="PixelFormat.Format32bppPBGRA"/>.
 /// </summary>
 public sealed class IWICFormatConverter : IWICBitmapSource
 {
     private IWICBitmapSource? _source;
-    private bool _premultiplied;
 
     internal IWICFormatConverter()
     {
@@ -26,16 +25,15 @@ public sealed class IWICFormatConverter : IWICBitmapSource
         BitmapPaletteType paletteTranslate)
     {
         ArgumentNullException.ThrowIfNull(source);
-        if (destinationFormat != PixelFormat.Format32bppPBGRA && destinationFormat != PixelFormat.Format32bppBGRA)
+        if (destinationFormat != PixelFormat.Format32bppPBGRA)
         {
-            throw new NotSupportedException("Only 32bpp BGRA and PBGRA conversions are available.");
+            throw new NotSupportedException("Only the 32bpp PBGRA conversion is available.");
         }
 
         _source = source;
-        _premultiplied = destinationFormat == PixelFormat.Format32bppPBGRA;
     }
 
-    internal override bool IsPremultiplied => _premultiplied;
+    internal override bool IsPremultiplied => true;
 
     public override void GetSize(out int width, out int height) => SourceOrThrow().GetSize(out width, out height);
 

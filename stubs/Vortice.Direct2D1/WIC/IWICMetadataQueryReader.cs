@@ -53,10 +53,7 @@ public sealed class IWICMetadataQueryReader : IDisposable
 
     private static object? ToPropVariant(object? value) => value switch
     {
-        Rational r => Pack(r),
         Rational[] rs => Array.ConvertAll(rs, Pack),
-        EncodedString s => s.Text,
-        Number n => (uint)n,
         _ => value,
     };
 

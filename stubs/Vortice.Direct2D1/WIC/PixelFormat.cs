@@ -3,11 +3,10 @@
 namespace Vortice.WIC;
 
 /// <summary>
-/// WIC pixel format GUIDs. CopyPixels writes four bytes per pixel in B, G, R, A order for both
-/// formats; the P format has its colour premultiplied by alpha.
+/// WIC pixel format GUIDs. CopyPixels writes four bytes per pixel in B, G, R, A order, with the
+/// colour premultiplied by alpha.
 /// </summary>
 public static class PixelFormat
 {
-    public static readonly Guid Format32bppBGRA = new("6fddc324-4e03-4bfe-b185-3d77768dc90f");
     public static readonly Guid Format32bppPBGRA = new("6fddc324-4e03-4bfe-b185-3d77768dc910");
 }

@@ -5,9 +5,6 @@ namespace Wpf.Ui.Controls;
 /// <summary>System backdrop material behind a window.</summary>
 public enum WindowBackdropType
 {
-    None,
-    Auto,
-    Mica,
-    Acrylic,
-    Tabbed,
+    None = 0,
+    Mica = 2,
 }

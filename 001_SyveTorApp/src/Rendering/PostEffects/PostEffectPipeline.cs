@@ -143,7 +143,7 @@ public sealed class PostEffectPipeline : IDisposable
     public int BlurHeight => _blurTargetA?.Height ?? 0;
 
     /// <summary>Size (voxels per axis) of the LUT actually bound to the GPU right now, or 0 when no
-    /// LUT is loaded (preset None, or a CustomFile preset with no valid file yet). Exposed for
+    /// LUT is loaded (preset None, or a CustomCube preset with no valid file yet). Exposed for
     /// diagnostics/tests; unrelated to <see cref="CubeLutData.Size"/> of a *freshly parsed* .cube
     /// file, which may legitimately differ from the 17 default used for built-in/style LUTs.</summary>
     public int ActiveLutSize => _loadedLutSize;
@@ -560,7 +560,7 @@ public sealed class PostEffectPipeline : IDisposable
             {
                 if (preset == ColorLutPreset.StyleRecipe)
                 {
-                    // CustomTheme but no resolvable recipe id → never fall back to an unrelated
+                    // StyleRecipe but no resolvable recipe id → never fall back to an unrelated
                     // neutral LUT silently; just record the "handled, still none" state below.
                     _loadedLutPreset = preset;
                     _loadedStylePresetId = normalizedStyleId;

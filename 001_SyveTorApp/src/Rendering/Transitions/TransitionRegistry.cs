@@ -41,8 +41,8 @@ public static class TransitionRegistry
     };
 
     /// <summary>
-    /// Candidates for RandomPro. Fade is not in this pool, so RandomPro never yields it, but the
-    /// two 3D kinds can be chosen. An entry without a descriptor would be given the Fade descriptor
+    /// Candidates for Random. CrossFade is not in this pool, so Random never yields it, but the
+    /// two 3D kinds can be chosen. An entry without a descriptor would be given the CrossFade descriptor
     /// by GetDescriptor.
     /// </summary>
     private static readonly TransitionType[] ProConcretePool =
@@ -58,7 +58,7 @@ public static class TransitionRegistry
     };
 
     /// <summary>
-    /// 26 entries: Fade at index 0, then the 25 pro entries in the same order, as
+    /// 26 entries: CrossFade at index 0, then the 25 pro entries in the same order, as
     /// ConcreteTransitions promises.
     /// </summary>
     private static readonly TransitionType[] AllConcretePool = [TransitionType.CrossFade, .. ProConcretePool];
@@ -113,7 +113,7 @@ public static class TransitionRegistry
     public static IReadOnlyList<TransitionType> ConcreteTransitions => AllConcretePool;
 
     /// <summary>
-    /// Same order as ConcreteTransitions without Fade. This is also the pool RandomPro draws from.
+    /// Same order as ConcreteTransitions without CrossFade. This is also the pool Random draws from.
     /// </summary>
     public static IReadOnlyList<TransitionType> ProConcreteTransitions => ProConcretePool;
 
@@ -138,7 +138,7 @@ public static class TransitionRegistry
         // share one across threads.
         var rng = random ?? Random.Shared;
         // Next(n) returns 0 to n-1, so the index is always in range; for example, Next(4) covers a
-        // four-way family. A value that is neither a meta type nor registered falls back to Fade
+        // four-way family. A value that is neither a meta type nor registered falls back to CrossFade
         // instead of throwing.
         return requested switch
         {
@@ -158,7 +158,7 @@ public static class TransitionRegistry
         TransitionType type,
         TransitionTuningProfile? profile = null)
     {
-        // RandomPro and any unregistered value map to Fade. The other meta types map to their Up
+        // Random and any unregistered value map to CrossFade. The other meta types map to their Up
         // variant. The indexer cannot throw, because every fallback key is registered.
         var descriptor = Descriptors.TryGetValue(type, out var found)
             ? found

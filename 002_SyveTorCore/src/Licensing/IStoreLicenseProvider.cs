@@ -1,0 +1,6 @@
+namespace SyveTor.Core.Licensing;
+
+public interface IStoreLicenseProvider
+{
+    Task<StoreLicenseProbeResult> QueryStoreLicenseAsync(CancellationToken cancellationToken = default);
+}
