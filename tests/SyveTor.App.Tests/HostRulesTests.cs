@@ -41,6 +41,7 @@ public sealed class HostRulesTests : IDisposable
     public void ShouldRunPipeline_NeedsTheSourcesOfItsMode(ScreenPhotoSourceMode mode, bool folder, bool online, bool expected)
     {
         Assert.Equal(expected, AppRuntimeHost.ShouldRunPipeline(Screen(mode, folder ? ValidFolder : null, online)));
+        Assert.Equal(expected, AppRuntimeHost.HasValidSourcesForMode(Screen(mode, folder ? ValidFolder : null, online, enabled: false)));
     }
 
     [Fact]

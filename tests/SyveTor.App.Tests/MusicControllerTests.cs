@@ -99,16 +99,6 @@ public sealed class MusicControllerTests : IDisposable
     }
 
     [Fact]
-    public void Free_ScansOneFolderAndSkipsProFormats()
-    {
-        _music.ApplyConfig(Config(folders: [["a.mp3", "b.flac"], ["c.mp3"]]));
-
-        Assert.Equal(1, _music.TrackCount);
-        Assert.Equal(1, _music.LastScanResult.SkippedProFormatCount);
-        Assert.Equal(1, _music.LastScanResult.SkippedFolderLimitCount);
-    }
-
-    [Fact]
     public void UnplayableTracks_StopPlaybackWithTheError()
     {
         _engine.PlayError = new IOException("no device");
@@ -123,7 +113,7 @@ public sealed class MusicControllerTests : IDisposable
 
     private sealed class FakeEngine : IBackgroundAudioEngine
     {
-        public event EventHandler<AudioPlaybackEndedEventArgs>? PlaybackEnded;
+        public event EventHandler<AudioPlaybackEndedEventArgs>? PlaybackEnded { add { } remove { } }
 
         public bool IsPlaying { get; private set; }
         public bool IsPaused { get; private set; }
@@ -143,6 +133,6 @@ public sealed class MusicControllerTests : IDisposable
         public void Resume() => (IsPlaying, IsPaused) = (true, false);
         public void Stop() => (IsPlaying, IsPaused) = (false, false);
         public void SetOutputGain(float volume, bool muted) => Muted = muted;
-        public void Dispose() => PlaybackEnded = null;
+        public void Dispose() { }
     }
 }

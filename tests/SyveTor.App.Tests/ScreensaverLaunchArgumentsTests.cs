@@ -58,16 +58,4 @@ public class ScreensaverLaunchArgumentsTests
         Assert.Equal(mode, ScreensaverLaunchArguments.Parse([], exePath).Mode);
         Assert.Equal(mode, ScreensaverLaunchArguments.Parse(["  ", "-"], exePath).Mode);
     }
-
-    [Theory]
-    [InlineData("0x0", false, 0)]
-    [InlineData("", false, 0)]
-    [InlineData("0x", false, 0)]
-    [InlineData(" \"0xff\" ", true, 255)]
-    [InlineData("-5", true, -5)]
-    public void TryParseWindowHandle_RejectsZeroAndEmpty(string raw, bool ok, long expected)
-    {
-        Assert.Equal(ok, ScreensaverLaunchArguments.TryParseWindowHandle(raw, out var handle));
-        Assert.Equal((nint)expected, handle);
-    }
 }

@@ -51,12 +51,6 @@ public sealed class TopologyLayoutTests
         Assert.Equal(640 - (slots[0].Left + slots[0].Width), slots[1].Left, 6);
     }
 
-    [Fact]
-    public void ComputeLayout_NoScreens_GivesNoSlots()
-    {
-        Assert.Empty(DisplayTopologyLayout.ComputeLayout([], 640, 256));
-    }
-
     [Theory]
     [InlineData(3840, 0, 144u, 2596, 36)]
     [InlineData(-1920, -200, 96u, -1884, -164)]

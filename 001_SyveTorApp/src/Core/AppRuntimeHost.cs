@@ -118,7 +118,8 @@ public sealed class AppRuntimeHost : IDisposable
         _localization = localization ?? LocalizationService.Shared;
         _themeService = themeService ?? ThemeService.Shared;
         _stateManager = stateManager ?? new AppStateManager();
-        _hotKeyManager = hotKeyManager ?? new HotKeyManager();
+        _hotKeyManager = hotKeyManager
+            ?? new HotKeyManager(HotKeyManager.CreateDefaultBindings().Concat(HotKeyManager.CreateMusicBindings()));
         _trayService = trayService ?? new TrayService(_stateManager, _localization);
         _windowsIntegration = _options.WindowsIntegration
             ?? (_options.EnableLiveUi ? WindowsIntegrationService.Shared : NullWindowsIntegrationService.Instance);
@@ -723,13 +724,12 @@ public sealed class AppRuntimeHost : IDisposable
             }
 
             _screenManager.BindToConfig(_config);
-            // This checks local folders only. The Enabled flag and online sources are not
-            // consulted, so an online-only screen returns NoValidFolders here, unlike in
-            // StartAllScreensPlayback.
+            // The sources of the screen's mode are checked as in ShouldRunPipeline; the Enabled
+            // flag is not consulted, so a screen can be played on demand while it is switched off.
             if (!_config.Screens.TryGetValue(screenKey, out var screenConfig)
-                || !HasValidPhotoFolders(screenConfig))
+                || !HasValidSourcesForMode(screenConfig))
             {
-                _logBuffer.Info($"StartScreenPlayback('{screenKey}'): skipped because no valid photo folders are configured.");
+                _logBuffer.Info($"StartScreenPlayback('{screenKey}'): skipped because no valid photo sources are configured for its mode.");
                 status = ScreenPlaybackStartStatus.NoValidFolders;
                 return;
             }
@@ -788,7 +788,7 @@ public sealed class AppRuntimeHost : IDisposable
             }
 
             // Unlike StartScreenPlayback, eligibility here goes through ShouldRunPipeline, so the
-            // Enabled flag and source mode both count.
+            // Enabled flag counts too.
             foreach (var (screen, screenConfig) in _screenManager.BindToConfig(_config))
             {
                 if (!ShouldRunPipeline(screenConfig))
@@ -1277,6 +1277,15 @@ public sealed class AppRuntimeHost : IDisposable
             return false;
         }
 
+        return HasValidSourcesForMode(screenConfig);
+    }
+
+    /// <summary>
+    /// Whether the screen has the sources its mode plays, whatever its Enabled flag.
+    /// </summary>
+    public static bool HasValidSourcesForMode(SyveTor.Core.Config.Models.ScreenConfig screenConfig)
+    {
+        ArgumentNullException.ThrowIfNull(screenConfig);
         // Any mode other than OnlineSingle or Mixed, including the local mode, needs valid folders.
         return screenConfig.SourceMode switch
         {

@@ -82,7 +82,6 @@ public sealed class UpdateCheckerService
             return UpdateCheckStatus.Failed;
         }
 
-        settings.LastCheckedUtc = DateTimeOffset.UtcNow;
         var offeredVersion = UpdateManifestValidator.FormatVersion(manifest!.Version)!;
         var isNewer = Version.Parse(offeredVersion) > Version.Parse(_currentVersion);
         var isSkipped = !manual && string.Equals(offeredVersion, settings.SkippedVersion, StringComparison.Ordinal);

@@ -13,8 +13,6 @@ public sealed class UpdateSettings
 
     public string? SkippedVersion { get; set; }
 
-    public DateTimeOffset? LastCheckedUtc { get; set; }
-
     public void Sanitize()
     {
         ManifestUrl = ManifestUrl?.Trim() ?? string.Empty;
