@@ -392,8 +392,6 @@ public sealed class BackgroundMusicController : IDisposable
                 if (_consecutiveFailures >= MaxConsecutiveFailures)
                 {
                     StopInternalLocked(ref trackToNotify, ref trackChanged, ref stateToNotify);
-                    RaiseEvents(trackChanged, trackToNotify, stateToNotify);
-                    return;
                 }
             }
             else
@@ -401,7 +399,8 @@ public sealed class BackgroundMusicController : IDisposable
                 // A clean end resets the run, so only back-to-back failures count toward the cap.
                 _consecutiveFailures = 0;
             }
-            StartNextTrackLocked(userInitiated: false, ref trackToNotify, ref trackChanged, ref stateToNotify);
+            if (_playbackState == MusicPlaybackState.Playing)
+                StartNextTrackLocked(userInitiated: false, ref trackToNotify, ref trackChanged, ref stateToNotify);
         }
         RaiseEvents(trackChanged, trackToNotify, stateToNotify);
     }
