@@ -186,13 +186,18 @@ public sealed class D3D11SlideRenderer : ISlideRenderer, IDisposable
         ThrowIfDisposed();
         ArgumentNullException.ThrowIfNull(newDevice);
 
-        ReleasePipelineResources();
-        _device = newDevice;
-        CreatePipelineResources();
-
-        if (_targetWidth > 0 && _targetHeight > 0)
+        var oldDevice = _device;
+        using (oldDevice.ContextLock.EnterScope())
+        using (newDevice.ContextLock.EnterScope())
         {
-            EnsureOffscreenTarget(_targetWidth, _targetHeight, _dpiX, _dpiY);
+            ReleasePipelineResources();
+            _device = newDevice;
+            CreatePipelineResources();
+
+            if (_targetWidth > 0 && _targetHeight > 0)
+            {
+                EnsureOffscreenTarget(_targetWidth, _targetHeight, _dpiX, _dpiY);
+            }
         }
     }
 
