@@ -59,6 +59,12 @@ public class RenderingTests
         var done = engine.Advance(TimeSpan.FromSeconds(0.6));
         Assert.Equal((SlidePlaybackPhase.Staying, true, TimeSpan.FromSeconds(3)), (done.Phase, done.TransitionCompleted, done.NextWakeDelay));
         Assert.Null(engine.PreviousLease);
+
+        // Neighbour leases that swap sides stay alive in their new slots.
+        TextureLease left = Lease("l"), right = Lease("r");
+        engine.SetAdjacentLeases(left, right);
+        engine.SetAdjacentLeases(right, left);
+        Assert.False(left.IsDisposed || right.IsDisposed);
     }
 
     [Theory]

@@ -381,12 +381,14 @@ public sealed class TransitionEngine : IDisposable
         lock (_syncLock)
         {
             ThrowIfDisposed();
-            // Only a lease that is actually replaced is disposed. Passing the same lease again
-            // keeps it alive.
-            discardedPrevious = ReferenceEquals(_adjacentPreviousLease, adjacentPrevious)
+            // Only a lease that is actually replaced is disposed. Passing the same lease again,
+            // in either slot, keeps it alive.
+            discardedPrevious = ReferenceEquals(_adjacentPreviousLease, adjacentPrevious) ||
+                ReferenceEquals(_adjacentPreviousLease, adjacentNext)
                 ? null
                 : _adjacentPreviousLease;
-            discardedNext = ReferenceEquals(_adjacentNextLease, adjacentNext)
+            discardedNext = ReferenceEquals(_adjacentNextLease, adjacentNext) ||
+                ReferenceEquals(_adjacentNextLease, adjacentPrevious)
                 ? null
                 : _adjacentNextLease;
 
