@@ -396,14 +396,16 @@ public sealed class D2DOverlay : IDisposable
 
     /// <summary>
     /// Lock order is the device context lock first and then _stateLock, as CreateDeviceResources
-    /// takes them. That is why device resources are released under _stateLock, but rebuilt only
-    /// after that lock is let go. Between the two steps _textBrush is null, so Render skips frames.
+    /// takes them. That is why device resources are released under the old device's context lock
+    /// and _stateLock, so no frame still draws with them, but rebuilt only after both are let go.
+    /// Between the two steps _textBrush is null, so Render skips frames.
     /// </summary>
     public void Reset(D3D11Device newDevice)
     {
         ThrowIfDisposed();
         ArgumentNullException.ThrowIfNull(newDevice);
 
+        using (_device.ContextLock.EnterScope())
         lock (_stateLock)
         {
             ThrowIfDisposed();
