@@ -170,7 +170,7 @@ public sealed class AppRuntimeHost : IDisposable
         _userStyleStore = _options.UserStyleStore ?? UserStyleStore.Default;
         _userStyleStore.StylesChanged += OnUserStylesChanged;
 
-        // App-level diagnostic ring buffer (diagnostic-export): a null injection creates a
+        // App-level diagnostic ring buffer: a null injection creates a
         // default one and takes ownership; a provided buffer is used as-is and not owned.
         if (_options.LogBuffer is not null)
         {
@@ -291,7 +291,7 @@ public sealed class AppRuntimeHost : IDisposable
     public UserStyleStore UserStyleStore => _userStyleStore;
 
     /// <summary>Runtime log ring buffer backing diagnostic bundle export (never
-    /// persisted to the user config; diagnostic-export).</summary>
+    /// persisted to the user config).</summary>
     public DiagnosticLogBuffer LogBuffer => _logBuffer;
 
     /// <summary>Captured launch mode for the runtime instance.</summary>

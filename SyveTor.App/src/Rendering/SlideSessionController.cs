@@ -309,7 +309,7 @@ public sealed class SlideSessionController : IDisposable
     }
 
     /// <summary>
-    /// 切换 OSD EXIF 贴层可见性并刷新渲染（F6-#1）。
+    /// 切换 OSD EXIF 贴层可见性并刷新渲染。
     /// </summary>
     public bool ToggleExifOverlay()
     {

@@ -51,7 +51,7 @@ public sealed class LocalFolderProvider : IPhotoProvider
     /// - Channel writer is completed, signaling consumer that no more batches will arrive.
     /// - Producer task finishes cleanly without leaking.
     /// 
-    /// SINGLE REVIEWER PERSPECTIVE:
+    /// Thread safety:
     /// 1. One consumer thread reads from channel sequentially — no concurrent access.
     /// 2. Producer is a single ephemeral ThreadPool task — no parallel scanning.
     /// 3. Each batch is an immutable PhotoScanBatch record — safe to hand across thread boundaries.

@@ -14,6 +14,6 @@ public enum ExifEntranceEffect
     /// <summary>先模糊后清晰，与照片入场节奏一致。</summary>
     BlurReveal = 1,
 
-    /// <summary>Pro 解码揭示：保持 Frosted Glass 不变，将参数文稿从模糊逐步显形为清晰文字（model-b 表现层）。</summary>
+    /// <summary>Pro 解码揭示：保持 Frosted Glass 不变，将参数文稿从模糊逐步显形为清晰文字。</summary>
     DecodeReveal = 2,
 }

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SyveTor.Core.Config.Models;
 
-/// <summary>幻灯片画廊的展示形式（U.6 对标 Rondo 3D）。</summary>
+/// <summary>幻灯片画廊的展示形式（对标 Rondo 3D）。</summary>
 [JsonConverter(typeof(JsonStringEnumConverter<GalleryDisplayMode>))]
 public enum GalleryDisplayMode
 {

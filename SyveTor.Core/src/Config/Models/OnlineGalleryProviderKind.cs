@@ -13,19 +13,19 @@ public enum OnlineGalleryProviderKind
     Wallhaven = 1,
     Civitai = 2,
 
-    /// <summary>Community Safebooru anime booru (WL.1).</summary>
+    /// <summary>Community Safebooru anime booru.</summary>
     Safebooru = 3,
 
-    /// <summary>Global realistic stock photos (WL.2, needs API key).</summary>
+    /// <summary>Global realistic stock photos (needs API key).</summary>
     Unsplash = 4,
 
-    /// <summary>Global realistic + anime stock photos / illustrations (WL.2, needs API key).</summary>
+    /// <summary>Global realistic + anime stock photos / illustrations (needs API key).</summary>
     Pexels = 5,
 
-    /// <summary>Metropolitan Museum of Art open-access oil paintings (WL.6, no auth).</summary>
+    /// <summary>Metropolitan Museum of Art open-access oil paintings (no auth).</summary>
     MetropolitanMuseum = 6,
 
-    /// <summary>Cleveland Museum of Art open-access paintings (WL.6, no auth).</summary>
+    /// <summary>Cleveland Museum of Art open-access paintings (no auth).</summary>
     ClevelandMuseumOfArt = 7,
 
     /// <summary>Retired providers, kept so saved names still load; Sanitize maps them to MetropolitanMuseum.</summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SyveTor.Core.Config.Models;
 
 /// <summary>
-/// 图片方向匹配策略（U.17-lite）。
+/// 图片方向匹配策略。
 /// <list type="bullet">
 ///   <item><description><see cref="AutoMatch"/>：屏幕为横向(宽≥高)时只选横向（宽≥高）
 ///     图片，竖屏(高&gt;宽)时只选竖向（高&gt;宽）图片，类似 Rondo 智能匹配；若无对应方向

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SyveTor.Core.Config.Models;
 
-/// <summary>定格期的缩放模式。U.17 新增：与 <see cref="KenBurnsMotionMode"/>（运镜方向）正交组合。</summary>
+/// <summary>定格期的缩放模式。与 <see cref="KenBurnsMotionMode"/>（运镜方向）正交组合。</summary>
 [JsonConverter(typeof(JsonStringEnumConverter<ScaleMode>))]
 public enum ScaleMode
 {

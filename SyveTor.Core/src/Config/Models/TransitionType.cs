@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SyveTor.Core.Config.Models;
 
 /// <summary>
-/// 转场效果枚举（F.1 扩充）。所有转场单向推/擦，斯塔克/Rondo 主流做法。
+/// 转场效果枚举。所有转场单向推/擦，斯塔克/Rondo 主流做法。
 /// 选取顺序在 UI 呈现上对称（PushUp/Down/Left/Right 即对标 Rondo 四方向）。
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<TransitionType>))]
