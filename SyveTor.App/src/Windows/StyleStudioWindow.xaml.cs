@@ -4,7 +4,7 @@ using SyveTor.App.Services;
 using SyveTor.App.ViewModels;
 using Wpf.Ui.Controls;
 
-using CommonFileDialog    = Microsoft.Win32.OpenFileDialog;
+using OpenFileDialog      = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog      = Microsoft.Win32.SaveFileDialog;
 
 namespace SyveTor.App.Windows;
@@ -39,7 +39,7 @@ public partial class StyleStudioWindow : FluentWindow
 
     private void OnLoadPhotoClick(object sender, RoutedEventArgs e)
     {
-        var dialog = new CommonFileDialog
+        var dialog = new OpenFileDialog
         {
             Title = _viewModel.Localization.GetString("Loc.StyleStudio.LoadPhoto"),
             Filter = "Images (*.jpg;*.jpeg;*.png;*.bmp;*.webp;*.tif;*.tiff)|*.jpg;*.jpeg;*.png;*.bmp;*.webp;*.tif;*.tiff|All Files (*.*)|*.*",
@@ -94,7 +94,7 @@ public partial class StyleStudioWindow : FluentWindow
             return;
         }
 
-        var dialog = new CommonFileDialog
+        var dialog = new OpenFileDialog
         {
             Title = _viewModel.Localization.GetString("Loc.Config.Effects.ImportStyleJson"),
             Filter = "SyveTor Style (*.lfstyle.json;*.json)|*.lfstyle.json;*.json|All Files (*.*)|*.*",

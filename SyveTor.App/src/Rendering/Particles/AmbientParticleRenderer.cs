@@ -9,7 +9,6 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using VDBuffer = Vortice.Direct3D11.ID3D11Buffer;
 
 namespace SyveTor.App.Rendering.Particles;
 
@@ -32,10 +31,10 @@ public sealed class AmbientParticleRenderer : IDisposable
     private ID3D11VertexShader? _vertexShader;
     private ID3D11PixelShader? _pixelShader;
     private ID3D11InputLayout? _inputLayout;
-    private VDBuffer? _quadVertexBuffer;
-    private VDBuffer? _quadIndexBuffer;
-    private VDBuffer? _instanceBuffer;
-    private VDBuffer? _constantBuffer;
+    private ID3D11Buffer? _quadVertexBuffer;
+    private ID3D11Buffer? _quadIndexBuffer;
+    private ID3D11Buffer? _instanceBuffer;
+    private ID3D11Buffer? _constantBuffer;
     private ID3D11RasterizerState? _rasterizerState;
     private ID3D11DepthStencilState? _depthDisabledState;
     private ID3D11BlendState? _alphaBlendState;
@@ -45,7 +44,7 @@ public sealed class AmbientParticleRenderer : IDisposable
     /// Per-instance scratch shared by every frame, so calls on one renderer must not overlap.
     /// </summary>
     private readonly byte[] _instanceByteScratch = new byte[MaxParticles * Marshal.SizeOf<ParticleInstance>()];
-    private readonly VDBuffer[] _vertexBuffersScratch = new VDBuffer[2];
+    private readonly ID3D11Buffer[] _vertexBuffersScratch = new ID3D11Buffer[2];
     /// <summary>
     /// Strides are 8 bytes for a corner and 32 bytes for an instance. They must match the buffers
     /// bound in slots 0 and 1.
