@@ -187,10 +187,10 @@ public sealed class AudioFolderScanner
                 // the scan.
                 try
                 {
-                    var information = File.GetAttributes(subDir);
+                    var attributes = File.GetAttributes(subDir);
                     // Symlinks and junctions are not followed, which prevents cycles and scanning
                     // outside the root.
-                    if ((information & FileAttributes.ReparsePoint) != 0)
+                    if ((attributes & FileAttributes.ReparsePoint) != 0)
                     {
                         continue;
                     }

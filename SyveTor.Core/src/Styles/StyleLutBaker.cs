@@ -295,7 +295,7 @@ public static class StyleLutBaker
 
         // Hue and luminance shifts fade in with saturation. Sat 0.1 gives 0.35, and full effect
         // starts at about 0.286.
-        float debluaImmunity = Math.Clamp(sat * 3.5f, 0f, 1f);
+        float saturationWeight = Math.Clamp(sat * 3.5f, 0f, 1f);
 
         Span<float> hueShifts = [hsl.Red.HueShift, hsl.Orange.HueShift, hsl.Yellow.HueShift, hsl.Green.HueShift, hsl.Cyan.HueShift, hsl.Blue.HueShift, hsl.Magenta.HueShift];
         Span<float> satAdj = [hsl.Red.Saturation, hsl.Orange.Saturation, hsl.Yellow.Saturation, hsl.Green.Saturation, hsl.Cyan.Saturation, hsl.Blue.Saturation, hsl.Magenta.Saturation];
@@ -321,17 +321,17 @@ public static class StyleLutBaker
         }
 
         // The % operator keeps the sign of a negative hue, so the result is wrapped below.
-        float outHue = (hue + (accHue * debluaImmunity)) % 360f;
+        float outHue = (hue + (accHue * saturationWeight)) % 360f;
         if (outHue < 0f)
         {
             outHue += 360f;
         }
 
         float outSat = Clamp01(sat * (1f + accSat));
-        float litShift = accLum * debluaImmunity * 0.35f;
+        float litShift = accLum * saturationWeight * 0.35f;
         // This is 0 at lum 0 or 1 and 1 at 0.5, so pure black and white are never shifted.
-        float edgeHeal = 1f - MathF.Abs((2f * lum) - 1f);
-        float outLum = Clamp01(lum + (litShift * edgeHeal));
+        float midtoneWeight = 1f - MathF.Abs((2f * lum) - 1f);
+        float outLum = Clamp01(lum + (litShift * midtoneWeight));
 
         return HslToRgb(outHue, outSat, outLum);
     }

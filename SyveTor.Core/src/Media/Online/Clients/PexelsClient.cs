@@ -45,8 +45,8 @@ public sealed class PexelsClient(HttpClient httpClient) : IOnlinePhotoSourceClie
         // orientation other than Portrait asks for landscape.
         if (!string.IsNullOrWhiteSpace(query.Query) && query.OrientationMatch == OrientationMatchMode.AutoMatch)
         {
-            var o = query.MonitorOrientation == Display.DisplayOrientation.Portrait ? "portrait" : "landscape";
-            url += "&orientation=" + o;
+            var orientation = query.MonitorOrientation == Display.DisplayOrientation.Portrait ? "portrait" : "landscape";
+            url += "&orientation=" + orientation;
         }
 
         using var request = CreateAuthorizedRequest(url, apiKey);
