@@ -211,7 +211,7 @@ public sealed class BackgroundMusicController : IDisposable
         AudioTrack? trackToNotify = null;
         var trackChanged = false;
         MusicPlaybackState? stateToNotify = null;
-        bool shouldStart;
+        bool isPlaying;
 
         lock (_sync)
         {
@@ -229,10 +229,10 @@ public sealed class BackgroundMusicController : IDisposable
             else StartNextTrackLocked(userInitiated: true, ref trackToNotify, ref trackChanged, ref stateToNotify);
             // This reports the state actually reached, because starting a track can fail and end
             // in Stopped.
-            shouldStart = _playbackState == MusicPlaybackState.Playing;
+            isPlaying = _playbackState == MusicPlaybackState.Playing;
         }
         RaiseEvents(trackChanged, trackToNotify, stateToNotify);
-        return shouldStart;
+        return isPlaying;
     }
 
     public void Pause()
@@ -422,10 +422,10 @@ public sealed class BackgroundMusicController : IDisposable
         // The Pause behaviour pauses, so the same track resumes when screensaver mode ends.
         // The Mute behaviour is applied through gain instead, in
         // ShouldForceMuteForScreensaverLocked.
-        var stopMusic = _isScreensaverMode &&
+        var pauseForScreensaver = _isScreensaverMode &&
                         _licenseManager.ResolveEffectiveMusicScreensaverBehavior(_config.ScreensaverBehavior) ==
                         MusicScreensaverBehavior.Pause;
-        if (_allScreensPaused || stopMusic || _manualPauseOverride)
+        if (_allScreensPaused || pauseForScreensaver || _manualPauseOverride)
         {
             if (_playbackState == MusicPlaybackState.Playing)
             {
@@ -486,8 +486,8 @@ public sealed class BackgroundMusicController : IDisposable
             try
             {
                 var crossfade = _licenseManager.ResolveEffectiveMusicCrossfadeSeconds(_config.CrossfadeSeconds);
-                var forceMute = _config.Muted || ShouldForceMuteForScreensaverLocked();
-                _engine.Play(candidate, _config.Volume, forceMute, crossfade);
+                var muted = _config.Muted || ShouldForceMuteForScreensaverLocked();
+                _engine.Play(candidate, _config.Volume, muted, crossfade);
                 _consecutiveFailures = 0;
                 _lastErrorMessage = null;
                 var metadata = _metadataReader(candidate);

@@ -620,14 +620,12 @@ public sealed class D2DOverlay : IDisposable
         // off by DrawTextOptions.Clip.
         float badgeWidth = MathF.Min(targetWidth - margin * 2f, MathF.Ceiling(textWidth) + paddingX * 2f);
         float badgeHeight = MathF.Ceiling(textHeight) + paddingY * 2f;
-        float left = margin;
-        // This value is the gap below the badge, not its top edge. The badge sits at the
-        // bottom-left, 6 px higher when the progress bar is drawn. At 1080 px high, margin 24 and
-        // badge height 60, it gives 1080 − 30 − 60 = 990. A badge taller than the target is pinned
-        // to the top margin.
-        float top = margin + (reserveBottomBarSpace ? 6f : 0f);
-        float badgeLeft = left;
-        float badgeTop = MathF.Max(margin, targetHeight - top - badgeHeight);
+        // The badge sits at the bottom-left, 6 px higher when the progress bar is drawn. At 1080 px
+        // high, margin 24 and badge height 60, it gives 1080 − 30 − 60 = 990. A badge taller than
+        // the target is pinned to the top margin.
+        float bottomGap = margin + (reserveBottomBarSpace ? 6f : 0f);
+        float badgeLeft = margin;
+        float badgeTop = MathF.Max(margin, targetHeight - bottomGap - badgeHeight);
         var badgeRect = new RectangleF(badgeLeft, badgeTop, badgeWidth, badgeHeight);
         var badge = new RoundedRectangle(badgeRect, cornerRadius, cornerRadius);
         float fade = EaseOutCubic(entranceProgress);
@@ -707,7 +705,7 @@ public sealed class D2DOverlay : IDisposable
         // The 1 px down-right shadow text is drawn first, so the main text sits on top of it.
         var shadowOrigin = new Vector2(originPx.X + 1f, originPx.Y + 1f);
 
-        // FadeDecode widens a clip from left to right with the eased progress. For text 300 px
+        // DecodeReveal widens a clip from left to right with the eased progress. For text 300 px
         // wide at fade 0.5, the clip is 150 px. The extra 2 px of clip height keeps the 1 px text
         // shadow from being cut off.
         if (animateEntrance && entranceEffect == ExifEntranceEffect.DecodeReveal)
@@ -925,10 +923,10 @@ public sealed class D2DOverlay : IDisposable
         float margin = MathF.Round(BaseMarginPx * safeDpiScale);
         float availableWidth = targetWidth - margin * 2f;
         float availableHeight = targetHeight - margin - (reserveBottomBarSpace ? 6f : 0f);
-        float horizontalSpace = availableHeight - margin;
+        float usableHeight = availableHeight - margin;
         // An empty box is returned when the margins leave no room. The caller skips anything under
         // 1 px.
-        if (availableWidth <= 0f || horizontalSpace <= 0f)
+        if (availableWidth <= 0f || usableHeight <= 0f)
         {
             return (0f, 0f, 0f, 0f);
         }
@@ -947,7 +945,7 @@ public sealed class D2DOverlay : IDisposable
             MathF.Min(maxWidth / pixelWidth, maxHeight / pixelHeight));
         scale = MathF.Min(
             scale,
-            MathF.Min(availableWidth / pixelWidth, horizontalSpace / pixelHeight));
+            MathF.Min(availableWidth / pixelWidth, usableHeight / pixelHeight));
         if (!float.IsFinite(scale) || scale <= 0f)
         {
             return (0f, 0f, 0f, 0f);
@@ -969,8 +967,8 @@ public sealed class D2DOverlay : IDisposable
             WatermarkPosition.TopLeft or WatermarkPosition.TopCenter or WatermarkPosition.TopRight =>
                 margin,
             WatermarkPosition.MiddleLeft or WatermarkPosition.Center or WatermarkPosition.MiddleRight =>
-                margin + (horizontalSpace - height) * 0.5f,
-            _ => margin + horizontalSpace - height
+                margin + (usableHeight - height) * 0.5f,
+            _ => margin + usableHeight - height
         };
 
         return (left, top, width, height);
@@ -1704,10 +1702,10 @@ public sealed class D2DOverlay : IDisposable
         {
             try
             {
-                string? token = onlineAttributionLookup(metadata.FilePath);
-                if (!string.IsNullOrWhiteSpace(token))
+                string? attribution = onlineAttributionLookup(metadata.FilePath);
+                if (!string.IsNullOrWhiteSpace(attribution))
                 {
-                    return token.Trim();
+                    return attribution.Trim();
                 }
             }
             catch

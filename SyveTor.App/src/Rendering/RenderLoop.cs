@@ -38,7 +38,7 @@ public readonly record struct RenderTickOutcome(RenderScheduleMode Mode, TimeSpa
 
 public sealed class RenderLoop : IDisposable
 {
-    private static readonly TimeSpan DefaultOccludedFallbackInterval = TimeSpan.FromMilliseconds(16);
+    private static readonly TimeSpan ErrorRetryInterval = TimeSpan.FromMilliseconds(16);
 
     private readonly Func<RenderTickContext, RenderTickOutcome> _tickCallback;
     private readonly string _threadName;
@@ -238,7 +238,7 @@ public sealed class RenderLoop : IDisposable
                     UnhandledError?.Invoke(this, exception);
                     // A throwing callback is retried after 16 ms, so repeated failures do not spin
                     // the thread.
-                    outcome = RenderTickOutcome.WaitFor(DefaultOccludedFallbackInterval);
+                    outcome = RenderTickOutcome.WaitFor(ErrorRetryInterval);
                 }
 
                 if (outcome.DidRenderFrame)

@@ -243,21 +243,21 @@ public sealed class TextureCache : IDisposable
             List<CacheEntry>? toDispose = null;
             // True whenever the freshly uploaded texture is not stored in the cache; the finally
             // block then releases those GPU resources so they are not left unowned.
-            bool uploadLeaked = false;
+            bool discardUpload = false;
             try
             {
                 using Lock.Scope _ = _syncLock.EnterScope();
-                // Checked without throwing first so uploadLeaked is set before the exception
+                // Checked without throwing first so discardUpload is set before the exception
                 // leaves the lock.
                 if (IsDisposed)
                 {
-                    uploadLeaked = true;
+                    discardUpload = true;
                     throw new ObjectDisposedException(nameof(TextureCache));
                 }
 
                 if (_isDeviceLost || _deviceGeneration != generation)
                 {
-                    uploadLeaked = true;
+                    discardUpload = true;
                     throw new InvalidOperationException(
                         "The D3D11 device was lost or reset while uploading the texture.");
                 }
@@ -265,7 +265,7 @@ public sealed class TextureCache : IDisposable
                 // Another thread raced us to the upload and stored the entry first.
                 if (_entries.TryGetValue(normalized, out LinkedListNode<CacheEntry>? existingNode))
                 {
-                    uploadLeaked = true;
+                    discardUpload = true;
                     PromoteToMruLocked(existingNode);
                     existingNode.Value.ActiveLeaseCount++;
                     _hitCount++;
@@ -296,7 +296,7 @@ public sealed class TextureCache : IDisposable
             }
             finally
             {
-                if (uploadLeaked)
+                if (discardUpload)
                 {
                     srv.Dispose();
                     texture.Dispose();

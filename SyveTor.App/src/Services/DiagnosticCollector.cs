@@ -446,12 +446,12 @@ public sealed class DiagnosticCollector
     {
         // ReadWrite sharing lets this open log files that a logger still holds open for writing.
         using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var start = stream.Length;
+        var length = stream.Length;
         // When trimming, reading starts at an arbitrary byte. The first line of the tail can begin
         // mid-line or mid-character, and no byte-order mark is seen there.
-        if (start > maxBytes)
+        if (length > maxBytes)
         {
-            stream.Seek(start - maxBytes, SeekOrigin.Begin);
+            stream.Seek(length - maxBytes, SeekOrigin.Begin);
         }
 
         using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);

@@ -27,10 +27,10 @@ public static class PreviewPhotoSequence
         ArgumentNullException.ThrowIfNull(localProvider);
         ArgumentNullException.ThrowIfNull(options);
 
-        IReadOnlyList<PhotoItem> paths;
+        IReadOnlyList<PhotoItem> photos;
         try
         {
-            paths = await configuredProvider.ScanAllAsync(options, cancellationToken).ConfigureAwait(false);
+            photos = await configuredProvider.ScanAllAsync(options, cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -40,14 +40,14 @@ public static class PreviewPhotoSequence
         }
         catch
         {
-            paths = Array.Empty<PhotoItem>();
+            photos = Array.Empty<PhotoItem>();
         }
 
         // After only-unanswered online attempts, cached online photos are filtered out. On their
         // own they cannot count as a non-empty scan and suppress the local fallback.
         if ((options.OnlineFetchObservation?.HasOnlyUnansweredAttempts ?? false) && isCachedOnlinePhoto is not null)
         {
-            paths = paths.Where(photo => !isCachedOnlinePhoto(photo)).ToArray();
+            photos = photos.Where(photo => !isCachedOnlinePhoto(photo)).ToArray();
         }
 
         var hasLocalFolders = options.Folders.Any(folder =>
@@ -55,9 +55,9 @@ public static class PreviewPhotoSequence
 
         // Fallback is skipped when there are results, the mode is already LocalOnly, or no enabled
         // folder has a path.
-        if (paths.Count > 0 || options.SourceMode == ScreenPhotoSourceMode.LocalOnly || !hasLocalFolders)
+        if (photos.Count > 0 || options.SourceMode == ScreenPhotoSourceMode.LocalOnly || !hasLocalFolders)
         {
-            return paths;
+            return photos;
         }
 
         try

@@ -666,9 +666,9 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // Reached when no id is stored or the id resolves nowhere. The legacy preset mapping
             // is the last step before a neutral preview.
-            var legacyGuidelineId = BuiltInStyleCatalog.ResolveLegacyPresetId(postEffects.LutPreset);
-            return !string.IsNullOrWhiteSpace(legacyGuidelineId)
-                   && BuiltInStyleCatalog.TryGetById(legacyGuidelineId, out var recipe)
+            var legacyStyleId = BuiltInStyleCatalog.ResolveLegacyPresetId(postEffects.LutPreset);
+            return !string.IsNullOrWhiteSpace(legacyStyleId)
+                   && BuiltInStyleCatalog.TryGetById(legacyStyleId, out var recipe)
                 ? recipe
                 : null;
         }

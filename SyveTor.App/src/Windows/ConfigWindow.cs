@@ -556,9 +556,9 @@ public sealed partial class ConfigWindow : FluentWindow
 
     private void OnRemoveExcludedFolderClick(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement { Tag: string pattern })
+        if (sender is FrameworkElement { Tag: string folderPath })
         {
-            _viewModel.RemoveExcludedFolder(pattern);
+            _viewModel.RemoveExcludedFolder(folderPath);
         }
     }
 

@@ -204,12 +204,12 @@ public sealed class AmbientParticleRenderer : IDisposable
             return 0;
         }
 
-        if (explicitCount is { } explicitCount2)
+        if (explicitCount is { } requestedCount)
         {
             // An explicit count wins over density and is never below 6, even when 0 is asked for.
             // Every mode's maximum is at most 1500, which stays within MaxParticles and the
             // blueprint table.
-            return Math.Clamp(explicitCount2, 6, maxForMode);
+            return Math.Clamp(requestedCount, 6, maxForMode);
         }
 
         var clampedDensity = Math.Clamp(density, 0.1f, 1f);

@@ -138,18 +138,18 @@ public static class StylePreviewRenderer
                     g = Lerp(0.18f, 0.07f, t) + glare * 0.03f;
                     b = Lerp(0.14f, 0.06f, t) + glare * 0.02f;
 
-                    float p = MathF.Exp(-(((u - 0.16f) * (u - 0.16f)) * 180f + ((v - 0.89f) * (v - 0.89f)) * 420f));
-                    float l = MathF.Exp(-(((u - 0.30f) * (u - 0.30f)) * 190f + ((v - 0.90f) * (v - 0.90f)) * 420f));
-                    float a = MathF.Exp(-(((u - 0.44f) * (u - 0.44f)) * 190f + ((v - 0.89f) * (v - 0.89f)) * 420f));
-                    r = Lerp(r, 0.84f, p * 0.88f);
-                    g = Lerp(g, 0.18f, p * 0.88f);
-                    b = Lerp(b, 0.22f, p * 0.88f);
-                    r = Lerp(r, 0.91f, l * 0.88f);
-                    g = Lerp(g, 0.56f, l * 0.88f);
-                    b = Lerp(b, 0.32f, l * 0.88f);
-                    r = Lerp(r, 0.78f, a * 0.85f);
-                    g = Lerp(g, 0.26f, a * 0.85f);
-                    b = Lerp(b, 0.64f, a * 0.85f);
+                    float redSpot = MathF.Exp(-(((u - 0.16f) * (u - 0.16f)) * 180f + ((v - 0.89f) * (v - 0.89f)) * 420f));
+                    float orangeSpot = MathF.Exp(-(((u - 0.30f) * (u - 0.30f)) * 190f + ((v - 0.90f) * (v - 0.90f)) * 420f));
+                    float magentaSpot = MathF.Exp(-(((u - 0.44f) * (u - 0.44f)) * 190f + ((v - 0.89f) * (v - 0.89f)) * 420f));
+                    r = Lerp(r, 0.84f, redSpot * 0.88f);
+                    g = Lerp(g, 0.18f, redSpot * 0.88f);
+                    b = Lerp(b, 0.22f, redSpot * 0.88f);
+                    r = Lerp(r, 0.91f, orangeSpot * 0.88f);
+                    g = Lerp(g, 0.56f, orangeSpot * 0.88f);
+                    b = Lerp(b, 0.32f, orangeSpot * 0.88f);
+                    r = Lerp(r, 0.78f, magentaSpot * 0.85f);
+                    g = Lerp(g, 0.26f, magentaSpot * 0.85f);
+                    b = Lerp(b, 0.64f, magentaSpot * 0.85f);
                 }
 
                 // Miniature color card in the right lower ground plane.

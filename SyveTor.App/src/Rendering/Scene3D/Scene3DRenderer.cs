@@ -262,9 +262,9 @@ public sealed class Scene3DRenderer : IDisposable
         Matrix4x4 camVp = CreateCameraViewProjection(new Vector3(0f, 0f, -camDist), Vector3.Zero, aspect);
 
         // At camDist the 60° frustum is 2 units tall at z = 0, so a 2·aspect by 2 card fills the
-        // target exactly. spinZ is used as the Y scale.
-        float spinXY = 2f * aspect;
-        float spinZ = 2f;
+        // target exactly.
+        float cardWidth = 2f * aspect;
+        float cardHeight = 2f;
 
         // Lighting
         float previousBrightness = 0.58f + 0.42f * MathF.Max(0f, MathF.Cos(angle));
@@ -272,7 +272,7 @@ public sealed class Scene3DRenderer : IDisposable
         // current brightens from 0.58 to 1 over the second.
         float currentBrightness = 0.58f + 0.42f * MathF.Max(0f, MathF.Cos(angle + MathF.PI));
 
-        Matrix4x4 spinTransform = Matrix4x4.CreateScale(spinXY, spinZ, 1f);
+        Matrix4x4 cardScale = Matrix4x4.CreateScale(cardWidth, cardHeight, 1f);
         Matrix4x4 pivotTransform = Matrix4x4.CreateTranslation(0f, 0f, airyLift);
 
         context.RSSetState(_cullBackRasterizer);
@@ -281,7 +281,7 @@ public sealed class Scene3DRenderer : IDisposable
 
         if (frame.PreviousTexture != null && IsUsable(frame.PreviousTexture))
         {
-            Matrix4x4 world = spinTransform * Matrix4x4.CreateRotationY(angle) * pivotTransform;
+            Matrix4x4 world = cardScale * Matrix4x4.CreateRotationY(angle) * pivotTransform;
             DrawCardLocked(
                 context,
                 frame.PreviousTexture,
@@ -298,7 +298,7 @@ public sealed class Scene3DRenderer : IDisposable
 
         if (frame.CurrentTexture != null && IsUsable(frame.CurrentTexture))
         {
-            Matrix4x4 world = spinTransform * Matrix4x4.CreateRotationY(angle + MathF.PI) * pivotTransform;
+            Matrix4x4 world = cardScale * Matrix4x4.CreateRotationY(angle + MathF.PI) * pivotTransform;
             DrawCardLocked(
                 context,
                 frame.CurrentTexture,
@@ -555,8 +555,8 @@ public sealed class Scene3DRenderer : IDisposable
 
         float cardHeight = 0.68f;
         float cardWidth = cardHeight * Math.Clamp(aspect * 0.88f, 1.15f, 1.65f);
-        float colunm = cardWidth * 1.10f;
-        float row = cardHeight * 1.12f;
+        float columnSpacing = cardWidth * 1.10f;
+        float rowSpacing = cardHeight * 1.12f;
         Color4 fallback = new(0.10f, 0.12f, 0.16f, 1.0f);
 
         context.RSSetState(_cullBackRasterizer);
@@ -573,11 +573,11 @@ public sealed class Scene3DRenderer : IDisposable
 
         TextureLease?[] wallPool = _wallPoolScratch;
         int poolIndex = 0;
-        for (int row_ = -1; row_ <= 1; row_++)
+        for (int row = -1; row <= 1; row++)
         {
             for (int col = -1; col <= 1; col++)
             {
-                if (row_ == 0 && col == 0)
+                if (row == 0 && col == 0)
                 {
                     continue;
                 }
@@ -586,20 +586,20 @@ public sealed class Scene3DRenderer : IDisposable
                 // used twice, in ring order.
                 TextureLease? texture = PickWallTexture(wallPool, poolIndex);
                 poolIndex++;
-                float x = col * colunm;
-                // row_ = -1 is the top row, since y grows upward.
-                float y = -row_ * row;
+                float x = col * columnSpacing;
+                // row = -1 is the top row, since y grows upward.
+                float y = -row * rowSpacing;
                 // Edge neighbours are pushed 0.06 farther back, and corners 0.12.
-                float zLift = 0.06f * (MathF.Abs(col) + MathF.Abs(row_));
+                float zLift = 0.06f * (MathF.Abs(col) + MathF.Abs(row));
 
-                Matrix4x4 neighbors = Matrix4x4.CreateScale(cardWidth, cardHeight, 1f)
+                Matrix4x4 neighborWorld = Matrix4x4.CreateScale(cardWidth, cardHeight, 1f)
                                     * Matrix4x4.CreateTranslation(x, y, zLift)
                                     * wallRoot;
 
                 DrawCardLocked(
                     context,
                     texture,
-                    neighbors * camVp,
+                    neighborWorld * camVp,
                     ComputeCardUvTransform(texture, cardWidth, cardHeight, frame.ScaleMode),
                     brightness: texture != null ? 0.52f : 0.75f,
                     opacity: 1.0f,
@@ -624,7 +624,7 @@ public sealed class Scene3DRenderer : IDisposable
             // Previous slides left by 0.72 column, recedes from z -0.36 to -0.02, shrinks to 72%
             // and dims to 0.55. Current mirrors this, coming in from the right to z -0.38 at full
             // size and brightness.
-            float prevX = -colunm * 0.72f * progress;
+            float prevX = -columnSpacing * 0.72f * progress;
             float prevZ = -0.36f + 0.34f * progress;
             float prevFocus = 1f - 0.28f * progress;
             float prevBrightness = 1f - 0.45f * progress;
@@ -646,7 +646,7 @@ public sealed class Scene3DRenderer : IDisposable
                 reflectionPower: 1f,
                 fallbackColor: frame.ClearColor);
 
-            float curX = colunm * 0.72f * (1f - progress);
+            float curX = columnSpacing * 0.72f * (1f - progress);
             float curZ = -0.02f - 0.36f * progress;
             float curFocus = 0.72f + 0.28f * progress;
             float curBrightness = 0.58f + 0.42f * progress;
