@@ -1640,8 +1640,7 @@ public sealed class AppRuntimeHost : IDisposable
         }
 
         // The mute state is written only to the in-memory config and is not saved here.
-        var muted = _musicController.ToggleMute();
-        _config.Global.Music.Muted = muted;
+        _config.Global.Music.Muted = _musicController.ToggleMute();
     }
 
     private void OnMusicNextTrackRequested(object? sender, EventArgs e)

@@ -843,7 +843,6 @@ public sealed class TransitionEngine : IDisposable
             return profile;
         }
 
-        TransitionType normalized = concreteType;
         double? duration = ScreenConfig.HasLegacyTransitionDurationOverride(_options.TransitionDurationSeconds)
             ? _options.TransitionDurationSeconds
             : null;
@@ -851,7 +850,7 @@ public sealed class TransitionEngine : IDisposable
         EasingType? easing = _options.EasingType == EasingType.OutCubic
             ? null
             : _options.EasingType;
-        return TransitionTuningProfile.CreateRecommended(normalized, duration, easing);
+        return TransitionTuningProfile.CreateRecommended(concreteType, duration, easing);
     }
 
     private static double ClampTransitionDuration(double seconds)

@@ -753,9 +753,9 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                 : ScreenConfig.CreateDefaultTransitionProfiles(
                     ScreenConfig.HasLegacyTransitionDurationOverride(_selectedScreenConfig.TransitionDurationSeconds)
                         ? _selectedScreenConfig.TransitionDurationSeconds
-                        : (double?)null,
+                        : null,
                     _selectedScreenConfig.EasingType == EasingType.OutCubic
-                        ? (EasingType?)null
+                        ? null
                         : _selectedScreenConfig.EasingType);
             // Null stored entries become a new default profile, so consumers never see a null
             // value.
@@ -786,8 +786,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     {
         get
         {
-            var v = SelectedTransitionType;
-            return v is TransitionType.WipeLeft or TransitionType.WipeRight or TransitionType.WipeUp or TransitionType.WipeDown;
+            return SelectedTransitionType is TransitionType.WipeLeft or TransitionType.WipeRight or TransitionType.WipeUp or TransitionType.WipeDown;
         }
     }
 

@@ -789,7 +789,7 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
 
             // Only a non-built-in recipe that the store still holds is edited in place. Anything
             // else, including a custom recipe missing from the store, becomes a new unsaved draft.
-            if (!recipe.IsBuiltIn && _userStyleStore.TryGetById(recipe.Id, out var stored))
+            if (!recipe.IsBuiltIn && _userStyleStore.TryGetById(recipe.Id, out _))
             {
                 _editingUserStyleId = recipe.Id;
             }

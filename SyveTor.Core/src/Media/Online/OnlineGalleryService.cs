@@ -143,12 +143,10 @@ public sealed class OnlineGalleryService : IDisposable
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         };
 
-        var client = new HttpClient(handler, disposeHandler: true)
+        return new HttpClient(handler, disposeHandler: true)
         {
             Timeout = TimeSpan.FromSeconds(25),
         };
-
-        return client;
     }
 
     public void Dispose()
