@@ -100,7 +100,7 @@ public sealed class HotKeyManager : IDisposable {
     #region Static Factories & Parsing
 
     public static IReadOnlyList<HotKeyBinding> CreateDefaultBindings(
-        HotKeyModifiers modifiers = HotKeyModifiers.Alt | HotKeyModifiers.Control | HotKeyModifiers.NoRepeat) {
+        HotKeyModifiers modifiers = DefaultGlobalModifiers) {
         return new[] {
             new HotKeyBinding(HotKeyAction.TogglePlayPause, VkSpace, modifiers),
             new HotKeyBinding(HotKeyAction.PreviousPhoto, VkLeft, modifiers),
@@ -113,7 +113,7 @@ public sealed class HotKeyManager : IDisposable {
     }
 
     public static IReadOnlyList<HotKeyBinding> CreateMusicBindings(
-        HotKeyModifiers modifiers = HotKeyModifiers.Alt | HotKeyModifiers.Control | HotKeyModifiers.NoRepeat) {
+        HotKeyModifiers modifiers = DefaultGlobalModifiers) {
         return new[] {
             new HotKeyBinding(HotKeyAction.ToggleMusicMute, VkM, modifiers),
             new HotKeyBinding(HotKeyAction.NextMusicTrack, VkN, modifiers)

@@ -85,9 +85,9 @@ public sealed class DiagnosticCollector
                 {
                     Enabled = source.Global.Music?.Enabled ?? false,
                     PlayOrder = source.Global.Music?.PlayOrder ?? MusicPlayOrder.Shuffle,
-                    Volume = source.Global.Music?.Volume ?? 0.5f,
+                    Volume = source.Global.Music?.Volume ?? BackgroundMusicConfig.DefaultVolume,
                     Muted = source.Global.Music?.Muted ?? false,
-                    CrossfadeSeconds = source.Global.Music?.CrossfadeSeconds ?? 1.5,
+                    CrossfadeSeconds = source.Global.Music?.CrossfadeSeconds ?? BackgroundMusicConfig.DefaultCrossfadeSeconds,
                     ScreensaverBehavior = source.Global.Music?.ScreensaverBehavior ?? MusicScreensaverBehavior.Mute,
                     ShowTrackOverlay = source.Global.Music?.ShowTrackOverlay ?? true,
                     Folders = (source.Global.Music?.Folders ?? new List<FolderSource>())
@@ -102,8 +102,8 @@ public sealed class DiagnosticCollector
                 },
                 OnlineGallery = new OnlineGalleryGlobalConfig
                 {
-                    MaxCacheSizeBytes = source.Global.OnlineGallery?.MaxCacheSizeBytes ?? 512L * 1024L * 1024L,
-                    RefreshIntervalMinutes = source.Global.OnlineGallery?.RefreshIntervalMinutes ?? 60,
+                    MaxCacheSizeBytes = source.Global.OnlineGallery?.MaxCacheSizeBytes ?? OnlineGalleryGlobalConfig.DefaultCacheSizeBytes,
+                    RefreshIntervalMinutes = source.Global.OnlineGallery?.RefreshIntervalMinutes ?? OnlineGalleryGlobalConfig.DefaultRefreshIntervalMinutes,
                     ShowAttributionOverlay = source.Global.OnlineGallery?.ShowAttributionOverlay ?? true,
                     ProtectedApiKeys = (source.Global.OnlineGallery?.ProtectedApiKeys ?? new Dictionary<string, string>())
                         .Where(kv => !string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))

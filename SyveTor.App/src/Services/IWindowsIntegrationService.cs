@@ -1,4 +1,5 @@
 using System.Security.AccessControl;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.App.Services;
 
@@ -12,7 +13,7 @@ public interface IWindowsIntegrationService
     /// <summary>
     /// The timeout is in minutes and defaults to 10.
     /// </summary>
-    ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = 10, bool lockOnResume = false);
+    ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = GlobalConfig.DefaultIdleScreensaverMinutes, bool lockOnResume = false);
     ScreensaverRegistrationResult UnregisterScreensaver();
     void SyncScreensaverTimeoutAndSecurityIfRegistered(int timeoutMinutes, bool lockOnResume);
 

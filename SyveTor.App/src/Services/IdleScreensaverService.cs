@@ -1,4 +1,5 @@
 using SyveTor.App.Core;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.App.Services;
 
@@ -21,7 +22,7 @@ public sealed class IdleScreensaverService : IDisposable
     private readonly Timer? _timer;
 
     private bool _enabled;
-    private TimeSpan _threshold = TimeSpan.FromMinutes(10);
+    private TimeSpan _threshold = TimeSpan.FromMinutes(GlobalConfig.DefaultIdleScreensaverMinutes);
     /// <summary>
     /// Set when the event is raised; cleared once the idle time drops below the threshold again,
     /// which starts a new idle period.
@@ -72,7 +73,7 @@ public sealed class IdleScreensaverService : IDisposable
             }
 
             _enabled = enabled;
-            _threshold = TimeSpan.FromMinutes(Math.Clamp(minutes, 1, 240));
+            _threshold = TimeSpan.FromMinutes(Math.Clamp(minutes, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes));
             _raisedForCurrentPeriod = false;
             reschedule = _started;
         }

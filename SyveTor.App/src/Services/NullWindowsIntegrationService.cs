@@ -1,3 +1,5 @@
+using SyveTor.Core.Config.Models;
+
 namespace SyveTor.App.Services;
 
 /// <summary>
@@ -22,7 +24,7 @@ public sealed class NullWindowsIntegrationService : IWindowsIntegrationService
 
     public string? GetRegisteredScreensaverPath() => null;
 
-    public ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = 10, bool lockOnResume = false)
+    public ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = GlobalConfig.DefaultIdleScreensaverMinutes, bool lockOnResume = false)
         => new(false, false, ErrorMessage: NotAvailableMessage);
 
     public ScreensaverRegistrationResult UnregisterScreensaver() => new(true, false);

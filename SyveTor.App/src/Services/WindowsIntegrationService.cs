@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.App.Services;
 
@@ -138,7 +139,7 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
         }
     }
 
-    public ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = 10, bool lockOnResume = false)
+    public ScreensaverRegistrationResult RegisterScreensaver(int timeoutMinutes = GlobalConfig.DefaultIdleScreensaverMinutes, bool lockOnResume = false)
     {
         try
         {
@@ -155,7 +156,7 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
 
             // The timeout is kept to 1–240 minutes and then stored in seconds. Example: 0 gives
             // 60, 10 gives 600, and 500 gives 14400.
-            var timeoutSeconds = Math.Clamp(timeoutMinutes, 1, 240) * 60;
+            var timeoutSeconds = Math.Clamp(timeoutMinutes, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes) * 60;
 
             _registry.SetCurrentUserString(DesktopRegistrySubKey, ScrnsaveExeValueName, screensaverPath);
             _registry.SetCurrentUserString(DesktopRegistrySubKey, ScreenSaveActiveValueName, "1");
@@ -214,7 +215,7 @@ public sealed class WindowsIntegrationService : IWindowsIntegrationService
         try
         {
             // Uses the same 1–240 minute clamp as RegisterScreensaver.
-            var timeoutSeconds = Math.Clamp(timeoutMinutes, 1, 240) * 60;
+            var timeoutSeconds = Math.Clamp(timeoutMinutes, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes) * 60;
             _registry.SetCurrentUserString(
                 DesktopRegistrySubKey,
                 ScreenSaveTimeOutValueName,

@@ -507,7 +507,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             var min = OnlineMinRefreshIntervalMinutes;
             // The upper bound of 1440 minutes is one day. The lower bound depends on the tier, 15
             // for Pro and 120 for free. A free-tier value of 30 is stored as 120.
-            var clamped = Math.Clamp(value, min, 1440);
+            var clamped = Math.Clamp(value, min, OnlineGalleryGlobalConfig.MaxRefreshIntervalMinutes);
             if (_config.Global.OnlineGallery.RefreshIntervalMinutes != clamped)
             {
                 _config.Global.OnlineGallery.RefreshIntervalMinutes = clamped;

@@ -222,7 +222,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// <summary>Watermark bitmap size ×, as integer percent (10–200).</summary>
     public double WatermarkSizePercent
     {
-        get => Math.Round((_selectedScreenConfig?.Osd.WatermarkSizeScale ?? 1f) * 100.0);
+        get => Math.Round((_selectedScreenConfig?.Osd.WatermarkSizeScale ?? OsdConfig.DefaultWatermarkSizeScale) * 100.0);
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -230,7 +230,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // Infinite and NaN input is rejected above because Math.Clamp passes NaN through. For
             // example, 250 becomes 2.0 (200%) and 5 becomes 0.1 (10%).
-            var s = (float)Math.Clamp(value / 100.0, 0.1f, 2f);
+            var s = (float)Math.Clamp(value / 100.0, OsdConfig.MinWatermarkSizeScale, OsdConfig.MaxWatermarkSizeScale);
             // Changes under half a percent are ignored, so slider jitter does not mark the config
             // modified.
             if (MathF.Abs(_selectedScreenConfig.Osd.WatermarkSizeScale - s) < 0.005f)
@@ -366,7 +366,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         {
             // The value is clamped before the equality check. For example, 0 becomes 1 and 500
             // becomes 240. Any entry that clamps to the current value raises nothing.
-            var normalized = Math.Clamp(value, 1, 240);
+            var normalized = Math.Clamp(value, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes);
             if (_config.Global.IdleScreensaverMinutes == normalized)
                 return;
 
@@ -798,7 +798,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // The value is clamped to 0–5 seconds and rounded to one decimal. For example, 2.345
             // becomes 2.3 and 7 becomes 5.0.
-            var v = Math.Round(Math.Clamp(value, 0.0, 5.0), 1);
+            var v = Math.Round(Math.Clamp(value, 0.0, BackgroundMusicConfig.MaxCrossfadeSeconds), 1);
             if (Math.Abs(_config.Global.Music.CrossfadeSeconds - v) > 0.01)
             {
                 _config.Global.Music.CrossfadeSeconds = v;

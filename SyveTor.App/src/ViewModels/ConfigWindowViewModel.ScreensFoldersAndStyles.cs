@@ -55,7 +55,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
         {
             // Values outside 128–4096 MB are clamped, so 5000 is stored as 4096. The equality
             // check runs after clamping, so input that clamps to the current value raises nothing.
-            var clamped = Math.Clamp(value, 128, 4096);
+            var clamped = Math.Clamp(value, GlobalConfig.MinVramBudgetMb, GlobalConfig.MaxVramBudgetMb);
             if (_config.Global.VramBudgetMb == clamped)
             {
                 return;
@@ -75,8 +75,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             // Same pattern with a 1024–8192 range: 512 is stored as 1024.
             var clamped = Math.Clamp(
                 value,
-                1024,
-                8192);
+                GlobalConfig.MinAllowedDecodeDimension,
+                GlobalConfig.MaxAllowedDecodeDimension);
             if (_config.Global.MaxDecodeDimension == clamped)
             {
                 return;

@@ -103,7 +103,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double LutIntensityPercent
     {
         // The 0.85 default applies only when no screen is selected.
-        get => Math.Round((_selectedScreenConfig?.PostEffects.LutIntensity ?? 0.85f) * 100d);
+        get => Math.Round((_selectedScreenConfig?.PostEffects.LutIntensity ?? PostEffectConfig.DefaultLutIntensity) * 100d);
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -213,7 +213,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
     public double ParticleSizePercent
     {
-        get => Math.Round((_selectedScreenConfig?.PostEffects.ParticleSizeScale ?? 1f) * 100d);
+        get => Math.Round((_selectedScreenConfig?.PostEffects.ParticleSizeScale ?? PostEffectConfig.DefaultParticleSizeScale) * 100d);
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -222,7 +222,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             }
 
             // Covers 10..200 on the slider: 250 stores 2, and 5 stores 0.1.
-            var clamped = (float)Math.Clamp(value / 100, 0.1f, 2f);
+            var clamped = (float)Math.Clamp(value / 100, PostEffectConfig.MinParticleSizeScale, PostEffectConfig.MaxParticleSizeScale);
             if (Math.Abs(_selectedScreenConfig.PostEffects.ParticleSizeScale - clamped) < 0.005f)
             {
                 return;
@@ -243,14 +243,14 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             {
                 // 6 is the fallback when there is no config or the renderer computes no particles.
                 // It matches the setter's floor and ParticleCountMaximum's floor.
-                return 6;
+                return PostEffectConfig.MinParticleCount;
             }
 
             var effectiveCount = SyveTor.App.Rendering.Particles.AmbientParticleRenderer.ComputeParticleCount(
                 SelectedParticleMode,
                 postEffects.ParticleDensity,
                 postEffects.ParticleCount);
-            return effectiveCount > 0 ? effectiveCount : 6;
+            return effectiveCount > 0 ? effectiveCount : PostEffectConfig.MinParticleCount;
         }
         set
         {
@@ -269,7 +269,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             var clamped = (int)Math.Clamp(
                 Math.Round(value),
-                6,
+                PostEffectConfig.MinParticleCount,
                 maximum);
             // Compares against the effective count the renderer derives from mode, density and
             // stored count, not against the raw stored count. Picking the value already shown
@@ -294,12 +294,12 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     /// </summary>
     public double ParticleCountMaximum =>
         Math.Max(
-            6,
+            PostEffectConfig.MinParticleCount,
             SyveTor.App.Rendering.Particles.AmbientParticleRenderer.GetMaxParticleCountForMode(SelectedParticleMode));
 
     public double ParticleOpacityPercent
     {
-        get => Math.Round((_selectedScreenConfig?.PostEffects.ParticleOpacity ?? 0.65f) * 100d);
+        get => Math.Round((_selectedScreenConfig?.PostEffects.ParticleOpacity ?? PostEffectConfig.DefaultParticleOpacity) * 100d);
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -311,8 +311,8 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
             // particles off goes through the mode.
             var clamped = (float)Math.Clamp(
                 value / 100,
-                0.1f,
-                1);
+                PostEffectConfig.MinParticleOpacity,
+                PostEffectConfig.MaxParticleOpacity);
             if (Math.Abs(_selectedScreenConfig.PostEffects.ParticleOpacity - clamped) < 0.005f)
             {
                 return;
@@ -346,7 +346,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double SquareAspectTolerancePercent
     {
         // Rounds to one decimal place of percent. The 0.05 default reads as 5.0.
-        get => Math.Round((_selectedScreenConfig?.SquareAspectTolerance ?? 0.05) * 100, 1);
+        get => Math.Round((_selectedScreenConfig?.SquareAspectTolerance ?? ScreenConfig.DefaultSquareAspectTolerance) * 100, 1);
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -356,7 +356,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // Stored as a fraction capped at 0.25, so 5 stores 0.05 and 40 stores 0.25. A change
             // under 0.01 percent is ignored.
-            var clamped = Math.Clamp(value / 100, 0, 0.25);
+            var clamped = Math.Clamp(value / 100, ScreenConfig.MinSquareAspectTolerance, ScreenConfig.MaxSquareAspectTolerance);
             if (Math.Abs(_selectedScreenConfig.SquareAspectTolerance - clamped) < 0.0001)
             {
                 return;
@@ -432,7 +432,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double KenBurnsIntensityPercent
     {
         // The 0.06 default reads as 6.
-        get => Math.Round((_selectedScreenConfig?.KenBurnsIntensity ?? 0.06) * 100);
+        get => Math.Round((_selectedScreenConfig?.KenBurnsIntensity ?? ScreenConfig.DefaultKenBurnsIntensity) * 100);
         set
         {
             if (_selectedScreenConfig is null || !CanUseProKenBurnsMotion || !double.IsFinite(value))
@@ -442,7 +442,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // The percent is rounded before scaling, then clamped to 0.02..0.12 (2..12 on the
             // slider). 7.4 becomes 7 and stores 0.07; 20 stores 0.12.
-            var clamped = Math.Clamp(Math.Round(value) / 100, 0.02, 0.12);
+            var clamped = Math.Clamp(Math.Round(value) / 100, ScreenConfig.MinKenBurnsIntensity, ScreenConfig.MaxKenBurnsIntensity);
             if (Math.Abs(_selectedScreenConfig.KenBurnsIntensity - clamped) < 0.0005)
             {
                 return;
@@ -457,7 +457,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
     public double StayDurationSeconds
     {
         // The 3 s default applies only when no screen is selected.
-        get => _selectedScreenConfig?.StayDurationSeconds ?? 3;
+        get => _selectedScreenConfig?.StayDurationSeconds ?? ScreenConfig.DefaultStayDurationSeconds;
         set
         {
             if (_selectedScreenConfig is null || !double.IsFinite(value))
@@ -467,7 +467,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
 
             // Clamped to 2..60 s, then rounded to tenths: 1.5 stores 2.0 and 7.46 stores 7.5. The
             // 0.01 threshold treats rounding noise as no change.
-            var clamped = Math.Round(Math.Clamp(value, 2, 60), 1);
+            var clamped = Math.Round(Math.Clamp(value, ScreenConfig.MinStayDurationSeconds, ScreenConfig.MaxStayDurationSeconds), 1);
             if (Math.Abs(_selectedScreenConfig.StayDurationSeconds - clamped) < 0.01)
             {
                 return;
@@ -490,7 +490,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                 return;
             }
 
-            var clamped = Math.Round(Math.Clamp(value, 2, 60), 1);
+            var clamped = Math.Round(Math.Clamp(value, ScreenConfig.MinStayDurationSeconds, ScreenConfig.MaxStayDurationSeconds), 1);
             if (Math.Abs(_selectedScreenConfig.StayDurationMinSeconds - clamped) < 0.01)
             {
                 return;
@@ -521,7 +521,7 @@ public sealed partial class ConfigWindowViewModel : INotifyPropertyChanged, IDis
                 return;
             }
 
-            var clamped = Math.Round(Math.Clamp(value, 2, 60), 1);
+            var clamped = Math.Round(Math.Clamp(value, ScreenConfig.MinStayDurationSeconds, ScreenConfig.MaxStayDurationSeconds), 1);
             if (Math.Abs(_selectedScreenConfig.StayDurationMaxSeconds - clamped) < 0.01)
             {
                 return;

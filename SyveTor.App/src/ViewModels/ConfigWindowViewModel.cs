@@ -639,7 +639,7 @@ namespace SyveTor.App.ViewModels
         {
             // With no screen selected this reports the default 1.0. Rounding to two decimals keeps
             // the bound display in step with the stored precision.
-            get => Math.Round(_selectedScreenConfig?.PostEffects.BlurStrength ?? 1f, 2);
+            get => Math.Round(_selectedScreenConfig?.PostEffects.BlurStrength ?? PostEffectConfig.DefaultBlurStrength, 2);
             set
             {
                 // Writes are refused without the capability, but the getter still reports the
@@ -653,7 +653,7 @@ namespace SyveTor.App.ViewModels
                 // The value is clamped to 0.25–2.5 and rounded to two decimals. For example, 3.0
                 // becomes 2.5 and 0.333 becomes 0.33. Steps under 0.005 from the stored value
                 // count as no change, so slider jitter raises nothing.
-                var normalized = (float)Math.Round(Math.Clamp(value, 0.25d, 2.5d), 2);
+                var normalized = (float)Math.Round(Math.Clamp(value, PostEffectConfig.MinBlurStrength, PostEffectConfig.MaxBlurStrength), 2);
                 if (Math.Abs(_selectedScreenConfig.PostEffects.BlurStrength - normalized) < 0.005f)
                 {
                     return;
@@ -668,7 +668,7 @@ namespace SyveTor.App.ViewModels
         public double BlurBrightnessPercent
         {
             // The stored fraction is shown as a whole percent, so the 0.55 default reads as 55.
-            get => Math.Round((_selectedScreenConfig?.PostEffects.BlurBrightness ?? 0.55f) * 100d);
+            get => Math.Round((_selectedScreenConfig?.PostEffects.BlurBrightness ?? PostEffectConfig.DefaultBlurBrightness) * 100d);
             set
             {
                 if (_selectedScreenConfig is null || !CanUseProBlurredContainBackground || !double.IsFinite(value))
@@ -680,7 +680,7 @@ namespace SyveTor.App.ViewModels
                 // to 0.15–1. For example, 40 becomes 0.40, 5 becomes 0.15 and 120 becomes 1.0.
                 // Unlike blur strength this is not rounded, and the 0.005 tolerance equals half a
                 // percent.
-                var normalized = (float)Math.Clamp(value / 100d, 0.15f, 1d);
+                var normalized = (float)Math.Clamp(value / 100d, PostEffectConfig.MinBlurBrightness, PostEffectConfig.MaxBlurBrightness);
                 if (Math.Abs(_selectedScreenConfig.PostEffects.BlurBrightness - normalized) < 0.005f)
                 {
                     return;

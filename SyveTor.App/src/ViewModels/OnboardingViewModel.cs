@@ -122,7 +122,7 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
         _enableIdleScreensaver = _appConfig.Global.EnableIdleScreensaver;
         // Kept in the same 1–240 range as the setter. For example, a stored 0 shows as 1 and a
         // stored 500 shows as 240.
-        _idleScreensaverMinutes = Math.Clamp(_appConfig.Global.IdleScreensaverMinutes, 1, 240);
+        _idleScreensaverMinutes = Math.Clamp(_appConfig.Global.IdleScreensaverMinutes, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes);
 
         // This subscription ties this instance to the localization service, which may be the
         // shared one. Dispose removes it.
@@ -321,7 +321,7 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
         get => _idleScreensaverMinutes;
         set
         {
-            var normalized = Math.Clamp(value, 1, 240);
+            var normalized = Math.Clamp(value, GlobalConfig.MinIdleScreensaverMinutes, GlobalConfig.MaxIdleScreensaverMinutes);
             if (SetField(ref _idleScreensaverMinutes, normalized))
             {
                 OnPropertyChanged(nameof(IdleMinutesDisplay));
@@ -728,7 +728,7 @@ public sealed class OnboardingViewModel : INotifyPropertyChanged, IDisposable
                 IsEnabled = true,
                 Query = null,
                 Category = null,
-                MaxItemsPerRefresh = 30
+                MaxItemsPerRefresh = OnlineGallerySourceConfig.DefaultMaxItemsPerRefresh
             });
         }
 

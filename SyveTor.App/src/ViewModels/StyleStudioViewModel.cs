@@ -710,7 +710,7 @@ public sealed class StyleStudioViewModel : INotifyPropertyChanged, IDisposable
         try
         {
             var snapshot = BuildCurrentRecipeSnapshot();
-            UserStyleStore.ExportStyleToCubeFile(snapshot, destinationPath, 33);
+            UserStyleStore.ExportStyleToCubeFile(snapshot, destinationPath, StyleLutBaker.DefaultSize);
             ProUpsellMessage = string.Empty;
             SetStatusSuccess(string.Format(
                 GetLoc("Loc.Config.Effects.StyleExportCubeSuccessFormat", "3D LUT (.cube) exported to {0}"),

@@ -219,8 +219,8 @@ public sealed partial class SlideWindow : Window, IScreenPlaybackTarget
         Matrix toDevice = _hwndSource?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
         width = (int)Math.Round(_surfaceHost.ActualWidth * toDevice.M11);
         height = (int)Math.Round(_surfaceHost.ActualHeight * toDevice.M22);
-        dpiX = (float)(96.0 * toDevice.M11);
-        dpiY = (float)(96.0 * toDevice.M22);
+        dpiX = (float)(ScreenInfo.StandardDpi * toDevice.M11);
+        dpiY = (float)(ScreenInfo.StandardDpi * toDevice.M22);
         return width > 0 && height > 0;
     }
 
