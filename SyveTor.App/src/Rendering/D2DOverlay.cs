@@ -919,7 +919,7 @@ public sealed class D2DOverlay : IDisposable
         float safeDpiScale = float.IsFinite(dpiScale) && dpiScale > 0f ? dpiScale : 1f;
         // The size scale is clamped again because this method is internal and can be called
         // without a snapshot.
-        float safeSizeScale = float.IsFinite(sizeScale) ? Math.Clamp(sizeScale, 0.1f, 2f) : 1f;
+        float safeSizeScale = float.IsFinite(sizeScale) ? Math.Clamp(sizeScale, OsdConfig.MinWatermarkSizeScale, OsdConfig.MaxWatermarkSizeScale) : OsdConfig.DefaultWatermarkSizeScale;
         float margin = MathF.Round(BaseMarginPx * safeDpiScale);
         float availableWidth = targetWidth - margin * 2f;
         float availableHeight = targetHeight - margin - (reserveBottomBarSpace ? 6f : 0f);
@@ -1770,7 +1770,7 @@ public sealed class D2DOverlay : IDisposable
                 WatermarkImagePath: null,
                 ShowProductWatermark: false,
                 WatermarkPosition: WatermarkPosition.BottomRight,
-                WatermarkSizeScale: 1f,
+                WatermarkSizeScale: OsdConfig.DefaultWatermarkSizeScale,
                 WatermarkOpacity: 0.6f,
                 EnableGlassEffect: true,
                 EnableDropShadow: true,
@@ -1791,8 +1791,8 @@ public sealed class D2DOverlay : IDisposable
             : WatermarkPosition.BottomRight;
 
         float watermarkSizeScale = float.IsFinite(config.WatermarkSizeScale)
-            ? Math.Clamp(config.WatermarkSizeScale, 0.1f, 2f)
-            : 1f;
+            ? Math.Clamp(config.WatermarkSizeScale, OsdConfig.MinWatermarkSizeScale, OsdConfig.MaxWatermarkSizeScale)
+            : OsdConfig.DefaultWatermarkSizeScale;
 
         return new OsdSnapshot(
             config.ShowDate,

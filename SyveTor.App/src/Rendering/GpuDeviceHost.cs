@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Threading;
+using SyveTor.Core.Config.Models;
 using SyveTor.Core.Media;
 using SharpGen.Runtime;
 using Vortice.DXGI;
@@ -29,7 +30,7 @@ public sealed class GpuDeviceHost : IDisposable
 
         // Out-of-range budgets are pulled into 128..4096 MB, so 64 becomes 128 and 8192 becomes
         // 4096. UpdateVramBudgetMb applies the same range.
-        int budgetMb = Math.Clamp(_options.InitialVramBudgetMb, 128, 4096);
+        int budgetMb = Math.Clamp(_options.InitialVramBudgetMb, GlobalConfig.MinVramBudgetMb, GlobalConfig.MaxVramBudgetMb);
         D3D11Device? device = null;
         WicImageLoader? imageLoader = null;
         TextureCache? textureCache = null;
@@ -119,7 +120,7 @@ public sealed class GpuDeviceHost : IDisposable
             return;
         }
 
-        int clampedMb = Math.Clamp(budgetMb, 128, 4096);
+        int clampedMb = Math.Clamp(budgetMb, GlobalConfig.MinVramBudgetMb, GlobalConfig.MaxVramBudgetMb);
         _textureCache.UpdateBudgetMb(clampedMb);
     }
 

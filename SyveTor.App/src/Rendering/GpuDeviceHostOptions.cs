@@ -1,4 +1,5 @@
 using System;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.App.Rendering;
 
@@ -13,7 +14,7 @@ public sealed record GpuDeviceHostOptions
     /// <summary>
     /// Budget in megabytes.
     /// </summary>
-    public int InitialVramBudgetMb { get; init; } = 512;
+    public int InitialVramBudgetMb { get; init; } = GlobalConfig.DefaultVramBudgetMb;
 
     public D3D11DeviceOptions DeviceOptions { get; init; }
 

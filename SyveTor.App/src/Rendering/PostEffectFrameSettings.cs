@@ -19,16 +19,16 @@ public readonly record struct PostEffectFrameSettings
     public ColorLutPreset LutPreset { get; init; } = ColorLutPreset.None;
     public string? StylePresetId { get; init; }
     public string? CustomLutPath { get; init; }
-    public float LutIntensity { get; init; } = 0.85f;
-    public float BlurStrength { get; init; } = 1.0f;
-    public float BlurBrightness { get; init; } = 0.55f;
+    public float LutIntensity { get; init; } = PostEffectConfig.DefaultLutIntensity;
+    public float BlurStrength { get; init; } = PostEffectConfig.DefaultBlurStrength;
+    public float BlurBrightness { get; init; } = PostEffectConfig.DefaultBlurBrightness;
     public float VignetteStrength { get; init; }
     public float FilmGrainStrength { get; init; }
     public ParticleEffectMode ParticleMode { get; init; } = ParticleEffectMode.None;
-    public float ParticleDensity { get; init; } = 0.55f;
+    public float ParticleDensity { get; init; } = PostEffectConfig.DefaultParticleDensity;
     public int? ParticleCount { get; init; }
-    public float ParticleSizeScale { get; init; } = 1.0f;
-    public float ParticleOpacity { get; init; } = 0.65f;
+    public float ParticleSizeScale { get; init; } = PostEffectConfig.DefaultParticleSizeScale;
+    public float ParticleOpacity { get; init; } = PostEffectConfig.DefaultParticleOpacity;
     public float ParticleTimeSeconds { get; init; }
     public float GrainSeed { get; init; }
 
@@ -57,15 +57,15 @@ public readonly record struct PostEffectFrameSettings
             StylePresetId = config.StylePresetId,
             CustomLutPath = config.CustomLutPath,
             LutIntensity = Math.Clamp(config.LutIntensity, 0f, 1f),
-            BlurStrength = Math.Clamp(config.BlurStrength, 0.25f, 2.5f),
-            BlurBrightness = Math.Clamp(config.BlurBrightness, 0.15f, 1.0f),
+            BlurStrength = Math.Clamp(config.BlurStrength, PostEffectConfig.MinBlurStrength, PostEffectConfig.MaxBlurStrength),
+            BlurBrightness = Math.Clamp(config.BlurBrightness, PostEffectConfig.MinBlurBrightness, PostEffectConfig.MaxBlurBrightness),
             VignetteStrength = Math.Clamp(config.VignetteStrength, 0f, 1f),
             FilmGrainStrength = Math.Clamp(config.FilmGrainStrength, 0f, 1f),
             ParticleMode = config.ParticleMode,
-            ParticleDensity = Math.Clamp(config.ParticleDensity, 0.1f, 1f),
-            ParticleCount = config.ParticleCount is { } count ? Math.Clamp(count, 6, 1600) : null,
-            ParticleSizeScale = Math.Clamp(config.ParticleSizeScale, 0.10f, 2.0f),
-            ParticleOpacity = Math.Clamp(config.ParticleOpacity, 0.10f, 1f),
+            ParticleDensity = Math.Clamp(config.ParticleDensity, PostEffectConfig.MinParticleDensity, PostEffectConfig.MaxParticleDensity),
+            ParticleCount = config.ParticleCount is { } count ? Math.Clamp(count, PostEffectConfig.MinParticleCount, PostEffectConfig.MaxParticleCount) : null,
+            ParticleSizeScale = Math.Clamp(config.ParticleSizeScale, PostEffectConfig.MinParticleSizeScale, PostEffectConfig.MaxParticleSizeScale),
+            ParticleOpacity = Math.Clamp(config.ParticleOpacity, PostEffectConfig.MinParticleOpacity, PostEffectConfig.MaxParticleOpacity),
             ParticleTimeSeconds = particleTimeSeconds,
             GrainSeed = grainSeed,
         };

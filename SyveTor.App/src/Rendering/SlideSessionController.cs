@@ -39,7 +39,7 @@ public sealed class SlideSessionController : IDisposable
         TextureCache textureCache,
         ISlideRenderer renderer,
         TransitionOptions? options = null,
-        int maxDecodeDimension = 3840,
+        int maxDecodeDimension = SyveTor.Core.Config.Models.GlobalConfig.DefaultDecodeDimension,
         string? screenLabel = null,
         D2DOverlay? overlay = null)
     {
@@ -60,7 +60,7 @@ public sealed class SlideSessionController : IDisposable
         _sessionCts = new CancellationTokenSource();
         // The decode size is clamped to 1024..8192. For example, 640 becomes 1024 and 10000
         // becomes 8192.
-        _maxDecodeDimension = Math.Clamp(maxDecodeDimension, 1024, 8192);
+        _maxDecodeDimension = Math.Clamp(maxDecodeDimension, SyveTor.Core.Config.Models.GlobalConfig.MinAllowedDecodeDimension, SyveTor.Core.Config.Models.GlobalConfig.MaxAllowedDecodeDimension);
         _transitionEngine = new TransitionEngine(options);
         // The log label is trimmed, but the thread name below uses the untrimmed label.
         _screenLabel = string.IsNullOrWhiteSpace(screenLabel) ? "Default" : screenLabel.Trim();
@@ -275,7 +275,7 @@ public sealed class SlideSessionController : IDisposable
     public void UpdateMaxDecodeDimension(int maxDecodeDimension)
     {
         ThrowIfDisposed();
-        var clamped = Math.Clamp(maxDecodeDimension, 1024, 8192);
+        var clamped = Math.Clamp(maxDecodeDimension, SyveTor.Core.Config.Models.GlobalConfig.MinAllowedDecodeDimension, SyveTor.Core.Config.Models.GlobalConfig.MaxAllowedDecodeDimension);
         Volatile.Write(ref _maxDecodeDimension, clamped);
     }
 

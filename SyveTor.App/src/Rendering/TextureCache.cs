@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.InteropServices;
+using SyveTor.Core.Config.Models;
 using SyveTor.Core.Media;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -20,7 +21,7 @@ public sealed class TextureCache : IDisposable
     public const long BytesPerMegabyte = 1024L * 1024L;
 
     /// <summary>Default VRAM budget for cached GPU textures.</summary>
-    public const long DefaultBudgetBytes = 512L * BytesPerMegabyte;
+    public const long DefaultBudgetBytes = GlobalConfig.DefaultVramBudgetMb * BytesPerMegabyte;
 
     private readonly Lock _syncLock = new();
     /// <summary>
@@ -70,7 +71,7 @@ public sealed class TextureCache : IDisposable
     /// </summary>
     /// <param name="device">The device that will own all uploaded textures.</param>
     /// <param name="budgetMb">VRAM budget in megabytes (default 512 MB).</param>
-    public static TextureCache FromMegabytes(D3D11Device device, int budgetMb = 512)
+    public static TextureCache FromMegabytes(D3D11Device device, int budgetMb = GlobalConfig.DefaultVramBudgetMb)
     {
         if (budgetMb <= 0)
         {

@@ -858,7 +858,7 @@ public sealed class TransitionEngine : IDisposable
         // NaN or infinity falls back to 2 s. Everything else is limited to 0.01–10 s.
         if (!double.IsFinite(seconds))
         {
-            return 2d;
+            return ScreenConfig.DefaultTransitionDurationSeconds;
         }
 
         return Math.Clamp(seconds, 0.01d, 10d);

@@ -28,12 +28,12 @@ public sealed record TransitionOptions
     /// <summary>
     /// 运镜强度
     /// </summary>
-    public double KenBurnsIntensity { get; init; } = 0.06;
+    public double KenBurnsIntensity { get; init; } = ScreenConfig.DefaultKenBurnsIntensity;
 
     /// <summary>
     /// 固定停留时长（秒）
     /// </summary>
-    public double StayDurationSeconds { get; init; } = 3.0;
+    public double StayDurationSeconds { get; init; } = ScreenConfig.DefaultStayDurationSeconds;
 
     /// <summary>
     /// 最小停留时长（秒）
@@ -53,7 +53,7 @@ public sealed record TransitionOptions
     /// <summary>
     /// 过渡时长（秒）
     /// </summary>
-    public double TransitionDurationSeconds { get; init; } = 2.0;
+    public double TransitionDurationSeconds { get; init; } = ScreenConfig.DefaultTransitionDurationSeconds;
 
     /// <summary>
     /// 缓动类型

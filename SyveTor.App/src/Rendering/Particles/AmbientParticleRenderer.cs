@@ -100,7 +100,7 @@ public sealed class AmbientParticleRenderer : IDisposable
 
         var post = frame.PostEffects;
         var count = ComputeParticleCount(post.ParticleMode, post.ParticleDensity, post.ParticleCount);
-        var sizeScale = Math.Clamp(post.ParticleSizeScale, 0.1f, 2f);
+        var sizeScale = Math.Clamp(post.ParticleSizeScale, PostEffectConfig.MinParticleSizeScale, PostEffectConfig.MaxParticleSizeScale);
         var opacity = Math.Clamp(post.ParticleOpacity, 0f, 1f);
 
         // Skips the draw when nothing would be visible, and records zero particles rendered.
@@ -209,15 +209,15 @@ public sealed class AmbientParticleRenderer : IDisposable
             // An explicit count wins over density and is never below 6, even when 0 is asked for.
             // Every mode's maximum is at most 1500, which stays within MaxParticles and the
             // blueprint table.
-            return Math.Clamp(requestedCount, 6, maxForMode);
+            return Math.Clamp(requestedCount, PostEffectConfig.MinParticleCount, maxForMode);
         }
 
-        var clampedDensity = Math.Clamp(density, 0.1f, 1f);
+        var clampedDensity = Math.Clamp(density, PostEffectConfig.MinParticleDensity, PostEffectConfig.MaxParticleDensity);
         var baseline = GetLegacyMaxParticleCountForMode(mode);
         // Example: BokehOrbs at density 0.5 gives round(110 × 0.5) = 55. DustMotes at density 0.1
         // gives 4, which is raised to 6.
         var scaled = (int)MathF.Round(baseline * clampedDensity);
-        return Math.Clamp(scaled, 6, baseline);
+        return Math.Clamp(scaled, PostEffectConfig.MinParticleCount, baseline);
     }
 
     private void FillInstances(ParticleEffectMode mode, float timeSeconds, int count, float sizeScale)

@@ -222,7 +222,7 @@ public static class CubeLutParser
         return new CubeLutData(title, size, rgbaBytes);
     }
 
-    public static CubeLutData GenerateFromStyle(ColorStyleRecipe recipe, int size = 17)
+    public static CubeLutData GenerateFromStyle(ColorStyleRecipe recipe, int size = CubeLutData.DefaultBuiltInSize)
     {
         ArgumentNullException.ThrowIfNull(recipe);
         if (size < CubeLutData.MinSize || size > CubeLutData.MaxSize)
@@ -238,7 +238,7 @@ public static class CubeLutParser
             rgbaBytes);
     }
 
-    public static CubeLutData GenerateBuiltIn(ColorLutPreset preset, int size = 17)
+    public static CubeLutData GenerateBuiltIn(ColorLutPreset preset, int size = CubeLutData.DefaultBuiltInSize)
     {
         if (size < CubeLutData.MinSize || size > CubeLutData.MaxSize)
         {

@@ -212,8 +212,8 @@ public sealed class PostEffectPipeline : IDisposable
 
         // These clamped values are what the memo compares and stores, so out-of-range settings
         // that clamp to the same value still hit the cache.
-        float blurStrength = Math.Clamp(frame.PostEffects.BlurStrength, 0.25f, 2.5f);
-        float blurBrightness = Math.Clamp(frame.PostEffects.BlurBrightness, 0.15f, 1f);
+        float blurStrength = Math.Clamp(frame.PostEffects.BlurStrength, PostEffectConfig.MinBlurStrength, PostEffectConfig.MaxBlurStrength);
+        float blurBrightness = Math.Clamp(frame.PostEffects.BlurBrightness, PostEffectConfig.MinBlurBrightness, PostEffectConfig.MaxBlurBrightness);
 
         // ---- Blur-result memoization check (see class field doc) ----
         //
@@ -374,7 +374,7 @@ public sealed class PostEffectPipeline : IDisposable
             EnsureLutLoaded(fx.LutPreset, fx.StylePresetId, fx.CustomLutPath);
             // A LUT counts as usable only with at least 2 voxels per axis. ActiveLutSize is 0 when
             // nothing is loaded.
-            if (_lutSrv is not null && _loadedLutSize >= 2)
+            if (_lutSrv is not null && _loadedLutSize >= CubeLutData.MinSize)
             {
                 lutSrv = _lutSrv;
                 lutIntensity = Math.Clamp(fx.LutIntensity, 0f, 1f);

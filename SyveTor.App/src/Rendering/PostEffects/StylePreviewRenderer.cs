@@ -280,7 +280,7 @@ public static class StylePreviewRenderer
         float intensity,
         float vignetteStrength,
         float filmGrainStrength,
-        int lutSize = 17)
+        int lutSize = CubeLutData.DefaultBuiltInSize)
     {
         // The recipe is required even when intensity is zero and no LUT is baked.
         ArgumentNullException.ThrowIfNull(recipe);
