@@ -1,3 +1,5 @@
+using SyveTor.Core.Config.Models;
+
 namespace SyveTor.Core.Media;
 
 /// <summary>
@@ -22,23 +24,23 @@ public interface IImageLoader : IDisposable
         string filePath,
         CancellationToken cancellationToken = default);
 
-    DecodedImage Decode(string filePath, int maxDimension = 3840);
+    DecodedImage Decode(string filePath, int maxDimension = GlobalConfig.DefaultDecodeDimension);
 
     /// <summary>
     /// The Try variants have nullable results, unlike Decode.
     /// </summary>
-    DecodedImage? TryDecode(string filePath, int maxDimension = 3840);
+    DecodedImage? TryDecode(string filePath, int maxDimension = GlobalConfig.DefaultDecodeDimension);
 
     Task<DecodedImage?> TryDecodeAsync(
         string filePath,
-        int maxDimension = 3840,
+        int maxDimension = GlobalConfig.DefaultDecodeDimension,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Unless a loader overrides this, in-memory decoding always throws, with sourceName as the
     /// FilePath.
     /// </summary>
-    DecodedImage Decode(ReadOnlyMemory<byte> encodedImage, string sourceName, int maxDimension = 3840)
+    DecodedImage Decode(ReadOnlyMemory<byte> encodedImage, string sourceName, int maxDimension = GlobalConfig.DefaultDecodeDimension)
     {
         throw new ImageDecodeException(sourceName, "This image loader does not support in-memory image decoding.");
     }

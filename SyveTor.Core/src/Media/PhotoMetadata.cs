@@ -1,4 +1,5 @@
 using System.Globalization;
+using SyveTor.Core.Config.Models;
 
 namespace SyveTor.Core.Media;
 
@@ -130,7 +131,7 @@ public sealed record PhotoMetadata
     /// Maximum deviation from 1:1 aspect ratio to be considered near-square.
     /// Default is 0.05 (5% deviation from perfect square).
     /// </param>
-    public bool IsNearSquare(double tolerance = 0.05)
+    public bool IsNearSquare(double tolerance = ScreenConfig.DefaultSquareAspectTolerance)
     {
         // Zero or negative sizes are never near-square, which also keeps the division below from
         // using a zero divisor.
@@ -157,7 +158,7 @@ public sealed record PhotoMetadata
     /// </param>
     public bool MatchesMonitorOrientation(
         Display.DisplayOrientation monitorOrientation,
-        double squareTolerance = 0.05)
+        double squareTolerance = ScreenConfig.DefaultSquareAspectTolerance)
     {
         // The near-square test runs first because DisplayOrientation counts an exact square as
         // landscape and would otherwise reject it on portrait monitors.

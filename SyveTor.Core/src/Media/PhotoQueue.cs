@@ -563,14 +563,14 @@ public sealed class PhotoQueue : IDisposable
     /// The bitmap is cached until it is taken or the predicted item changes.
     /// </summary>
     public async Task<bool> PrefetchNextAsync(
-        int maxDimension = 3840,
+        int maxDimension = GlobalConfig.DefaultDecodeDimension,
         CancellationToken cancellationToken = default)
     {
         var loader = EnsureImageLoader();
         // The value is clamped to 1..8192, so 0 becomes 1 and 10000 becomes 8192. The clamped
         // value is part of the cache key, so every entry point must clamp the same way to get
         // hits.
-        var effectiveMaxDim = Math.Clamp(maxDimension, 1, 8192);
+        var effectiveMaxDim = Math.Clamp(maxDimension, 1, GlobalConfig.MaxAllowedDecodeDimension);
 
         string targetPath;
         Task taskToAwait;
@@ -636,7 +636,7 @@ public sealed class PhotoQueue : IDisposable
     /// Transfers ownership of a completed decode to the caller when it matches the requested path and dimensions.
     /// Ownership is removed from the queue so the caller can dispose without double-freeing.
     /// </summary>
-    public DecodedImage? TryTakePreloaded(string filePath, int maxDimension = 3840)
+    public DecodedImage? TryTakePreloaded(string filePath, int maxDimension = GlobalConfig.DefaultDecodeDimension)
     {
         if (string.IsNullOrWhiteSpace(filePath))
         {
@@ -644,7 +644,7 @@ public sealed class PhotoQueue : IDisposable
         }
 
         var normalizedPath = NormalizePath(filePath);
-        var effectiveMaxDim = Math.Clamp(maxDimension, 1, 8192);
+        var effectiveMaxDim = Math.Clamp(maxDimension, 1, GlobalConfig.MaxAllowedDecodeDimension);
 
         lock (_syncRoot)
         {
@@ -673,14 +673,14 @@ public sealed class PhotoQueue : IDisposable
     /// </summary>
     public async Task<DecodedImage?> AcquireDecodedAsync(
         PhotoItem item,
-        int maxDimension = 3840,
+        int maxDimension = GlobalConfig.DefaultDecodeDimension,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(item);
 
         var loader = EnsureImageLoader();
         var normalizedPath = NormalizePath(item.FilePath);
-        var effectiveMaxDim = Math.Clamp(maxDimension, 1, 8192);
+        var effectiveMaxDim = Math.Clamp(maxDimension, 1, GlobalConfig.MaxAllowedDecodeDimension);
 
         Task? inflightTask = null;
 

@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Globalization;
+using SyveTor.Core.Config.Models;
 using Vortice.WIC;
 
 namespace SyveTor.Core.Media;
@@ -51,7 +52,7 @@ public sealed class WicImageLoader : IImageLoader
         return Task.Run(() => TryProbeMetadata(filePath), cancellationToken);
     }
 
-    public DecodedImage Decode(string filePath, int maxDimension = 3840)
+    public DecodedImage Decode(string filePath, int maxDimension = GlobalConfig.DefaultDecodeDimension)
     {
         ThrowIfDisposed();
         try
@@ -66,7 +67,7 @@ public sealed class WicImageLoader : IImageLoader
         }
     }
 
-    public DecodedImage Decode(ReadOnlyMemory<byte> encodedImage, string sourceName, int maxDimension = 3840)
+    public DecodedImage Decode(ReadOnlyMemory<byte> encodedImage, string sourceName, int maxDimension = GlobalConfig.DefaultDecodeDimension)
     {
         ThrowIfDisposed();
         try
@@ -82,7 +83,7 @@ public sealed class WicImageLoader : IImageLoader
         }
     }
 
-    public DecodedImage? TryDecode(string filePath, int maxDimension = 3840)
+    public DecodedImage? TryDecode(string filePath, int maxDimension = GlobalConfig.DefaultDecodeDimension)
     {
         try
         {
@@ -99,7 +100,7 @@ public sealed class WicImageLoader : IImageLoader
     /// </summary>
     public Task<DecodedImage?> TryDecodeAsync(
         string filePath,
-        int maxDimension = 3840,
+        int maxDimension = GlobalConfig.DefaultDecodeDimension,
         CancellationToken cancellationToken = default)
     {
         return Task.Run(() =>

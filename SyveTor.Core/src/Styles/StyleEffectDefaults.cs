@@ -1,3 +1,5 @@
+using SyveTor.Core.Config.Models;
+
 namespace SyveTor.Core.Styles;
 
 /// <summary>
@@ -10,7 +12,7 @@ public sealed class StyleEffectDefaults
     public float RecommendedFilmGrain { get; set; }
 
     /// <summary>Suggested initial intensity slider value (0.0 - 1.0).</summary>
-    public float DefaultIntensity { get; set; } = 0.85f;
+    public float DefaultIntensity { get; set; } = PostEffectConfig.DefaultLutIntensity;
 
     public StyleEffectDefaults Clone()
     {
@@ -28,7 +30,7 @@ public sealed class StyleEffectDefaults
     /// </summary>
     public void Sanitize()
     {
-        DefaultIntensity = ColorStyleRecipe.ClampFinite(DefaultIntensity, 0f, 1f, 0.85f);
+        DefaultIntensity = ColorStyleRecipe.ClampFinite(DefaultIntensity, 0f, 1f, PostEffectConfig.DefaultLutIntensity);
         RecommendedVignette = ColorStyleRecipe.ClampFinite(RecommendedVignette, 0f, 1f, 0f);
         RecommendedFilmGrain = ColorStyleRecipe.ClampFinite(RecommendedFilmGrain, 0f, 1f, 0f);
     }

@@ -56,9 +56,12 @@ public sealed class TransitionTuningProfile
 
     public void Sanitize()
     {
-        // Same 0.30..10 s range and 2 s default as the screen-wide transition duration, written
-        // here as literals.
-        DurationSeconds = ScreenConfig.ClampFinite(DurationSeconds, 0.30, 10.0, 2.0);
+        // Same 0.30..10 s range and 2 s default as the screen-wide transition duration.
+        DurationSeconds = ScreenConfig.ClampFinite(
+            DurationSeconds,
+            ScreenConfig.MinTransitionDurationSeconds,
+            ScreenConfig.MaxTransitionDurationSeconds,
+            ScreenConfig.DefaultTransitionDurationSeconds);
         if (!Enum.IsDefined(EasingType))
         {
             EasingType = EasingType.OutCubic;

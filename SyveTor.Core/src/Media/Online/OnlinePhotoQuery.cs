@@ -17,7 +17,7 @@ public sealed record OnlinePhotoQuery
     public int TargetHeight { get; init; } = 1080;
     public string? Query { get; init; }
     public string? Category { get; init; }
-    public int MaxItems { get; init; } = 30;
+    public int MaxItems { get; init; } = OnlineGallerySourceConfig.DefaultMaxItemsPerRefresh;
     public string? ApiKey { get; init; }
 
     /// <summary>

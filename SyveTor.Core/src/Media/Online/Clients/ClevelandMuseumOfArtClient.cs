@@ -130,7 +130,7 @@ public sealed class ClevelandMuseumOfArtClient : IOnlinePhotoSourceClient, IOnli
             "cc0",
             "has_image=1",
             string.Create(CultureInfo.InvariantCulture, $"limit={limit}"),
-            "fields=id,title,creators,url,share_license_status,images"
+            "fields=" + Fields
         };
 
         if (!string.IsNullOrWhiteSpace(query))
@@ -138,7 +138,7 @@ public sealed class ClevelandMuseumOfArtClient : IOnlinePhotoSourceClient, IOnli
             parts.Insert(0, "q=" + Uri.EscapeDataString(query.Trim()));
         }
 
-        return "https://openaccess-api.clevelandart.org/api/artworks/?" + string.Join('&', parts);
+        return SearchEndpoint + "?" + string.Join('&', parts);
     }
 
     /// <summary>
