@@ -15,7 +15,7 @@ public sealed class MediaTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     /// <summary>
-    /// Writes a real image (format from the extension): left half red, right half blue, with the
+    /// Writes a real image (format from the extension): left half orange, right half blue, with the
     /// given EXIF orientation when not 1.
     /// </summary>
     internal static string WriteImage(string path, int width, int height, ushort orientation = 1, byte alpha = 255)

@@ -6,7 +6,7 @@ namespace SyveTor.Core.Tests;
 
 public class ScreenManagerTests
 {
-    private const string Guid = "#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}";
+    private const string MonitorInterfaceSuffix = "#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}";
 
     private sealed class FakeReader : IDisplayHardwareReader
     {
@@ -39,8 +39,8 @@ public class ScreenManagerTests
     public void Refresh_KeysByEdidThenPnpThenGdi_OrderedByXThenY()
     {
         var (manager, reader) = Create(
-            Monitor(@"\\.\DISPLAY1", @"\\?\DISPLAY#DELA12F#5&1a2b&0&UID1" + Guid),
-            Monitor(@"\\.\DISPLAY2", @"\\?\DISPLAY#SAM0F00#7&2c&0&UID2" + Guid, left: -1920),
+            Monitor(@"\\.\DISPLAY1", @"\\?\DISPLAY#DELA12F#5&1a2b&0&UID1" + MonitorInterfaceSuffix),
+            Monitor(@"\\.\DISPLAY2", @"\\?\DISPLAY#SAM0F00#7&2c&0&UID2" + MonitorInterfaceSuffix, left: -1920),
             Monitor(@"\\.\display3", top: -1080));
         reader.Edids.Add(Edid(@"DISPLAY\DELA12F\5&1a2b&0&UID1_0", "1A2B-3C4D"));
         reader.Edids.Add(Edid(@"DISPLAY\SAM0F00\7&2c&0&UID2_0", "0")); // placeholder serial: no EDID key
@@ -57,8 +57,8 @@ public class ScreenManagerTests
     public void Refresh_CollidingKeys_GetHashSuffixThenNumber()
     {
         var (manager, reader) = Create(
-            Monitor(@"\\.\DISPLAY1", @"\\?\DISPLAY#DELA12F#1" + Guid),
-            Monitor(@"\\.\DISPLAY2", @"\\?\DISPLAY#DELA12F#2" + Guid, left: 1920),
+            Monitor(@"\\.\DISPLAY1", @"\\?\DISPLAY#DELA12F#1" + MonitorInterfaceSuffix),
+            Monitor(@"\\.\DISPLAY2", @"\\?\DISPLAY#DELA12F#2" + MonitorInterfaceSuffix, left: 1920),
             Monitor("", left: 3840),
             Monitor("", left: 5760));
         reader.Edids.Add(Edid(@"DISPLAY\DELA12F\1_0", "SN01"));
