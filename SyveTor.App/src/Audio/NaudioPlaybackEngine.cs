@@ -13,7 +13,7 @@ namespace SyveTor.App.Audio;
 /// </summary>
 public sealed class NaudioPlaybackEngine : IBackgroundAudioEngine
 {
-    private const int DefaultWasapiLatencyMs = 150;
+    private const int OutputLatencyMs = 150;
 
     private readonly Lock _sync = new();
     private IWavePlayer? _outputDevice;
@@ -317,13 +317,13 @@ public sealed class NaudioPlaybackEngine : IBackgroundAudioEngine
     {
         try
         {
-            return new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, DefaultWasapiLatencyMs);
+            return new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, OutputLatencyMs);
         }
         catch
         {
             return new WaveOutEvent
             {
-                DesiredLatency = DefaultWasapiLatencyMs,
+                DesiredLatency = OutputLatencyMs,
             };
         }
     }
